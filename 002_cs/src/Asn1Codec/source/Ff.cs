@@ -1,0 +1,57 @@
+namespace Asn1Codec 
+{
+    internal sealed class RsaPrivateCrtKeySpec : RsaPrivateKeySpec
+    {
+        private BigNumber publicExponent = null;
+        
+        private BigNumber primeP = null;
+        
+        private BigNumber primeQ = null;
+        
+        private BigNumber primeExponentP = null;
+        
+        private BigNumber primeExponentQ = null;
+        
+        private BigNumber crtCoefficient = null;
+        
+        public RsaPrivateCrtKeySpec(BigNumber modulus, BigNumber publicExponent, BigNumber privateExponent, BigNumber primeP, BigNumber primeQ, BigNumber primeExponentP, BigNumber primeExponentQ, BigNumber crtCoefficient) : base(modulus, privateExponent)
+        {
+            this.publicExponent = publicExponent;
+            this.primeP = primeP;
+            this.primeQ = primeQ;
+            this.primeExponentP = primeExponentP;
+            this.primeExponentQ = primeExponentQ;
+            this.crtCoefficient = crtCoefficient;
+        }
+        
+        public BigNumber PublicExponent()
+        {
+            return publicExponent;
+        }
+        
+        public BigNumber PrimeP()
+        {
+            return primeP;
+        }
+        
+        public BigNumber PrimeQ()
+        {
+            return primeQ;
+        }
+        
+        public BigNumber PrimeExponentP()
+        {
+            return primeExponentP;
+        }
+        
+        public BigNumber Modulus()
+        {
+            return this.primeExponentQ;
+        }
+        
+        public BigNumber CrtCoefficient()
+        {
+            return crtCoefficient;
+        }
+    }
+}

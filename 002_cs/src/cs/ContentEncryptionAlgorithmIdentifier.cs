@@ -1,0 +1,9 @@
+namespace Asn1Codec
+{
+	internal sealed class ContentEncryptionAlgorithmIdentifier : ParameterizedAlgorithmIdentifier
+    {
+		public ContentEncryptionAlgorithmIdentifier() : base()
+		{
+		}
+	}
+}

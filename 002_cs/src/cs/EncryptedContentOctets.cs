@@ -1,0 +1,11 @@
+namespace Asn1Codec
+{
+	internal sealed class EncryptedContentOctets : Asn1OctetString
+    {
+		public EncryptedContentOctets() : base()
+		{
+			
+		}
+
+	}
+}

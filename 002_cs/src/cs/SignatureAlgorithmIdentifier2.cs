@@ -1,0 +1,9 @@
+namespace Asn1Codec
+{
+	internal sealed class SignatureAlgorithmIdentifier2 : ParameterizedAlgorithmIdentifier
+    {
+		public SignatureAlgorithmIdentifier2() : base()
+		{
+		}
+	}
+}

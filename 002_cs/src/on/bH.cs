@@ -1,0 +1,28 @@
+using System;
+
+namespace Asn1Codec {
+internal sealed class RdnSequence : Asn1Constructed {
+	public RdnSequence() {
+		Tag = 48;
+	}
+	public override void Encode(BerStream a) {
+		BerStream b = new BerStream();
+		int c = 0;
+		while (c < Children.Count()) {
+			if (!(Children.GetAt(c) is RdnSet))
+			{
+				throw new ErrorCodeException(222, "Type validation error in RDNSequence.");
+			}
+			((RdnSet) Children.GetAt(c)).Encode(b);
+			c++;
+		}
+		b.SetContextTag(Tag);
+		a.WriteRawEncoding(b.BuildEncoding());
+	}
+
+	protected internal override Asn1Object CreateChild() {
+		return new RdnSet();
+	}
+}
+
+}

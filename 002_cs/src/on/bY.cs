@@ -1,0 +1,5 @@
+namespace Asn1Codec {
+internal sealed class VersionInteger : Asn1Integer {
+}
+
+}

@@ -1,0 +1,8 @@
+namespace Asn1Codec {
+internal sealed class ContextOctetString : Asn1OctetString {
+	public ContextOctetString() {
+		Tag = 128;
+	}
+}
+
+}

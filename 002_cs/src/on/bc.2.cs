@@ -1,0 +1,5 @@
+namespace Asn1Codec {
+internal sealed class ObjectIdentifierValue : Asn1ObjectIdentifier {
+}
+
+}
