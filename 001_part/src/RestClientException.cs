@@ -58,6 +58,50 @@ namespace Rest
         }
     }
 
+    public class RestClientConfigurationException : RestClientException
+    {
+        public RestClientConfigurationException(string message) : base(message)
+        {
+        }
+
+        public RestClientConfigurationException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+
+    public class RetryPolicyException : RestClientException
+    {
+        public RetryPolicyException(string message) : base(message)
+        {
+        }
+
+        public RetryPolicyException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+
+    public class ServiceUnavailableException : RestClientException
+    {
+        public ServiceUnavailableException(string message) : base(message)
+        {
+        }
+
+        public ServiceUnavailableException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+
+    public class UnauthorizedException : RestClientException
+    {
+        public UnauthorizedException(string message) : base(message)
+        {
+        }
+
+        public UnauthorizedException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+
     public class RestClientException : Exception
     {
         public RestClientException(string message) : base(message)

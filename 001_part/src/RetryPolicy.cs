@@ -91,4 +91,18 @@ namespace Rest
             return LastException is ServiceUnavailableException || LastException is InternalServerException || LastException is TimeoutException || LastException is CommunicationException;
         }
     }
+
+    public class RetryPolicy<TResult> : RetryPolicy
+    {
+        public RetryPolicy(IRetryPolicyConfiguration configuration) : base(configuration)
+        {
+        }
+
+        public async Task<TResult> ExecuteAsync(Func<Task<TResult>> func, Func<IRetryPolicy, bool> condition, CancellationToken cancellationToken)
+        {
+            var context = new RetryContext<TResult>();
+            await base.ExecuteAsync(async () => context.Result = await func().ConfigureAwait(false), condition, cancellationToken).ConfigureAwait(false);
+            return context.Result;
+        }
+    }
 }

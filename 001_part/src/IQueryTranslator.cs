@@ -1,0 +1,7 @@
+namespace Rest
+{
+    public interface IQueryTranslator
+    {
+        string Translate(object query);
+    }
+}
