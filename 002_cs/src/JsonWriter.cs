@@ -47,7 +47,7 @@ namespace Asn1Codec {
                 this.events = (ILogEvents)obj1;
             }
             this.parser = new JsonStreamParser((IFilterControl)this, this.SyncRoot);
-            this.Status.F("UTF-8");
+            this.Status.ParseFullName("UTF-8");
             try {
                 this.WaitRemaining();
             }
@@ -117,7 +117,7 @@ namespace Asn1Codec {
                     }
                     else
                         this.closeInput = this.closeInputAfterProcess;
-                    TextReader textReader = NetworkHelper.CreateTextReader(this.inputStream, this.Status.B());
+                    TextReader textReader = NetworkHelper.CreateTextReader(this.inputStream, this.Status.GetPrimaryName());
                     char[] buffer = new char[131072];
                     int length;
                     while ((length = textReader.Read(buffer, 0, buffer.Length)) > 0)
@@ -487,7 +487,7 @@ namespace Asn1Codec {
             this.OnWrite(x);
             if (this.outputStream != null) {
                 try {
-                    this.outputStream.rr(TextUtil.nt(x, this.Status.J()));
+                    this.outputStream.rr(TextUtil.nt(x, this.Status.GetSecondaryName()));
                 }
                 catch (IOException ex) {
                     throw new ErrorCodeException(305, "Cannot write file \"" + this.outputFile + "\": " + ErrorCodeException.GetFullMessage(ex));

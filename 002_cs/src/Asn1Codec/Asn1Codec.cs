@@ -6,6 +6,8 @@ namespace Asn1Codec
 
 	internal class Asn1Object {
 
+		internal const int INTEGER = 2, SEQUENCE = 16, SET = 17, CONSTRUCTED = 32;
+
 		internal int Tag = 5;
 		
 		public void SetTag(int tag) {

@@ -12,7 +12,7 @@ namespace Asn1Codec
 
 		protected internal bool Blocking = false;
     	internal static string[] LogLevelNames = new string[]{"CLIENT", "SERVER", "INFO"};
-    	protected internal EventSink EventSink = null;
+    	protected internal IEventSink EventSink = null;
     	protected internal int WaitCount = 0;
     	protected internal long WaitDeadline = 0;
     	private bool useMasterThread = true;

@@ -433,7 +433,7 @@ namespace Asn1Codec {
             throw new CryptographicException("Algorithm \"" + algorithmName + "\" cannot be used to for public-key data decryption.");
         }
 
-        public static byte[] DeriveKey(int iterations, string hashName, byte[] salt, byte[] password, int keyLength) {
+        public static byte[] DeriveKey(int iterations, string hashName, byte[] password, byte[] salt, int keyLength) {
             return CryptoUtil.DeriveKeyWithPbkdf2(iterations, hashName, salt, password, keyLength);
         }
 

@@ -4,8 +4,6 @@ using System.Globalization;
 
 namespace Asn1Codec {
     internal sealed partial class AsnKeyEncoder {
-        public static string KeyAlgorithmName;
-        public static PatternMatcher ActiveFormat;
 
         public static bool BytesEqual(byte[] first, byte[] second) {
             if (first == null && second == null) return true;

@@ -375,7 +375,7 @@ namespace Asn1Codec
 		private byte[] CreateNegotiateMessage()
 		{
 			PacketBuffer message = new ExtendedPacketBuffer();
-			message.WriteCString("");
+			message.WriteCString("NTLMSSP");
 			message.WriteInt32(1);
 			message.WriteInt32(0);
 			message.WriteInt64(0);
@@ -481,7 +481,7 @@ namespace Asn1Codec
 				byte revision = challengeBuffer.ReadByte();
 			}
 			PacketBuffer message = new ExtendedPacketBuffer();
-			message.WriteCString("");
+			message.WriteCString("NTLMSSP");
 			message.WriteInt32(3);
 			message.WriteInt64(0);
 			message.WriteInt64(0);
@@ -941,7 +941,7 @@ namespace Asn1Codec
 				output.AppendText("Token is empty.").AppendText("\r\n");
 				return;
 			}
-			if (ByteBuffer.y(token, TextUtil.kP("")))
+			if (ByteBuffer.y(token, TextUtil.kP("NTLMSSP")))
 			{
 				output.AppendText("Found NTLM token:").AppendText("\r\n");
 				output.AppendText("\tLength: ").AppendObject(token.Length).AppendText("\r\n");

@@ -8,7 +8,7 @@ internal sealed class SetOfAttributeValues : Asn1Constructed {
 	public override void Encode(BerStream a) {
 		BerStream b = new BerStream();
 		int c = 0;
-		while (c < Children.Count()) {
+		while (c < Children.Count) {
 			if (!(Children.GetAt(c) is VersionedSequenceBase))
 			{
 				throw new ErrorCodeException(222, "Type validation error in SetOfAttributeValues.");

@@ -8,7 +8,7 @@ internal sealed class RdnSequence : Asn1Constructed {
 	public override void Encode(BerStream a) {
 		BerStream b = new BerStream();
 		int c = 0;
-		while (c < Children.Count()) {
+		while (c < Children.Count) {
 			if (!(Children.GetAt(c) is RdnSet))
 			{
 				throw new ErrorCodeException(222, "Type validation error in RDNSequence.");

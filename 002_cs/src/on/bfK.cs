@@ -35,7 +35,7 @@ internal sealed class CertificateChoice : Asn1Placeholder {
 		}
 		if (!(this.choiceSelected)) {
 			if (b >= a.Length) {
-				this.Buffer.Append(a, c, b);
+				this.Buffer.Append(a, c, b - c);
 				return b;
 			}
 			if (this.ReadUnsignedByte(a, b) == 160) {
@@ -66,7 +66,7 @@ internal sealed class CertificateChoice : Asn1Placeholder {
 				Complete = (SignedDataChoice.Complete);
 			}
 		}
-        this.Buffer.Append(a, c, b);
+        this.Buffer.Append(a, c, b - c);
         return b;
     }
 

@@ -37,7 +37,7 @@ namespace NativeInterop
         {
             return am(SecondaryOffset);
         }
-        internal static int NextOffset = 0, PrimaryOffset = NextOffset + StructBase.PTR_SIZE, SecondaryOffset = PrimaryOffset + SocketAddress.K, FlagsOffset = SecondaryOffset + SocketAddress.K, TotalSize = FlagsOffset + StructBase.PTR_SIZE;
+        internal static int NextOffset = 0, PrimaryOffset = NextOffset + StructBase.PTR_SIZE, SecondaryOffset = PrimaryOffset + IP_ADDRESS_STRING_SIZE, FlagsOffset = SecondaryOffset + IP_ADDRESS_STRING_SIZE, TotalSize = FlagsOffset + StructBase.PTR_SIZE;
     }
     internal sealed class AdapterBuffer : NativeStructBase	/* Internal */
     {
@@ -579,7 +579,7 @@ namespace NativeInterop
             address = ((IntPtr)p).ToInt64() + EntryOffset;
             for (int index = 0; index < entries.Length; index++)
             {
-                IntPtr entryPointer = new nint(address + index * EntryName.TotalSize);
+                IntPtr entryPointer = new IntPtr(address + index * EntryName.TotalSize);
                 this.entries[index] = new EntryName(false, entryPointer);
             }
         }

@@ -1095,7 +1095,7 @@ namespace Asn1Codec
 
                         if (dsaKey != null)
                         {
-                            buffer.WriteString("");
+                            buffer.WriteString("ssh-dss");
                             buffer.WriteBlob(dsaKey.GetHeaders().gB().F());
                             buffer.WriteBlob(dsaKey.GetHeaders().gu().F());
                             buffer.WriteBlob(dsaKey.GetHeaders().gm().F());
