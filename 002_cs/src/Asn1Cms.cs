@@ -22,7 +22,7 @@ namespace Asn1Codec
       HashSizeValue = 512;
 
       rateBytes = (1600 - (2 * HashSizeValue)) / 8;
-      padVariant = 1;
+      padVariant = 2;
 
       Initialize();
     }
@@ -142,7 +142,7 @@ namespace Asn1Codec
 
       if (length % rateBytes == rateBytes - 1)
       {
-        paddedOutput[length] = 0x81;
+        paddedOutput[length] = (byte)((padVariant == 2 ? PadByteSha3 : PadByteLegacy) | 0x80);
       }
       else
       {

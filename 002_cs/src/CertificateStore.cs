@@ -170,7 +170,7 @@ namespace Asn1Codec
 
 		private String ReverseNameOrder(String name)
 		{
-			String[] parts = name.Split(new String[] {", "}, StringSplitOptions.RemoveEmptyEntries);
+			String[] parts = System.Text.RegularExpressions.Regex.Split(name, ", (?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
 			name = "";
 			foreach (String part in parts)
 			{
@@ -248,7 +248,7 @@ namespace Asn1Codec
 					privateKey.OtherPrimeInfos.Enabled = false;
 					EncryptedContentInfo2 keyInfo = new EncryptedContentInfo2();
 					keyInfo.Version.Value = 0;
-					keyInfo.ContentType.X.s = "1.2.840.113549.1.1.1";
+					keyInfo.ContentType.Algorithm.ObjectId = "1.2.840.113549.1.1.1";
 					keyInfo.EncryptedContent.Contents = privateKey.GetEncoded();
 					keyInfo.ContentEncryptionParameters.Enabled = false;
 					return TextUtil.kc(TextUtil.P(keyInfo.GetEncoded(), "PRIVATE KEY"));
@@ -265,9 +265,9 @@ namespace Asn1Codec
 					privateValue.Contents = new BigNumber(1, dsaParameters.X).F();
 					EncryptedContentInfo2 keyInfo = new EncryptedContentInfo2();
 					keyInfo.Version.Value = 0;
-					keyInfo.ContentType.X.s = "1.2.840.10040.4.1";
-					keyInfo.ContentType.G.SetEnabled(true);
-					keyInfo.ContentType.G = domainParameters;
+					keyInfo.ContentType.Algorithm.ObjectId = "1.2.840.10040.4.1";
+					keyInfo.ContentType.Parameters.SetEnabled(true);
+					keyInfo.ContentType.Parameters = domainParameters;
 					keyInfo.EncryptedContent.Contents = privateValue.GetEncoded();
 					keyInfo.ContentEncryptionParameters.Enabled = false;
 					return TextUtil.kc(TextUtil.P(keyInfo.GetEncoded(), "PRIVATE KEY"));
@@ -342,7 +342,7 @@ namespace Asn1Codec
 					byte[] keyBits = new byte[(publicKey.Length + 1)];
 					Array.Copy(publicKey, 0, keyBits, 1, publicKey.Length);
 					SubjectPublicKeyInfo keyInfo = new SubjectPublicKeyInfo();
-					keyInfo.Algorithm.X.s = "1.2.840.113549.1.1.1";
+					keyInfo.Algorithm.Algorithm.ObjectId = "1.2.840.113549.1.1.1";
 					keyInfo.PublicKeyBits.Contents = keyBits;
 					return TextUtil.kc(TextUtil.P(keyInfo.GetEncoded(), "PUBLIC KEY"));
 				}
@@ -355,10 +355,10 @@ namespace Asn1Codec
 					byte[] keyBits = new byte[(publicKey.Length + 1)];
 					Array.Copy(publicKey, 0, keyBits, 1, publicKey.Length);
 					SubjectPublicKeyInfo keyInfo = new SubjectPublicKeyInfo();
-					keyInfo.Algorithm.X.s = "1.2.840.10040.4.1";
-					keyInfo.Algorithm.G.Enabled = true;
-					keyInfo.Algorithm.G.Tag = 48;
-					keyInfo.Algorithm.G = domainParameters;
+					keyInfo.Algorithm.Algorithm.ObjectId = "1.2.840.10040.4.1";
+					keyInfo.Algorithm.Parameters.Enabled = true;
+					keyInfo.Algorithm.Parameters.Tag = 48;
+					keyInfo.Algorithm.Parameters = domainParameters;
 					keyInfo.PublicKeyBits.Contents = keyBits;
 					return TextUtil.kc(TextUtil.P(keyInfo.GetEncoded(), "PUBLIC KEY"));
 				}
@@ -385,7 +385,7 @@ namespace Asn1Codec
 			try
 			{
 				CertificateWrapper wrapper = new CertificateWrapper(certificate.RawData);
-				return (wrapper.PublicKeyHolder.G() * 8);
+				return (wrapper.PublicKeyHolder.GetKeySize() * 8);
 			}
 			catch (Exception)
 			{
@@ -644,27 +644,27 @@ namespace Asn1Codec
 			Asn1Integer version = new Asn1Integer();
 			version.Value = 2;
 			SignedDataContent signedCertificate = new SignedDataContent();
-			signedCertificate.CertificateInfo.k.o = version;
-			signedCertificate.CertificateInfo.C.Contents = new BigNumber(1, TextUtil.kQ(serialNumber)).F();
-			signedCertificate.CertificateInfo.anv.X.s = AsnKeyEncoder.SignatureOidFromName(signatureAlgorithm);
-			signedCertificate.CertificateInfo.anw.s = AsnKeyEncoder.ParseDistinguishedName(certificateData.Ld());
+			signedCertificate.CertificateInfo.Version.Inner = version;
+			signedCertificate.CertificateInfo.RawSerial.Contents = new BigNumber(1, TextUtil.kQ(serialNumber)).F();
+			signedCertificate.CertificateInfo.SignatureAlgorithm.Algorithm.ObjectId = AsnKeyEncoder.SignatureOidFromName(signatureAlgorithm);
+			signedCertificate.CertificateInfo.IssuerName.Elements = AsnKeyEncoder.ParseDistinguishedName(certificateData.Ld());
 			int[] timeTag = new int[1];
-			Asn1UtcTime notBefore = signedCertificate.CertificateInfo.v.G; 
+			Asn1UtcTime notBefore = signedCertificate.CertificateInfo.ValidityPeriod.NameComponent; 
             notBefore.Text = AsnKeyEncoder.FormatAsn1Time(DateTime.UtcNow.AddDays(validFromDays), timeTag); 
-            signedCertificate.CertificateInfo.v.G.Tag = timeTag[0]; 
-            Asn1UtcTime notAfter = signedCertificate.CertificateInfo.v.Y; 
+            signedCertificate.CertificateInfo.ValidityPeriod.NameComponent.Tag = timeTag[0]; 
+            Asn1UtcTime notAfter = signedCertificate.CertificateInfo.ValidityPeriod.ValueComponent; 
             notAfter.Text = AsnKeyEncoder.FormatAsn1Time(DateTime.UtcNow.AddDays(validFromDays).AddDays(validDays), timeTag); 
-            signedCertificate.CertificateInfo.v.Y.Tag = timeTag[0]; 
-			signedCertificate.CertificateInfo.anx = certificateRequest.TbsCertificate.R;
-			signedCertificate.CertificateInfo.any.C.X.s = "1.2.840.113549.1.1.1";
-			signedCertificate.CertificateInfo.any.k = certificateRequest.TbsCertificate.w.k;
-			signedCertificate.SignatureAlgorithm.X.s = signedCertificate.CertificateInfo.anv.X.s;
-			SetOfAttributeValues attributes = certificateRequest.TbsCertificate.V;
+            signedCertificate.CertificateInfo.ValidityPeriod.ValueComponent.Tag = timeTag[0]; 
+			signedCertificate.CertificateInfo.SubjectName = certificateRequest.TbsCertificate.SerialNumber;
+			signedCertificate.CertificateInfo.PublicKeyInfo.Algorithm.Algorithm.ObjectId = "1.2.840.113549.1.1.1";
+			signedCertificate.CertificateInfo.PublicKeyInfo.PublicKeyBits = certificateRequest.TbsCertificate.SignatureInfo.PublicKeyBits;
+			signedCertificate.SignatureAlgorithm.Algorithm.ObjectId = signedCertificate.CertificateInfo.SignatureAlgorithm.Algorithm.ObjectId;
+			SetOfAttributeValues attributes = certificateRequest.TbsCertificate.ExtensionsTag;
 			if (attributes != null && attributes.ChildCount() > 0)
 			{
-				signedCertificate.CertificateInfo.K.Enabled = true;
+				signedCertificate.CertificateInfo.Extensions.Enabled = true;
 				Extensions extensions = AsnKeyEncoder.ParseExtensionRequests(attributes);
-				signedCertificate.CertificateInfo.K.Contents = extensions.GetEncoded();
+				signedCertificate.CertificateInfo.Extensions.Contents = extensions.GetEncoded();
 			}
 			IFolderSource privateSource = (IFolderSource) this.GetPart(certificateData.n());
 			IStateSource publicSource = (IStateSource) GetStream(subject, certificateBytes);

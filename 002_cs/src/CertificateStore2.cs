@@ -293,7 +293,7 @@ return certificate;
 private static CertificateChoice ParseCertificate(byte[] encoded){
 CertificateChoice certificate;
 certificate=new CertificateChoice();
-certificate.F(encoded);
+certificate.DecodeFully(encoded);
 return certificate;
 }
 
@@ -502,6 +502,7 @@ result=AsnKeyEncoder.BuildKeyData(container, keyPassword);
 }
 }
 else{
+data=AsnKeyEncoder.EnsurePositiveInteger(data);
 string pem;
 pem="";
 if(TextUtil.W(keyLabel, "RSA PUBLIC")){
@@ -772,23 +773,23 @@ return TextUtil.J(certificate.GetEncoded2());
 
 protected internal string GetNotBefore(CertificateChoice certificate){
 DateTime date;
-date=AsnKeyEncoder.ParseAsn1Time(certificate.SignedDataChoice.C.v.G.r, certificate.SignedDataChoice.C.v.G.X);
+date=AsnKeyEncoder.ParseAsn1Time(certificate.SignedDataChoice.CertificateInfo.ValidityPeriod.NameComponent.Tag, certificate.SignedDataChoice.CertificateInfo.ValidityPeriod.NameComponent.Text);
 return DateValue.FormatWithOffset(date,
  "dd-MMM-yyyy HH:mm:ss");
 }
 
 protected internal string GetNotAfter(CertificateChoice certificate){
 DateTime date;
-date=AsnKeyEncoder.ParseAsn1Time(certificate.SignedDataChoice.C.v.Y.r, certificate.SignedDataChoice.C.v.Y.X);
+date=AsnKeyEncoder.ParseAsn1Time(certificate.SignedDataChoice.CertificateInfo.ValidityPeriod.ValueComponent.Tag, certificate.SignedDataChoice.CertificateInfo.ValidityPeriod.ValueComponent.Text);
 return DateValue.FormatWithOffset(date,
  "dd-MMM-yyyy HH:mm:ss");
 }
 
 protected internal ObjectList GetExtensions(CertificateChoice certificate){
-if(certificate.SignedDataChoice.C.K.Enabled){
+if(certificate.SignedDataChoice.CertificateInfo.Extensions.Enabled){
 Extensions extensions;
 extensions=new Extensions();
-extensions.F(certificate.SignedDataChoice.C.K.Contents);
+extensions.DecodeFully(certificate.SignedDataChoice.CertificateInfo.Extensions.Contents);
 return AsnKeyEncoder.ToExtensionList(extensions);
 }
 else{
@@ -797,28 +798,28 @@ return new ObjectList();
 }
 
 protected internal string GetIssuerDn(CertificateChoice certificate){
-return AsnKeyEncoder.FormatDistinguishedName(certificate.SignedDataChoice.C.anw.s);
+return AsnKeyEncoder.FormatDistinguishedName(certificate.SignedDataChoice.CertificateInfo.IssuerName.Elements);
 }
 
 protected internal string GetIssuerDnReversed(CertificateChoice certificate){
-return AsnKeyEncoder.FormatRelativeDistinguishedNames(certificate.SignedDataChoice.C.anw.s, true);
+return AsnKeyEncoder.FormatRelativeDistinguishedNames(certificate.SignedDataChoice.CertificateInfo.IssuerName.Elements, true);
 }
 
 protected internal static string GetSerialNumber(CertificateChoice certificate){
-return AsnKeyEncoder.ExportPublicPem(certificate.SignedDataChoice.C.any);
+return AsnKeyEncoder.ExportPublicPem(certificate.SignedDataChoice.CertificateInfo.PublicKeyInfo);
 }
 
 protected internal string GetSignatureAlgorithm(CertificateChoice certificate){
-return AsnKeyEncoder.GetAlgorithmName(certificate.SignedDataChoice.C.any);
+return AsnKeyEncoder.GetAlgorithmName(certificate.SignedDataChoice.CertificateInfo.PublicKeyInfo);
 }
 
 protected internal int GetSerialSize(CertificateChoice certificate){
-return AsnKeyEncoder.GetKeyBitLength(certificate.SignedDataChoice.C.any);
+return AsnKeyEncoder.GetKeyBitLength(certificate.SignedDataChoice.CertificateInfo.PublicKeyInfo);
 }
 
 protected internal string GetThumbprintHex(CertificateChoice certificate){
 byte[] serialBytes;
-serialBytes=certificate.SignedDataChoice.C.C.Contents;
+serialBytes=certificate.SignedDataChoice.CertificateInfo.RawSerial.Contents;
 string hex;
 hex=new BigNumber(1, serialBytes
 ).em(16).ToUpper(System.Globalization.CultureInfo.
@@ -831,20 +832,20 @@ return hex;
 
 protected internal string GetSerialString(CertificateChoice certificate){
 string oid;
-oid=certificate.SignedDataChoice.aoa.X.s;
+oid=certificate.SignedDataChoice.SignatureAlgorithm.Algorithm.ObjectId;
 return AsnKeyEncoder.OidToSignatureName(oid);
 }
 
 protected internal static string GetSubject(CertificateChoice certificate){
-return AsnKeyEncoder.FormatDistinguishedName(certificate.SignedDataChoice.C.anx.s);
+return AsnKeyEncoder.FormatDistinguishedName(certificate.SignedDataChoice.CertificateInfo.SubjectName.Elements);
 }
 
 protected internal static string GetSubjectFormatted(CertificateChoice certificate){
-return AsnKeyEncoder.FormatRelativeDistinguishedNames(certificate.SignedDataChoice.C.anx.s, true);
+return AsnKeyEncoder.FormatRelativeDistinguishedNames(certificate.SignedDataChoice.CertificateInfo.SubjectName.Elements, true);
 }
 
 protected internal string GetVersionName(CertificateChoice certificate){
-switch(((VersionInteger)certificate.SignedDataChoice.C.k.o).k){
+switch(((VersionInteger)certificate.SignedDataChoice.CertificateInfo.Version.Inner).Value){
 case 0:
 return "V1";
 case 1:
@@ -865,6 +866,7 @@ return null;
 }
 
 public virtual IPublicKey GetStream(string subject, byte[] encoded){
+if(subject.Equals("*")&&alias.Length>0) subject=alias;
 if(key!=null){
 return key.GetPublicKey();
 }
@@ -901,10 +903,11 @@ protected internal IPublicKey GetKeyFromCertificate(CertificateChoice certificat
 if(certificate==null){
 return null;
 }
-return AsnKeyEncoder.ValidateKeyData(certificate.SignedDataChoice.C.any);
+return AsnKeyEncoder.ValidateKeyData(certificate.SignedDataChoice.CertificateInfo.PublicKeyInfo);
 }
 
 public virtual string Encode(string subject, byte[] encoded){
+if(subject.Equals("*")&&alias.Length>0) subject=alias;
 CertificateEntry found;
 found=null;
 for(int index=0;index<certificates.Y();index++){
@@ -942,7 +945,7 @@ publicKey=key.GetPublicKey();
 }
 }
 if(publicKey!=null){
-keyBytes=publicKey.QE();
+keyBytes=publicKey.GetBytes();
 }
 return TextUtil.kc(TextUtil.P(keyBytes, "PUBLIC KEY"));
 }
@@ -960,7 +963,7 @@ privateKey=key.GetPrivateKey();
 byte[] keyBytes;
 keyBytes=SecurityProviderBase.EmptyBytes;
 if(privateKey!=null){
-keyBytes=privateKey.QE();
+keyBytes=privateKey.GetBytes();
 }
 return TextUtil.kc(TextUtil.P(keyBytes, "PRIVATE KEY"));
 }

@@ -33,7 +33,6 @@ namespace Asn1Codec
 
 		private TcpConnection channel = null;
 		private Socket acceptedSocket = null;
-		private object owner = null;
 		private ActionQueue actions = null;
 
 		private string remoteHost = "";
@@ -85,7 +84,6 @@ namespace Asn1Codec
 		private bool blockingConnect = false;
 		private bool connectedFired = false;
 		private bool firewallActive = false;
-		private bool sslActive = false;
 		private bool asyncSslPending = false;
 		private bool handshakeDone = false;
 		private ErrorCodeException handshakeError = null;
@@ -100,11 +98,7 @@ namespace Asn1Codec
 
 		internal ConnectionHandler(object owner, Socket socket, object context) : base(context)
 		{
-			this.owner = owner;
-			if (owner is IEventSink)
-			{
-				EventSink = (IEventSink)owner;
-			}
+			EventSink = owner as IEventSink;
 			acceptedSocket = socket;
 			actions = new ActionQueue(this);
 			channel = new TcpConnection(this, socket, SyncRoot);
@@ -170,7 +164,6 @@ namespace Asn1Codec
 		/// <summary>Sets the component object the events are reported to.</summary>
 		public virtual void SetOwner(object value)
 		{
-			owner = value;
 			EventSink = value as IEventSink;
 		}
 
@@ -857,7 +850,7 @@ namespace Asn1Codec
 		/// <summary>The object receiving the events of the component this connection belongs to.</summary>
 		public void Ow(object value)
 		{
-			owner = value;
+			SetOwner(value);
 		}
 
 		/// <summary>Negotiated TLS value by setting name (SSLNegotiatedVersion, SSLNegotiatedCipher, ...).</summary>
@@ -1209,12 +1202,10 @@ namespace Asn1Codec
 					channel.SetRemoteHost(NetworkHelper.GetRemoteAddress(socket));
 					channel.SetRemotePort(NetworkHelper.GetRemotePort(socket));
 				}
-				acceptData = true;
-				channel.SetAutoProcess(true);
+				channel.SetAutoProcess(wait ? false : acceptData);
 				connectedFired = false;
 				handshakeDone = false;
 				handshakeError = null;
-				sslActive = false;
 				asyncSslPending = false;
 				connectPending = true;
 				blockingConnect = wait;
@@ -1265,6 +1256,10 @@ namespace Asn1Codec
 					blockingConnect = false;
 				}
 				FireConnectedEvent(null);
+				lock (SyncRoot)
+				{
+					channel.SetAutoProcess(acceptData);
+				}
 			}
 			catch (ErrorCodeException error)
 			{
@@ -1315,6 +1310,7 @@ namespace Asn1Codec
 				firewallInput = new MemoryStream();
 				channel.SetDelimiter(SecurityProviderBase.EmptyBytes);
 				channel.SetMasked(false);
+				channel.SetAutoProcess(true);
 			}
 			try
 			{
@@ -1343,6 +1339,7 @@ namespace Asn1Codec
 				{
 					byte[] rest = firewallInput.ToArray();
 					firewallInput = null;
+					channel.SetAutoProcess(false);
 					channel.SetDelimiter(savedEol);
 					channel.SetMasked(savedSingleLine);
 					if (rest.Length > 0 && tcpConnected)
@@ -1602,7 +1599,6 @@ namespace Asn1Codec
 			{
 				handshakeDone = false;
 				handshakeError = null;
-				sslActive = true;
 				asyncSslPending = !wait;
 				handshakeStart = ArrayCopier.c();
 				channel.StartFiltering(filter);
@@ -1975,7 +1971,6 @@ namespace Asn1Codec
 				bool wasConnected = tcpConnected;
 				tcpConnected = false;
 				connectPending = false;
-				sslActive = false;
 				asyncSslPending = false;
 				if (firewallActive && firewall != null)
 				{

@@ -409,9 +409,9 @@ namespace Asn1Codec
         {
             if (currentNode != null)
             {
-                if (!ignoreEmptyText || currentNode.content.d() > 0 || currentNode.originalIndex < currentNode.index)
+                if (!ignoreEmptyText || currentNode.content.GetLength() > 0 || currentNode.originalIndex < currentNode.index)
                 {
-                    return currentNode.content.R();
+                    return currentNode.content.ToText();
                 }
                 return Slice(buffer, currentNode.originalIndex, currentNode.ordinal);
             }
@@ -1436,8 +1436,8 @@ namespace Asn1Codec
                         NotifyKey(token);
                         if (domRoot != null)
                         {
-                            domRoot.content.N(token);
-                            if (ignoreEmptyText && domRoot.content.d() == 0)
+                            domRoot.content.AppendText(token);
+                            if (ignoreEmptyText && domRoot.content.GetLength() == 0)
                             {
                                 domRoot.originalIndex = 0;
                             }

@@ -210,7 +210,7 @@ namespace Asn1Codec
 		{
 			StringBuilder headers = new StringBuilder();
 			string extra = part.Headers.TrimEnd('\r', '\n');
-			string fileName = part.File.Length > 0 ? Path.GetFileName(part.File) : "";
+			string fileName = part.Name.Length > 0 ? part.Name : part.File.Length > 0 ? Path.GetFileName(part.File) : "";
 
 			if (!HasHeader(extra, "Content-Type"))
 			{

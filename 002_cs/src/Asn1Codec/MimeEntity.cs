@@ -15,6 +15,7 @@ namespace Asn1Codec
 		internal const int EncodingBinary = 4;
 
 		internal string File = "";
+		internal string Name = "";
 		internal byte[] Data = null;
 		internal string ContentType = "";
 		internal string ContentTypeAttr = "";
@@ -43,6 +44,36 @@ namespace Asn1Codec
 		public void Y(int encoding)
 		{
 			Encoding = encoding;
+		}
+
+		/// <summary> Sets the file the content is read from. </summary>
+		public void G(string file)
+		{
+			File = file ?? "";
+		}
+
+		/// <summary> The file the content is read from. </summary>
+		public string k()
+		{
+			return File;
+		}
+
+		/// <summary> Sets the file name given in the part's headers (by default the name of the file). </summary>
+		public void X(string name)
+		{
+			Name = name ?? "";
+		}
+
+		/// <summary> The content type. </summary>
+		public string I()
+		{
+			return ContentType;
+		}
+
+		/// <summary> The transfer encoding. </summary>
+		public int d()
+		{
+			return Encoding;
 		}
 
 		/// <summary> Sets the decoded content of the part; it replaces any file given before. </summary>

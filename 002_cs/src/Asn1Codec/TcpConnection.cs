@@ -484,8 +484,8 @@ namespace Asn1Codec
             start = writeEnd;
 
             if (activeFilter != null) {
-                if (activeFilter.IsBuffering()) {
-                    filtered = activeFilter.Filter(buf, start, cnt);
+                if (activeFilter.HasPendingData()) {
+                    filtered = activeFilter.ReadPendingBytes(buf, start, cnt);
                     handler.RecordData(1, buf, start, filtered);
                     writeEnd = WrapIndex(writeEnd, filtered);
                     hasReceived = true;

@@ -57,6 +57,12 @@ namespace Asn1Codec
 			return EditAbout(productCode, context, provider, value);
 		}
 
+		/// <summary> Same as EditAbout. </summary>
+		protected object ShowAboutBox(int productCode, ITypeDescriptorContext context, IServiceProvider provider, object value)
+		{
+			return EditAbout(productCode, context, provider, value);
+		}
+
 		private static string ComponentName(int productCode)
 		{
 			switch (productCode)

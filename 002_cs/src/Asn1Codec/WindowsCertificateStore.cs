@@ -619,7 +619,7 @@ namespace Asn1Codec {
             }
             int decodedLength = 2048;
             byte[] decoded = new byte[decodedLength];
-            if (!WinSSL.CryptDecodeObject(65537, 4, der, decoded.Length, 0, decoded, ref decodedLength)) {
+            if (!WinSSL.CryptDecodeObject(65537, 4, der, der.Length, 0, decoded, ref decodedLength)) {
                 throw new CSystemException();
             }
             CERT_REQUEST_INFO requestInfo = CertMgrLib.SetCSR(decoded);
@@ -686,10 +686,10 @@ namespace Asn1Codec {
                         CertMgrLib.CryptExportPublicKeyInfo(infoLength, container.GetProviderHandle(), keySpec, ref keyInfo);
                         byte[] containerKey = CertLib.GetPublicKeyBlob(keyInfo);
                         CertificateChoice parsed = new CertificateChoice();
-                        parsed.F(der);
+                        parsed.DecodeFully(der);
                         byte[] certificateKey = null;
                         if (parsed.SignedDataChoice != null) {
-                            certificateKey = parsed.SignedDataChoice.C.any.X.X().j;
+                            certificateKey = parsed.SignedDataChoice.CertificateInfo.PublicKeyInfo.PublicKeyMaterial.BuildEncoding().Content;
                         }
                         if (certificateKey != null) {
                             if (!TextUtil.O(containerKey, certificateKey)) {

@@ -106,7 +106,7 @@ namespace Asn1Codec {
             for (int index = 0; index < entries.Y(); index++) {
                 if (entries.e(index) == null) continue;
                 CertificateChoice entry = (CertificateChoice)entries.e(index);
-                string name = FormatDistinguishedName(entry.SignedDataChoice.C.anx.s);
+                string name = FormatDistinguishedName(entry.SignedDataChoice.CertificateInfo.SubjectName.Elements);
                 if (subject == null || subject.Length == 0 || subject.Equals("*")) return index;
                 if (ContainsDistinguishedName(name, subject) || ContainsDistinguishedName(NormalizeDistinguishedName(name), NormalizeDistinguishedName(subject))) return index;
                 if (partialMatch < 0 && (name.ToLower(CultureInfo.InvariantCulture).Contains(subject.ToLower(CultureInfo.InvariantCulture)) || NormalizeDistinguishedName(name).ToLower(CultureInfo.InvariantCulture).Contains(NormalizeDistinguishedName(subject.ToLower(CultureInfo.InvariantCulture))))) {

@@ -1099,7 +1099,7 @@ namespace Asn1Codec
 		}
 
 		static void EndJson(TextBuffer j) {
-			if ((j.GetLength() > 0) && (j.o(j.GetLength() - 1) == ','))
+			if ((j.GetLength() > 0) && (j.CharAt(j.GetLength() - 1) == ','))
 				j.Truncate(j.GetLength() - 1);
 			
 			j.AppendText("}");

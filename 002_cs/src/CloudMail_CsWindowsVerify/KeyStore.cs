@@ -5,13 +5,13 @@ using System.Security.Cryptography;
 namespace Asn1Codec {
   partial class AsnKeyEncoder {
     private static CertificateChoice FindMatchingEntry(CertificateChoice certificate, ObjectList candidates, bool searchIssued) {
-      string issuer = FormatDistinguishedName(certificate.SignedDataChoice.TbsCertificate.Issuer.Value);
-      string subject = FormatDistinguishedName(certificate.SignedDataChoice.TbsCertificate.Subject.Value);
+      string issuer = FormatDistinguishedName(certificate.SignedDataChoice.CertificateInfo.IssuerName.Elements);
+      string subject = FormatDistinguishedName(certificate.SignedDataChoice.CertificateInfo.SubjectName.Elements);
       int index;
       if (searchIssued) {
         for (index = 0; index < candidates.GetCount(); index++) {
           CertificateChoice candidate = (CertificateChoice)candidates.GetAt(index); 
-          string candidateIssuer = FormatDistinguishedName(candidate.SignedDataChoice.TbsCertificate.Issuer.Value);
+          string candidateIssuer = FormatDistinguishedName(candidate.SignedDataChoice.CertificateInfo.IssuerName.Elements);
           if (subject.Equals(candidateIssuer)) {
             candidates.DeleteAt(index); return candidate;
           }
@@ -20,7 +20,7 @@ namespace Asn1Codec {
       else {
         for (index = 0; index < candidates.GetCount(); index++) {
           CertificateChoice candidate = (CertificateChoice)candidates.GetAt(index); 
-          string candidateSubject = FormatDistinguishedName(candidate.SignedDataChoice.TbsCertificate.Subject.Value);
+          string candidateSubject = FormatDistinguishedName(candidate.SignedDataChoice.CertificateInfo.SubjectName.Elements);
           if (issuer.Equals(candidateSubject)) {
             candidates.DeleteAt(index); return candidate;
           }
@@ -293,9 +293,9 @@ namespace Asn1Codec {
           ParseSafeContents(((StreamingOctetString)info.ContentTagged.Inner).Contents);
         else if (info.ContentTagged.Inner is EncapsulatedContentInfo) {
           EncapsulatedContentInfo encrypted = (EncapsulatedContentInfo)info.ContentTagged.Inner;
-          string algorithmOid = encrypted.Content.EncryptionAlgorithm.Algorithm.Value;
-          Asn1Object parameters = encrypted.Content.EncryptionAlgorithm.Parameters;
-          byte[] contents = this.DecryptWithFallback(encrypted.Content.EncryptedData.Contents, algorithmOid, parameters);
+          string algorithmOid = encrypted.Content.HashAlgorithm.Algorithm.ObjectId;
+          Asn1Object parameters = encrypted.Content.HashAlgorithm.Parameters;
+          byte[] contents = this.DecryptWithFallback(encrypted.Content.ContextTag.Contents, algorithmOid, parameters);
           ParseSafeContents(contents);
         }
       }
@@ -325,7 +325,7 @@ namespace Asn1Codec {
         EncryptedContentInfo bag = (EncryptedContentInfo)contents.GetChild(i);
         if (bag.contentData.Inner is EnvelopedDataInfo) {
           EnvelopedDataInfo certBag = (EnvelopedDataInfo)bag.contentData.Inner;
-          if (certBag.contentOid.Value.Equals("1.2.840.113549.1.9.22.1")) {
+          if (certBag.contentOid.ObjectId.Equals("1.2.840.113549.1.9.22.1")) {
             CertificateChoice certificate = new CertificateChoice();
             certificate.DecodeFully(((RecipientInfoItem)certBag.parameters.Inner).Contents);
             localKeyIds.Add(this.GetAttributeValue(bag.attributes.Children, "1.2.840.113549.1.9.21"));
@@ -344,8 +344,8 @@ namespace Asn1Codec {
       int i;
       for (i = 0; i < attributes.GetCount(); i++) {
         AttributeItem attribute = (AttributeItem)attributes.GetAt(i);
-        if (attribute.Type.Value.Equals(oid)) {
-          Asn1Object value = attribute.Values.GetChild(0);
+        if (attribute.Version.ObjectId.Equals(oid)) {
+          Asn1Object value = attribute.Attributes.GetChild(0);
           byte[] bytes = value.Contents;
           if (oid.Equals("1.2.840.113549.1.9.21") && (value.Tag == 4))
             return "" + TextUtil.ToHex(bytes, 0, bytes.Length);
@@ -424,8 +424,8 @@ namespace Asn1Codec {
         deriver.SetHashAlgorithm("SHA1");
         deriver.SetPassword(password);
         try {
-          byte[] key = deriver.DeriveKey(pbeParams.content.IntValue, keyBits / 8);
-          byte[] initVector = deriver.DeriveIV(pbeParams.content.IntValue, 8);
+          byte[] key = deriver.DeriveKey(pbeParams.content.Value, keyBits / 8);
+          byte[] initVector = deriver.DeriveIV(pbeParams.content.Value, 8);
           ICryptoTransform transform = null;
           if (algorithmOid.Equals("1.2.840.113549.1.12.1.1") || algorithmOid.Equals("1.2.840.113549.1.12.1.2")) {
             return Rc4Unsupported.Decrypt(data, key);
@@ -465,9 +465,9 @@ namespace Asn1Codec {
     private byte[] ExtractPrivateKey(DataParams keyBag) {
       byte[] decrypted = null;
       if (keyBag != null) {
-        string algorithmOid = keyBag.EncryptionAlgorithm.Algorithm.Value;
-        Asn1Object parameters = keyBag.EncryptionAlgorithm.Parameters;
-        decrypted = this.DecryptWithFallback(keyBag.EncryptedData.Contents, algorithmOid, parameters);
+        string algorithmOid = keyBag.SignatureAlgorithm.Algorithm.ObjectId;
+        Asn1Object parameters = keyBag.SignatureAlgorithm.Parameters;
+        decrypted = this.DecryptWithFallback(keyBag.Digest.Contents, algorithmOid, parameters);
       }
       EncryptedContentInfo2 keyInfo = new EncryptedContentInfo2();
       try {
@@ -475,19 +475,19 @@ namespace Asn1Codec {
       } catch (System.Exception) {
         throw new ErrorCodeException(500, "Private key could not be parsed.");
       }
-      keyAlgorithmOid = keyInfo.ContentType.Algorithm.Value;
+      keyAlgorithmOid = keyInfo.ContentType.Algorithm.ObjectId;
       if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) {
         byte[] keyData = TextUtil.CopyBytes(keyInfo.EncryptedContent.Contents);
         keyInfo = new EncryptedContentInfo2();
-        keyInfo.Version.IntValue = 0;
-        keyInfo.ContentType.Algorithm.Value = keyAlgorithmOid;
+        keyInfo.Version.Value = 0;
+        keyInfo.ContentType.Algorithm.ObjectId = keyAlgorithmOid;
         keyInfo.EncryptedContent.Contents = keyData;
         return TextUtil.CopyBytes(keyInfo.GetEncoded());
       }
       else if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) {
         byte[] keyData = TextUtil.CopyBytes(keyInfo.EncryptedContent.Contents);
         EncryptedContentInfo2 dsaKey = new EncryptedContentInfo2();
-        dsaKey.Version.IntValue = 0;
+        dsaKey.Version.Value = 0;
         dsaKey.ContentType = keyInfo.ContentType;
         dsaKey.EncryptedContent.Contents = keyData;
         return TextUtil.CopyBytes(dsaKey.GetEncoded());
@@ -495,7 +495,7 @@ namespace Asn1Codec {
       else if (keyAlgorithmOid.Equals("1.2.840.10045.2.1")) {
         byte[] keyData = TextUtil.CopyBytes(keyInfo.EncryptedContent.Contents);
         EncryptedContentInfo2 rebuilt = new EncryptedContentInfo2();
-        rebuilt.Version.IntValue = 0;
+        rebuilt.Version.Value = 0;
         rebuilt.ContentType = keyInfo.ContentType;
         rebuilt.EncryptedContent.Contents = keyData;
         return TextUtil.CopyBytes(rebuilt.GetEncoded());
@@ -503,12 +503,12 @@ namespace Asn1Codec {
       else if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113")) {
         byte[] keyData = TextUtil.CopyBytes(keyInfo.EncryptedContent.Contents);
         EncryptedContentInfo2 rebuilt = new EncryptedContentInfo2();
-        rebuilt.Version.IntValue = 1;
+        rebuilt.Version.Value = 1;
         rebuilt.ContentType = keyInfo.ContentType;
         rebuilt.EncryptedContent.Contents = keyData;
         if ((keyInfo.RawContent == null) || (keyInfo.RawContent.Length == 0)) {
           CurveKeyPair curveKey = new CurveKeyPair();
-          curveKey.SetAlgorithmOid(keyInfo.ContentType.Algorithm.Value);
+          curveKey.SetAlgorithmOid(keyInfo.ContentType.Algorithm.ObjectId);
           BerStream keyReader = new BerStream(keyData);
           curveKey.PrivateKey = keyReader.ReadContent();
           curveKey.DerivePublicKey();
@@ -544,7 +544,7 @@ namespace Asn1Codec {
         throw new ErrorCodeException(447, "No more data.");
       ParameterizedAlgorithmIdentifier protection = new ParameterizedAlgorithmIdentifier();
       protection.DecodeFully(reader.GetChild(0).GetChild(0).GetBuffer());
-      string protectionOid = protection.Algorithm.Value;
+      string protectionOid = protection.Algorithm.ObjectId;
       if (!protectionOid.Equals("1.2.840.113549.1.5.13"))
         throw new ErrorCodeException("BCFKS KeyStore cannot recognize protection algorithm.");
       reader.GetChild(0).GetChild(1).ParseChildren();
@@ -554,7 +554,7 @@ namespace Asn1Codec {
         throw new ErrorCodeException(447, "No more data.");
       ParameterizedAlgorithmIdentifier macAlgorithm = new ParameterizedAlgorithmIdentifier();
       macAlgorithm.DecodeFully(reader.GetChild(1).GetChild(0).GetBuffer());
-      string macOid = macAlgorithm.Algorithm.Value;
+      string macOid = macAlgorithm.Algorithm.ObjectId;
       macAlgorithm = new ParameterizedAlgorithmIdentifier();
       macAlgorithm.DecodeFully(reader.GetChild(1).GetChild(1).GetBuffer());
       reader.GetChild(1).GetChild(2).ParseChildren();
@@ -620,7 +620,7 @@ namespace Asn1Codec {
     private void ParseSecretKey(BerStream item) {
       ParameterizedAlgorithmIdentifier protection = new ParameterizedAlgorithmIdentifier();
       protection.DecodeFully(item.GetChild(0).GetBuffer());
-      string protectionOid = protection.Algorithm.Value;
+      string protectionOid = protection.Algorithm.ObjectId;
       if (!protectionOid.Equals("1.2.840.113549.1.5.13"))
         throw new ErrorCodeException("BCFKS KeyStore cannot recognize protection algorithm.");
       byte[] encrypted = item.GetChild(1).ReadContent();
@@ -633,14 +633,14 @@ namespace Asn1Codec {
     private void ParsePrivateKey(BerStream item) {
       ParameterizedAlgorithmIdentifier protection = new ParameterizedAlgorithmIdentifier();
       protection.DecodeFully(item.GetChild(0).GetBuffer());
-      string protectionOid = protection.Algorithm.Value;
+      string protectionOid = protection.Algorithm.ObjectId;
       if (!protectionOid.Equals("1.2.840.113549.1.5.13"))
         throw new ErrorCodeException("BCFKS KeyStore cannot recognize protection algorithm.");
       byte[] encrypted = item.GetChild(1).ReadContent();
       byte[] decrypted = DecryptData(encrypted, "PRIVATE_KEY_ENCRYPTION", protection.Parameters);
       EncryptedContentInfo2 keyInfo = new EncryptedContentInfo2();
       keyInfo.DecodeFully(decrypted);
-      keyAlgorithmOid = keyInfo.ContentType.Algorithm.Value;
+      keyAlgorithmOid = keyInfo.ContentType.Algorithm.ObjectId;
       privateKeys.Add(TextUtil.PemToString(TextUtil.WrapPem(keyInfo.GetEncoded(), "PRIVATE KEY")));
     }
     private byte[] ComputeMac(byte[] data, string macOid, ParameterizedAlgorithmIdentifier kdf) {
@@ -648,7 +648,7 @@ namespace Asn1Codec {
       int iterations = 0;
       int keyLength = 0;
       ParameterizedAlgorithmIdentifier prf = new ParameterizedAlgorithmIdentifier();
-      if (!kdf.Algorithm.Value.Equals("1.2.840.113549.1.5.12"))
+      if (!kdf.Algorithm.ObjectId.Equals("1.2.840.113549.1.5.12"))
         throw new ErrorCodeException("BCFKS KeyStore: unrecognized MAC PBKD.");
       BerStream reader = new BerStream(kdf.Parameters.GetEncoded());
       reader.ParseTree();
@@ -666,7 +666,7 @@ namespace Asn1Codec {
           throw new ErrorCodeException("HMAC algorithm \"" + macOid + "\" is not supported.");
         }
         KeyedHashAlgorithm mac = CryptoUtil.CreateKeyedHashAlgorithm("HMACSHA512");
-        CryptoUtil.SetHmacKey(mac, DeriveKey("INTEGRITY_CHECK", salt, iterations, keyLength, prf.Algorithm.Value));
+        CryptoUtil.SetHmacKey(mac, DeriveKey("INTEGRITY_CHECK", salt, iterations, keyLength, prf.Algorithm.ObjectId));
         return mac.ComputeHash(data);
       }
       catch (System.Exception) {
@@ -697,7 +697,7 @@ namespace Asn1Codec {
         nonce = reader.GetChild(1).GetChild(1).GetChild(0).ReadContent();
         tagLength = reader.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
       }
-      byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf.Algorithm.Value);
+      byte[] key = DeriveKey(purpose, salt, iterations, keyLength, prf.Algorithm.ObjectId);
       try {
         AeadCipher cipher = (AeadCipher)CryptoUtil.CreateSymmetricAlgorithm("AES-CCM");
         cipher.SetTagLength(8 * tagLength);
@@ -771,13 +771,13 @@ namespace Asn1Codec {
     public CertificateWrapper(CertificateChoice certificate) {
       CertificateStructure = certificate;
       this.PublicKeyHolder = new KeyStoreContainer();
-      AsnKeyEncoder.ImportPublicKey(this.PublicKeyHolder, CertificateStructure.SignedDataChoice.TbsCertificate.SubjectPublicKeyInfo);
+      AsnKeyEncoder.ImportPublicKey(this.PublicKeyHolder, CertificateStructure.SignedDataChoice.CertificateInfo.PublicKeyInfo);
     }
     public CertificateWrapper(byte[] encoded) {
       CertificateStructure = new CertificateChoice();
       this.PublicKeyHolder = new KeyStoreContainer();
       CertificateStructure.DecodeFully(encoded);
-      AsnKeyEncoder.ImportPublicKey(this.PublicKeyHolder, CertificateStructure.SignedDataChoice.TbsCertificate.SubjectPublicKeyInfo);
+      AsnKeyEncoder.ImportPublicKey(this.PublicKeyHolder, CertificateStructure.SignedDataChoice.CertificateInfo.PublicKeyInfo);
     }
     public byte[] GetEncoded() {
       return (CertificateStructure == null) ? SecurityProviderBase.EmptyBytes : CertificateStructure.GetEncoded2();

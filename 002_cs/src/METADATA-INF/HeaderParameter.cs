@@ -83,7 +83,7 @@ byte m = g[j++];
 bool n = !(m == (byte)('%'));
 if (!n)
 {
-m = MultiFormatCodec.b(g, j);
+m = MultiFormatCodec.HexByte(g, j);
 j += 2;
 }
 i.k((byte)(m));

@@ -931,7 +931,7 @@ namespace Asn1Codec {
 
 			public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount) {
 				this.buffer.Append(inputBuffer, inputOffset, inputCount);
-				GcmProcessor.ProcessGcm(this.parameters, this.buffer.GetBuffer(), 0, inputCount, false);
+				GcmProcessor.ProcessGcm(this.parameters, this.buffer.GetBuffer(), 0, this.buffer.GetLength(), false);
 				return this.buffer.ToArray();
 			}
 		}

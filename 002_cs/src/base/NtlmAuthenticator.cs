@@ -966,11 +966,11 @@ namespace Asn1Codec
 						}
 						NtlmAuthenticator.LogStringField("Target Name: ", reader, targetNameOffset, targetNameLength, targetNameMaxLength, encoding, output);
 						byte[] challenge = reader.ReadBytes(8);
-						output.AppendText("\tChallenge: ").AppendText(TextUtil.kc(MultiFormatCodec.t(challenge, true))).AppendText("\r\n");
+						output.AppendText("\tChallenge: ").AppendText(TextUtil.kc(MultiFormatCodec.ToHex(challenge, true))).AppendText("\r\n");
 						if ((flags & 1 << 14) == 1 << 14)
 						{
 							byte[] reserved = reader.ReadBytes(8);
-							output.AppendText("\tReserved: ").AppendText(TextUtil.kc(MultiFormatCodec.t(reserved, true))).AppendText("\r\n");
+							output.AppendText("\tReserved: ").AppendText(TextUtil.kc(MultiFormatCodec.ToHex(reserved, true))).AppendText("\r\n");
 						}
 						if ((flags & 1 << 23) == 1 << 23)
 						{

@@ -48,10 +48,12 @@ namespace Asn1Codec
 
 			if (!this.attributesChecked)
 			{
-				if (b >= a.Length)
+				if (b >= a.Length && (Indefinite || Version.HeaderLength + Version.Length + ContentInfo.HeaderLength + ContentInfo.Length < Length))
 					return b;
-				
-				this.CheckAttributesTag(a, b);
+				if (b >= a.Length)
+					UnprotectedAttributes.SetEnabled(false);
+				else
+					this.CheckAttributesTag(a, b);
 			}
 
 			if (UnprotectedAttributes.IsEnabled())

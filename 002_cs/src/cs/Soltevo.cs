@@ -309,7 +309,7 @@ namespace Asn1Codec
 
             if (tags.Y() == 2 && certificate != null && privateKey != null)
             {
-               byte[] pfx = CreatePfx(certificate.CertificateStructure.U, password, privateKey, null);
+               byte[] pfx = CreatePfx(certificate.CertificateStructure.SignedDataChoice, password, privateKey, null);
                LoadPrivateKey(store, pfx, password);
 
                if (storeType != null)

@@ -259,13 +259,13 @@ namespace Asn1Codec
 				int num = line.IndexOf(' ');
 				int start = num + 1;
 				num = line.IndexOf(' ', start);
-				flag = num > 0 && Fv.l(line, num + 1, line.Length).Trim().Length > 0;
+				flag = num > 0 && TextUtil.l(line, num + 1, line.Length).Trim().Length > 0;
 				if (flag)
 				{
-					NetworkHelper.SetDictionaryValue(key.Attributes, "Comment", Fv.l(line, num + 1, line.Length).Trim());
+					NetworkHelper.SetDictionaryValue(key.Attributes, "Comment", TextUtil.l(line, num + 1, line.Length).Trim());
 				}
-				line = Fv.l(line, start, (num > 0) ? num : line.Length);
-				AsnKeyEncoder.ImportSshPublicKeyBlob(key, Fv.kH(line));
+				line = TextUtil.l(line, start, (num > 0) ? num : line.Length);
+				AsnKeyEncoder.ImportSshPublicKeyBlob(key, TextUtil.kH(line));
 			}
 		}
 
@@ -283,7 +283,7 @@ namespace Asn1Codec
 				string message = "Cannot open certificate store: Unknown key structure. Please verify that the PEM data is correctly encoded.";
 				throw new ErrorCodeException(ex, 271, message);
 			}
-			bool flag = Fv.W(text, "ssh-rsa");
+			bool flag = TextUtil.W(text, "ssh-rsa");
 			if (flag)
 			{
 				try
@@ -300,7 +300,7 @@ namespace Asn1Codec
 			}
 			else
 			{
-				flag = Fv.W(text, "ssh-dss");
+				flag = TextUtil.W(text, "ssh-dss");
 				if (flag)
 				{
 					try
@@ -336,7 +336,7 @@ namespace Asn1Codec
 					}
 					else
 					{
-						flag = Fv.W(text, "ssh-ed25519");
+						flag = TextUtil.W(text, "ssh-ed25519");
 						if (flag)
 						{
 							key.KeyType = 4;
@@ -365,14 +365,14 @@ namespace Asn1Codec
 			{
 				reader = new PacketBuffer(data);
 				string magic = reader.ReadCString();
-				bool flag = Fv.W(magic, "openssh-key-v1");
+				bool flag = TextUtil.W(magic, "openssh-key-v1");
 				if (!flag)
 				{
 					throw new ErrorCodeException("Error decoding MAGIC.");
 				}
 				string cipherName = reader.ReadString().ToLower(CultureInfo.InvariantCulture);
 				string kdfName = reader.ReadString();
-				flag = !Fv.W(kdfName, "none");
+				flag = !TextUtil.W(kdfName, "none");
 				if (!flag)
 				{
 					reader.ReadString();
@@ -387,7 +387,7 @@ namespace Asn1Codec
 				reader.ReadInt32();
 				CertificateStore2.DeriveBcryptKey(password, kdfName, salt, rounds, cipherKey, cipherIv);
 				string publicType = reader.ReadString();
-				flag = !Fv.W(publicType, "ssh-rsa");
+				flag = !TextUtil.W(publicType, "ssh-rsa");
 				if (!flag)
 				{
 					reader.ReadBlob();
@@ -395,7 +395,7 @@ namespace Asn1Codec
 				}
 				else
 				{
-					flag = !Fv.W(publicType, "ssh-dss");
+					flag = !TextUtil.W(publicType, "ssh-dss");
 					if (!flag)
 					{
 						reader.ReadBlob();
@@ -413,7 +413,7 @@ namespace Asn1Codec
 						}
 						else
 						{
-							flag = !Fv.W(publicType, "ssh-ed25519") && !Fv.W(publicType, "ssh-ed448");
+							flag = !TextUtil.W(publicType, "ssh-ed25519") && !TextUtil.W(publicType, "ssh-ed448");
 							if (!flag)
 							{
 								reader.ReadBlob();
@@ -422,7 +422,7 @@ namespace Asn1Codec
 					}
 				}
 				int encryptedLength = reader.ReadInt32();
-				flag = !Fv.W(kdfName, "bcrypt");
+				flag = !TextUtil.W(kdfName, "bcrypt");
 				if (!flag)
 				{
 					SymmetricAlgorithm aes = null;
@@ -462,7 +462,7 @@ namespace Asn1Codec
 				reader.ReadInt32();
 				reader.ReadInt32();
 				string privateType = reader.ReadString();
-				flag = !Fv.W(privateType, "ssh-rsa");
+				flag = !TextUtil.W(privateType, "ssh-rsa");
 				if (!flag)
 				{
 					key.KeyType = 1;
@@ -475,7 +475,7 @@ namespace Asn1Codec
 				}
 				else
 				{
-					flag = !Fv.W(privateType, "ssh-dss");
+					flag = !TextUtil.W(privateType, "ssh-dss");
 					if (!flag)
 					{
 						key.KeyType = 2;
@@ -497,7 +497,7 @@ namespace Asn1Codec
 						}
 						else
 						{
-							flag = !Fv.W(privateType, "ssh-ed25519");
+							flag = !TextUtil.W(privateType, "ssh-ed25519");
 							if (!flag)
 							{
 								byte[] publicKey = reader.ReadBlob();
@@ -513,7 +513,7 @@ namespace Asn1Codec
 							}
 							else
 							{
-								flag = !Fv.W(privateType, "ssh-ed448");
+								flag = !TextUtil.W(privateType, "ssh-ed448");
 								if (!flag)
 								{
 									byte[] publicKey = reader.ReadBlob();
@@ -555,7 +555,7 @@ namespace Asn1Codec
 			bool flag = pem.Contains("RSA PUBLIC");
 			if (flag)
 			{
-				der = Fv.C(Fv.kH(pem), "RSA PUBLIC KEY");
+				der = TextUtil.C(TextUtil.kH(pem), "RSA PUBLIC KEY");
 				key.KeyType = 1;
 			}
 			else
@@ -563,7 +563,7 @@ namespace Asn1Codec
 				flag = pem.Contains("DSA PUBLIC");
 				if (flag)
 				{
-					der = Fv.C(Fv.kH(pem), "DSA PUBLIC KEY");
+					der = TextUtil.C(TextUtil.kH(pem), "DSA PUBLIC KEY");
 					key.KeyType = 2;
 				}
 				else
@@ -571,7 +571,7 @@ namespace Asn1Codec
 					flag = pem.Contains("EC PUBLIC");
 					if (flag)
 					{
-						der = Fv.C(Fv.kH(pem), "EC PUBLIC KEY");
+						der = TextUtil.C(TextUtil.kH(pem), "EC PUBLIC KEY");
 						key.KeyType = 3;
 					}
 					else
@@ -582,7 +582,7 @@ namespace Asn1Codec
 							throw new ErrorCodeException(271, "Unknown key format.");
 						}
 						isPkcs8 = true;
-						der = Fv.C(Fv.kH(pem), "PUBLIC KEY");
+						der = TextUtil.C(TextUtil.kH(pem), "PUBLIC KEY");
 						string oid = AsnKeyEncoder.ReadPublicKeyOid(der);
 						flag = oid.Equals("1.2.840.113549.1.1.1");
 						if (flag)
@@ -703,7 +703,7 @@ namespace Asn1Codec
 			{
 				error = ErrorCodeException.GetFullMessage(ex2);
 			}
-			flag = Fv.ky(error);
+			flag = TextUtil.ky(error);
 			if (!flag)
 			{
 				throw new ErrorCodeException(280, "Error decoding key: " + error);
@@ -717,7 +717,7 @@ namespace Asn1Codec
 			bool flag = pem.Contains("RSA PRIVATE");
 			if (flag)
 			{
-				der = Fv.C(Fv.kH(pem), "RSA PRIVATE KEY");
+				der = TextUtil.C(TextUtil.kH(pem), "RSA PRIVATE KEY");
 				key.KeyType = 1;
 			}
 			else
@@ -725,7 +725,7 @@ namespace Asn1Codec
 				flag = pem.Contains("DSA PRIVATE");
 				if (flag)
 				{
-					der = Fv.C(Fv.kH(pem), "DSA PRIVATE KEY");
+					der = TextUtil.C(TextUtil.kH(pem), "DSA PRIVATE KEY");
 					key.KeyType = 2;
 				}
 				else
@@ -733,7 +733,7 @@ namespace Asn1Codec
 					flag = pem.Contains("EC PRIVATE");
 					if (flag)
 					{
-						der = Fv.C(Fv.kH(pem), "EC PRIVATE KEY");
+						der = TextUtil.C(TextUtil.kH(pem), "EC PRIVATE KEY");
 						key.KeyType = 3;
 					}
 					else
@@ -744,7 +744,7 @@ namespace Asn1Codec
 							throw new ErrorCodeException(271, "Unknown key format.");
 						}
 						isPkcs8 = true;
-						der = Fv.C(Fv.kH(pem), "PRIVATE KEY");
+						der = TextUtil.C(TextUtil.kH(pem), "PRIVATE KEY");
 						string oid = AsnKeyEncoder.ReadPrivateKeyOid(der);
 						flag = oid.Equals("1.2.840.113549.1.1.1");
 						if (flag)
@@ -954,7 +954,7 @@ namespace Asn1Codec
 			{
 				text = ErrorCodeException.GetFullMessage(ex);
 			}
-			bool failed = !Fv.ky(text);
+			bool failed = !TextUtil.ky(text);
 			if (failed)
 			{
 				throw new ErrorCodeException(280, "Error decoding key: " + text);
@@ -964,7 +964,7 @@ namespace Asn1Codec
 		public static KeyStoreContainer GenerateKeyByAlgorithm(string algorithm, int keySize)
 		{
 			KeyStoreContainer result = new KeyStoreContainer();
-			bool flag = !Fv.W(algorithm, "RSA");
+			bool flag = !TextUtil.W(algorithm, "RSA");
 			AsymmetricAlgorithm asymmetricAlgorithm;
 			RSAParameters rsaParameters;
 			if (!flag)
@@ -977,7 +977,7 @@ namespace Asn1Codec
 			}
 			else
 			{
-				flag = !Fv.W(algorithm, "DSA");
+				flag = !TextUtil.W(algorithm, "DSA");
 				if (!flag)
 				{
 					asymmetricAlgorithm = CryptoUtil.CreateAsymmetricAlgorithm("DSA");
@@ -992,49 +992,49 @@ namespace Asn1Codec
 					if (flag)
 					{
 						int num;
-						flag = Fv.W(algorithm, "ECDSA_P256");
+						flag = TextUtil.W(algorithm, "ECDSA_P256");
 						if (flag)
 						{
 							num = 0;
 						}
 						else
 						{
-							flag = Fv.W(algorithm, "ECDSA_P384");
+							flag = TextUtil.W(algorithm, "ECDSA_P384");
 							if (flag)
 							{
 								num = 1;
 							}
 							else
 							{
-								flag = Fv.W(algorithm, "ECDSA_P521");
+								flag = TextUtil.W(algorithm, "ECDSA_P521");
 								if (flag)
 								{
 									num = 2;
 								}
 								else
 								{
-									flag = Fv.W(algorithm, "ECDSA_secp256k1");
+									flag = TextUtil.W(algorithm, "ECDSA_secp256k1");
 									if (flag)
 									{
 										num = 10;
 									}
 									else
 									{
-										flag = Fv.W(algorithm, "ECDSA_secp224k1");
+										flag = TextUtil.W(algorithm, "ECDSA_secp224k1");
 										if (flag)
 										{
 											num = 9;
 										}
 										else
 										{
-											flag = Fv.W(algorithm, "ECDSA_secp192k1");
+											flag = TextUtil.W(algorithm, "ECDSA_secp192k1");
 											if (flag)
 											{
 												num = 8;
 											}
 											else
 											{
-												flag = Fv.W(algorithm, "ECDSA_secp160k1");
+												flag = TextUtil.W(algorithm, "ECDSA_secp160k1");
 												if (flag)
 												{
 													num = 7;
@@ -1061,14 +1061,14 @@ namespace Asn1Codec
 						if (flag)
 						{
 							int num;
-							flag = Fv.W(algorithm, "Ed25519");
+							flag = TextUtil.W(algorithm, "Ed25519");
 							if (flag)
 							{
 								num = 3;
 							}
 							else
 							{
-								flag = Fv.W(algorithm, "Ed448");
+								flag = TextUtil.W(algorithm, "Ed448");
 								if (flag)
 								{
 									num = 4;
@@ -1182,7 +1182,7 @@ namespace Asn1Codec
 		public static void BuildNodeChain(CertificateRecord certificate, string pem, ObjectList chain)
 		{
 			chain.Add(certificate);
-			bool flag = !Fv.ky(pem);
+			bool flag = !TextUtil.ky(pem);
 			if (!flag)
 			{
 				return;

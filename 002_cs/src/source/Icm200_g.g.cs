@@ -1239,7 +1239,7 @@ namespace Asn1Codec
 			byte[] input = TextUtil.kH(data.G());
 			byte[] encoded;
 	
-			encoded = MultiFormatCodec.t(input,false);
+			encoded = MultiFormatCodec.ToHex(input,false);
 	
 			output.N(TextUtil.nn(encoded,"US-ASCII"));
 		}

@@ -42,16 +42,16 @@ namespace Asn1Codec {
             pbeParams.version.Contents = salt;
             pbeParams.content.Value = 2000;
             shroudedKey = new DataParams();
-            shroudedKey.Y.X.s = "1.2.840.113549.1.12.1.3";
-            shroudedKey.Y.G = pbeParams;
-            shroudedKey.i.Contents = PbeEncrypt(privateKeyInfo.GetEncoded(), "1.2.840.113549.1.12.1.3", pbeParams.version.Contents, pbeParams.content.Value, password);
+            shroudedKey.SignatureAlgorithm.Algorithm.ObjectId = "1.2.840.113549.1.12.1.3";
+            shroudedKey.SignatureAlgorithm.Parameters = pbeParams;
+            shroudedKey.Digest.Contents = PbeEncrypt(privateKeyInfo.GetEncoded(), "1.2.840.113549.1.12.1.3", pbeParams.version.Contents, pbeParams.content.Value, password);
             localKeyId = new AttributeItem();
-            localKeyId.f.s = "1.2.840.113549.1.9.21";
+            localKeyId.Version.ObjectId = "1.2.840.113549.1.9.21";
             localKeyIdValue = new Asn1OctetString();
             localKeyIdValue.Contents = TextUtil.kQ(16777216);
-            localKeyId.p.AddChild(localKeyIdValue);
+            localKeyId.Attributes.AddChild(localKeyIdValue);
             friendlyNameAttribute = new AttributeItem();
-            friendlyNameAttribute.f.s = "1.2.840.113549.1.9.20";
+            friendlyNameAttribute.Version.ObjectId = "1.2.840.113549.1.9.20";
             friendlyName = "";
             random = new Random();
             for (index = 0; index < 18; index++) {
@@ -60,10 +60,10 @@ namespace Asn1Codec {
             friendlyNameValue = new Asn1Object();
             friendlyNameValue.SetTag(30);
             friendlyNameValue.Contents = TextUtil.nt(friendlyName, "UTF-16BE");
-            friendlyNameAttribute.p.AddChild(friendlyNameValue);
+            friendlyNameAttribute.Attributes.AddChild(friendlyNameValue);
             keyBag = new EncryptedContentInfo();
-            keyBag.contentTypeOid.s = "1.2.840.113549.1.12.10.1.2";
-            keyBag.contentData.o = shroudedKey;
+            keyBag.contentTypeOid.ObjectId = "1.2.840.113549.1.12.10.1.2";
+            keyBag.contentData.Inner = shroudedKey;
             keyBag.attributes.AddChild(localKeyId);
             keyBag.attributes.AddChild(friendlyNameAttribute);
             keySafeContents = new SafeContents();
@@ -71,8 +71,8 @@ namespace Asn1Codec {
             keyData = new StreamingOctetString();
             keyData.Contents = keySafeContents.GetEncoded();
             keyContentInfo = new ContentInfoChoice();
-            keyContentInfo.ContentType.s = "1.2.840.113549.1.7.1";
-            keyContentInfo.ContentTagged.o = keyData;
+            keyContentInfo.ContentType.ObjectId = "1.2.840.113549.1.7.1";
+            keyContentInfo.ContentTagged.Inner = keyData;
             certValue = new RecipientInfoItem();
             certValue.Contents = certificate.GetEncoded();
             certSafeContents = new SafeContents();
@@ -89,28 +89,28 @@ namespace Asn1Codec {
             pbeParams.version.Contents = salt;
             encryptedData = new EncapsulatedContentInfo();
             encryptedData.Version.Value = 0;
-            encryptedData.Content.ant.s = "1.2.840.113549.1.7.1";
-            encryptedData.Content.S.X.s = "1.2.840.113549.1.12.1.6";
-            encryptedData.Content.S.G = pbeParams;
-            encryptedData.Content.R.Contents = PbeEncrypt(certSafeContents.GetEncoded(), "1.2.840.113549.1.12.1.6", pbeParams.version.Contents, pbeParams.content.Value, password);
+            encryptedData.Content.Identifier.ObjectId = "1.2.840.113549.1.7.1";
+            encryptedData.Content.HashAlgorithm.Algorithm.ObjectId = "1.2.840.113549.1.12.1.6";
+            encryptedData.Content.HashAlgorithm.Parameters = pbeParams;
+            encryptedData.Content.ContextTag.Contents = PbeEncrypt(certSafeContents.GetEncoded(), "1.2.840.113549.1.12.1.6", pbeParams.version.Contents, pbeParams.content.Value, password);
             certContentInfo = new ContentInfoChoice();
-            certContentInfo.ContentType.s = "1.2.840.113549.1.7.6";
-            certContentInfo.ContentTagged.o = encryptedData;
+            certContentInfo.ContentType.ObjectId = "1.2.840.113549.1.7.6";
+            certContentInfo.ContentTagged.Inner = encryptedData;
             authSafe = new ContentInfos();
             authSafe.AddChild(keyContentInfo);
             authSafe.AddChild(certContentInfo);
             macData = new SignedDataFlagged();
-            macData.DigestInfo.e.X.s = "1.3.14.3.2.26";
-            macData.DigestInfo.e.G.SetEnabled(false);
+            macData.DigestInfo.DigestAlgorithm.Algorithm.ObjectId = "1.3.14.3.2.26";
+            macData.DigestInfo.DigestAlgorithm.Parameters.SetEnabled(false);
             salt = new byte[20];
             CryptoUtil.FillRandomBytes(salt);
             macData.Payload.Contents = salt;
-            macData.DigestInfo.N.Contents = ComputeMac(authSafe.GetEncoded(), salt, password);
+            macData.DigestInfo.Digest.Contents = ComputeMac(authSafe.GetEncoded(), salt, password);
             macData.Flag.SetEnabled(false);
             pfx = new SignedDataHeader2();
             pfx.Version.Value = 3;
-            pfx.ContentInfo.ContentType.s = "1.2.840.113549.1.7.1";
-            pfx.ContentInfo.ContentTagged.o = new Asn1OctetString(authSafe.GetEncoded());
+            pfx.ContentInfo.ContentType.ObjectId = "1.2.840.113549.1.7.1";
+            pfx.ContentInfo.ContentTagged.Inner = new Asn1OctetString(authSafe.GetEncoded());
             pfx.UnprotectedAttributes = macData;
             return pfx.GetEncoded();
         }
@@ -131,33 +131,33 @@ namespace Asn1Codec {
             VersionInteger version = new VersionInteger();
             version.Value = 2;
             SignedDataContent certificate = new SignedDataContent();
-            certificate.CertificateInfo.k.o = version;
-            certificate.CertificateInfo.C.Contents = new BigNumber(1, TextUtil.kQ(serialNumber)).F();
+            certificate.CertificateInfo.Version.Inner = version;
+            certificate.CertificateInfo.RawSerial.Contents = new BigNumber(1, TextUtil.kQ(serialNumber)).F();
             if (issuer == null) {
-                certificate.CertificateInfo.anw.s = ParseDistinguishedName(subject);
+                certificate.CertificateInfo.IssuerName.Elements = ParseDistinguishedName(subject);
             } else {
                 SignedDataContent issuerCertificate = new SignedDataContent();
                 issuerCertificate.DecodeFully(issuer.GetRawCertificate());
-                certificate.CertificateInfo.anw.s = issuerCertificate.CertificateInfo.anx.s;
+                certificate.CertificateInfo.IssuerName.RawContent = issuerCertificate.CertificateInfo.SubjectName.RawContent;
             }
             int[] timeTag = new int[1];
-            certificate.CertificateInfo.v.G.Text = FormatAsn1Time(DateTime.UtcNow.AddDays(startDays), timeTag);
-            certificate.CertificateInfo.v.G.Tag = timeTag[0];
-            certificate.CertificateInfo.v.Y.Text = FormatAsn1Time(DateTime.UtcNow.AddDays(startDays).AddDays(validDays),
+            certificate.CertificateInfo.ValidityPeriod.NameComponent.Text = FormatAsn1Time(DateTime.UtcNow.AddDays(startDays), timeTag);
+            certificate.CertificateInfo.ValidityPeriod.NameComponent.Tag = timeTag[0];
+            certificate.CertificateInfo.ValidityPeriod.ValueComponent.Text = FormatAsn1Time(DateTime.UtcNow.AddDays(startDays).AddDays(validDays),
                   timeTag);
-            certificate.CertificateInfo.v.Y.Tag = timeTag[0];
-            certificate.CertificateInfo.anx.s = ParseDistinguishedName(subject);
+            certificate.CertificateInfo.ValidityPeriod.ValueComponent.Tag = timeTag[0];
+            certificate.CertificateInfo.SubjectName.Elements = ParseDistinguishedName(subject);
             byte[] signature = null;
-            certificate.CertificateInfo.any = CreatePublicKey(key);
-            certificate.CertificateInfo.anv.X.s = signatureOid;
+            certificate.CertificateInfo.PublicKeyInfo = CreatePublicKey(key);
+            certificate.CertificateInfo.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
             if (extensions != null && extensions.Y() > 0) {
-                certificate.CertificateInfo.K.Enabled = true;
+                certificate.CertificateInfo.Extensions.Enabled = true;
                 Extensions extensionList = new Extensions();
                 for (int index = 0; index < extensions.Y(); index++) {
                     Attachment attachment = (Attachment)extensions.e(index);
                     string extensionOid = attachment.GetName();
                     Extension extension = new Extension();
-                    extension.ExtnId.s = extensionOid;
+                    extension.ExtnId.ObjectId = extensionOid;
                     extension.ExtnValue.Contents = attachment.GetData();
                     if (attachment.IsInline()) {
                         extension.Critical.Enabled = true;
@@ -167,15 +167,15 @@ namespace Asn1Codec {
                     }
                     extensionList.AddChild(extension);
                 }
-                certificate.CertificateInfo.K.Contents = extensionList.GetEncoded();
+                certificate.CertificateInfo.Extensions.Contents = extensionList.GetEncoded();
             }
             if (issuer != null) {
                 if (issuer.GetKeyAlgorithm() == 1) {
-                    certificate.SignatureAlgorithm.X.s = signatureOid;
+                    certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
                     RSAParameters rsaParameters = (RSAParameters)ExtractRsaKey(issuer);
                     signature = CryptoUtil.SignData((object)rsaParameters, certificate.CertificateInfo.GetEncoded(), HashAlgorithmFromOid(signatureOid));
                 } else if (issuer.GetKeyAlgorithm() == 2) {
-                    certificate.SignatureAlgorithm.X.s = signatureOid;
+                    certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
                     DSAParameters dsaParameters = (DSAParameters)ExtractDsaKey(issuer);
                     byte[] dsaSignatureBytes = CryptoUtil.SignData((object)dsaParameters, certificate.CertificateInfo.GetEncoded(), "SHA1");
                     RsaPublicKey dsaSignature = new RsaPublicKey();
@@ -188,25 +188,25 @@ namespace Asn1Codec {
                     throw new ErrorCodeException("EdDSA issuing certificates are not supported.");
                 }
             } else if (key.IsRsa()) {
-                certificate.SignatureAlgorithm.X.s = signatureOid;
+                certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
                 signature = CryptoUtil.SignData((object)key.ExportRsaPrivateParameters(), certificate.CertificateInfo.GetEncoded(), HashAlgorithmFromOid(signatureOid));
             } else if (key.IsDsa()) {
-                certificate.SignatureAlgorithm.X.s = signatureOid;
+                certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
                 byte[] dsaSignatureBytes = CryptoUtil.SignData((object)key.ExportDsaPrivateParameters(), certificate.CertificateInfo.GetEncoded(), "SHA1");
                 RsaPublicKey dsaSignature = new RsaPublicKey();
                 dsaSignature.Modulus.Contents = TextUtil.Y(dsaSignatureBytes, 0, dsaSignatureBytes.Length / 2);
                 dsaSignature.PublicExponent.Contents = TextUtil.Y(dsaSignatureBytes, dsaSignatureBytes.Length / 2, dsaSignatureBytes.Length / 2);
                 signature = dsaSignature.GetEncoded();
             } else if (key.IsEc()) {
-                certificate.SignatureAlgorithm.X.s = signatureOid;
+                certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
                 byte[] ecSignatureBytes = CryptoUtil.SignData((object)key.ExportEcPrivateParameters(), certificate.CertificateInfo.GetEncoded(), EcdsaHashFromOid(signatureOid));
                 EcdsaSignatureValue ecSignature = new EcdsaSignatureValue();
                 ecSignature.SignatureR.Contents = CryptoUtil.NormalizeDerInteger(TextUtil.Y(ecSignatureBytes, 0, ecSignatureBytes.Length / 2));
                 ecSignature.SignatureS.Contents = CryptoUtil.NormalizeDerInteger(TextUtil.Y(ecSignatureBytes, ecSignatureBytes.Length / 2, ecSignatureBytes.Length / 2));
                 signature = ecSignature.GetEncoded();
             } else if (key.IsEdDsa()) {
-                certificate.SignatureAlgorithm.X.s = signatureOid;
-                certificate.SignatureAlgorithm.G.SetEnabled(false);
+                certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
+                certificate.SignatureAlgorithm.Parameters.SetEnabled(false);
                 signature = CryptoUtil.SignData((object)key.ExportEdPrivateParameters(), certificate.CertificateInfo.GetEncoded(), null);
             }
             byte[] signatureBits = new byte[signature.Length + 1];
@@ -222,7 +222,7 @@ namespace Asn1Codec {
         }
 
         public static bool VerifySignedCertificate(SignedDataContent certificate, CertificateRecord issuer) {
-            return VerifySignature(certificate.SignatureValue.Contents, certificate.CertificateInfo.GetEncoded(), certificate.SignatureAlgorithm.X.s, issuer);
+            return VerifySignature(certificate.SignatureValue.Contents, certificate.CertificateInfo.GetEncoded(), certificate.SignatureAlgorithm.Algorithm.ObjectId, issuer);
         }
 
         public static bool VerifySignature(byte[] signature, byte[] data, string signatureOid, CertificateRecord certificate) {
@@ -411,11 +411,11 @@ namespace Asn1Codec {
 
         private static void AddCertBag(SafeContents bags, AttributeItem attribute, RecipientInfoItem certificateValue) {
             EnvelopedDataInfo certBag = new EnvelopedDataInfo();
-            certBag.contentOid.s = "1.2.840.113549.1.9.22.1";
-            certBag.parameters.o = certificateValue;
+            certBag.contentOid.ObjectId = "1.2.840.113549.1.9.22.1";
+            certBag.parameters.Inner = certificateValue;
             EncryptedContentInfo safeBag = new EncryptedContentInfo();
-            safeBag.contentTypeOid.s = "1.2.840.113549.1.12.10.1.3";
-            safeBag.contentData.o = certBag;
+            safeBag.contentTypeOid.ObjectId = "1.2.840.113549.1.12.10.1.3";
+            safeBag.contentData.Inner = certBag;
             if (attribute != null) {
                 safeBag.attributes.AddChild(attribute);
             }

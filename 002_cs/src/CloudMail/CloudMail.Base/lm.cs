@@ -83,12 +83,12 @@ namespace Asn1Codec
             ContentInfoChoice ci = new ContentInfoChoice();
             ci.DecodeFully(data);
 
-            if (!(ci.ContentTagged.o is SignedData))
+            if (!(ci.ContentTagged.Inner is SignedData))
             {
                 throw new ErrorCodeException(271, "Blob is not a correct PKCS7 structure.");
             }
 
-            SignedData sa = (SignedData)ci.ContentTagged.o;
+            SignedData sa = (SignedData)ci.ContentTagged.Inner;
 
             for (int count = 0; count < sa.Certificates.ChildCount(); count++)
             {
@@ -228,10 +228,10 @@ namespace Asn1Codec
                 certificate.I(GetIssuerDn(cert.Certificate));
                 certificate.o(GetIssuerDnReversed(cert.Certificate));
                 certificate.Y(cert.LocalKeyId);
-                certificate.V(GetSerialString(cert.Certificate));
+                certificate.V(GetSignatureAlgorithm(cert.Certificate));
                 certificate.a(GetSerialSize(cert.Certificate));
                 certificate.F(GetThumbprintHex(cert.Certificate));
-                certificate.s(GetSignatureAlgorithm(cert.Certificate));
+                certificate.s(GetSerialString(cert.Certificate));
                 certificate.R(alias);
                 certificate.q(CertificateStore2.GetSubjectFormatted(cert.Certificate));
                 certificate.oq(AsnKeyEncoder.ComputeDigest("MD5", data));
@@ -340,24 +340,24 @@ namespace Asn1Codec
             expay.DecodeFully(bytes);
             ContentInfos authenticatedData = new ContentInfos();
 
-            if (expay.ContentInfo.ContentTagged.o is StreamingOctetString)
+            if (expay.ContentInfo.ContentTagged.Inner is StreamingOctetString)
             {
-                authenticatedData.DecodeFully(((StreamingOctetString)expay.ContentInfo.ContentTagged.o).Contents);
+                authenticatedData.DecodeFully(((StreamingOctetString)expay.ContentInfo.ContentTagged.Inner).Contents);
             }
 
             for (int i = 0; i < authenticatedData.ChildCount(); ++i)
             {
                 ContentInfoChoice content2 = (ContentInfoChoice)authenticatedData.GetChild(i);
-                if (content2.ContentTagged.o is StreamingOctetString)
+                if (content2.ContentTagged.Inner is StreamingOctetString)
                 {
-                    ParseSafeContents(((StreamingOctetString)content2.ContentTagged.o).Contents);
+                    ParseSafeContents(((StreamingOctetString)content2.ContentTagged.Inner).Contents);
                 }
-                else if (content2.ContentTagged.o is EncapsulatedContentInfo)
+                else if (content2.ContentTagged.Inner is EncapsulatedContentInfo)
                 {
-                    EncapsulatedContentInfo encryptedData = (EncapsulatedContentInfo)content2.ContentTagged.o;
-                    string oid = encryptedData.Content.S.X.ObjectId;
-                    Asn1Object param = encryptedData.Content.S.G;
-                    byte[] span = DecryptWithPasswordFallback(encryptedData.Content.R.Contents, oid, param);
+                    EncapsulatedContentInfo encryptedData = (EncapsulatedContentInfo)content2.ContentTagged.Inner;
+                    string oid = encryptedData.Content.HashAlgorithm.Algorithm.ObjectId;
+                    Asn1Object param = encryptedData.Content.HashAlgorithm.Parameters;
+                    byte[] span = DecryptWithPasswordFallback(encryptedData.Content.ContextTag.Contents, oid, param);
                     ParseSafeContents(span);
                 }
             }
@@ -370,13 +370,13 @@ namespace Asn1Codec
             for (int count = 0; count < content.ChildCount(); count++)
             {
                 EncryptedContentInfo sb = (EncryptedContentInfo)content.GetChild(count);
-                if (sb.contentData.o is EnvelopedDataInfo)
+                if (sb.contentData.Inner is EnvelopedDataInfo)
                 {
-                    EnvelopedDataInfo asn = (EnvelopedDataInfo)sb.contentData.o;
+                    EnvelopedDataInfo asn = (EnvelopedDataInfo)sb.contentData.Inner;
                     if (asn.contentOid.ObjectId.Equals("1.2.840.113549.1.9.22.1"))
                     {
                         CertificateChoice cert = new CertificateChoice();
-                        cert.DecodeFully(((RecipientInfoItem)asn.parameters.o).Contents);
+                        cert.DecodeFully(((RecipientInfoItem)asn.parameters.Inner).Contents);
                         CertificateEntry certInfo = new CertificateEntry();
                         certInfo.LocalKeyId = GetAttributeValue(sb.attributes.Children, "1.2.840.113549.1.9.21");
                         certInfo.FriendlyName = GetAttributeValue(sb.attributes.Children, "1.2.840.113549.1.9.20");
@@ -384,20 +384,20 @@ namespace Asn1Codec
                         certificates.Add(certInfo);
                     }
                 }
-                else if (sb.contentData.o is DataParams)
+                else if (sb.contentData.Inner is DataParams)
                 {
                     KeyEntry key = new KeyEntry();
                     key.LocalKeyId = GetAttributeValue(sb.attributes.Children, "1.2.840.113549.1.9.21");
                     key.FriendlyName = GetAttributeValue(sb.attributes.Children, "1.2.840.113549.1.9.20");
-                    key.PrivateKeyInfo = (DataParams)sb.contentData.o;
+                    key.PrivateKeyInfo = (DataParams)sb.contentData.Inner;
                     keys.Add(key);
                 }
-                else if (sb.contentData.o is EncryptedDataParams)
+                else if (sb.contentData.Inner is EncryptedDataParams)
                 {
                     KeyEntry key = new KeyEntry();
                     key.LocalKeyId = GetAttributeValue(sb.attributes.Children, "1.2.840.113549.1.9.21");
                     key.FriendlyName = GetAttributeValue(sb.attributes.Children, "1.2.840.113549.1.9.20");
-                    key.CertificateBag = (EncryptedDataParams)sb.contentData.o;
+                    key.CertificateBag = (EncryptedDataParams)sb.contentData.Inner;
                     keys.Add(key);
                 }
             }
@@ -433,6 +433,7 @@ namespace Asn1Codec
 
         public override string Encode(string where, byte[] what)
         {
+            if (where.Equals("*") && alias.Length > 0) where = alias;
             CertificateEntry cert = null;
 
             for (int i = 0; i < certificates.Y(); i++)
@@ -558,8 +559,8 @@ namespace Asn1Codec
             try
             {
                 // Derive key and IV
-                byte[] key = pbe.w(asInput.content.k, keyBits / 8);
-                byte[] IV = pbe.U(asInput.content.k, 64 / 8);
+                byte[] key = pbe.w(asInput.content.Value, keyBits / 8);
+                byte[] IV = pbe.U(asInput.content.Value, 64 / 8);
 
                 ICryptoTransform transform = null;
                 // Decrypt the bag
@@ -651,22 +652,22 @@ namespace Asn1Codec
             if (asOpt != null)
             {
                 // encrypted private key
-                String oid = asOpt.Y.X.ObjectId;
-                Asn1Object param = asOpt.Y.G;
-                privateKeyInfo = DecryptWithPasswordFallback(asOpt.i.Contents, oid, param);
+                String oid = asOpt.SignatureAlgorithm.Algorithm.ObjectId;
+                Asn1Object param = asOpt.SignatureAlgorithm.Parameters;
+                privateKeyInfo = DecryptWithPasswordFallback(asOpt.Digest.Contents, oid, param);
             }
 
             EncryptedContentInfo2 asInput = new EncryptedContentInfo2();
             EncryptedContentInfo2 asOutput;
             asInput.DecodeFully(privateKeyInfo);
-            keyAlgorithmOid = asInput.ContentType.X.ObjectId;
+            keyAlgorithmOid = asInput.ContentType.Algorithm.ObjectId;
 
             if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) // RSA 
             {
                 byte[] value = TextUtil.J(asInput.EncryptedContent.Contents);
                 asOutput = new EncryptedContentInfo2();
-                asOutput.Version.k = 0;
-                asOutput.ContentType.X.ObjectId = keyAlgorithmOid;
+                asOutput.Version.Value = 0;
+                asOutput.ContentType.Algorithm.ObjectId = keyAlgorithmOid;
                 asOutput.EncryptedContent.Contents = value;
                 return TextUtil.J(asOutput.GetEncoded());
             }
@@ -675,7 +676,7 @@ namespace Asn1Codec
             {
                 byte[] value = TextUtil.J(asInput.EncryptedContent.Contents);
                 EncryptedContentInfo2 keyInfo = new EncryptedContentInfo2();
-                keyInfo.Version.k = 0;
+                keyInfo.Version.Value = 0;
                 keyInfo.ContentType = asInput.ContentType;
                 keyInfo.EncryptedContent.Contents = value;
                 return TextUtil.J(keyInfo.GetEncoded());
@@ -685,7 +686,7 @@ namespace Asn1Codec
             {
                 byte[] value = TextUtil.J(asInput.EncryptedContent.Contents);
                 EncryptedContentInfo2 keyInfo = new EncryptedContentInfo2();
-                keyInfo.Version.k = 0;
+                keyInfo.Version.Value = 0;
                 keyInfo.ContentType = asInput.ContentType;
                 keyInfo.EncryptedContent.Contents = value;
                 return TextUtil.J(keyInfo.GetEncoded());
@@ -700,14 +701,14 @@ namespace Asn1Codec
 
                 byte[] value = TextUtil.J(asInput.EncryptedContent.Contents);
                 EncryptedContentInfo2 keyInfo = new EncryptedContentInfo2();
-                keyInfo.Version.k = 1;
+                keyInfo.Version.Value = 1;
                 keyInfo.ContentType = asInput.ContentType;
                 keyInfo.EncryptedContent.Contents = value;
 
                 if (asInput.RawContent == null || asInput.RawContent.Length == 0)
                 {
                     CurveKeyPair edCurvePrivateKey = new CurveKeyPair();
-                    edCurvePrivateKey.SetAlgorithmOid(asInput.ContentType.X.ObjectId);
+                    edCurvePrivateKey.SetAlgorithmOid(asInput.ContentType.Algorithm.ObjectId);
                     BerStream derParser = new BerStream(value);
                     edCurvePrivateKey.PrivateKey = derParser.ReadContent();
                     edCurvePrivateKey.DerivePublicKey();
@@ -742,13 +743,13 @@ namespace Asn1Codec
                 KeyEntry key = (KeyEntry)keys.e(0);
                 DataParams asOpt = key.PrivateKeyInfo;
                 byte[] privateKeyInfo = null;
-                String oid = asOpt.Y.X.ObjectId;
-                Asn1Object param = asOpt.Y.G;
-                privateKeyInfo = DecryptWithPasswordFallback(asOpt.i.Contents, oid, param);
+                String oid = asOpt.SignatureAlgorithm.Algorithm.ObjectId;
+                Asn1Object param = asOpt.SignatureAlgorithm.Parameters;
+                privateKeyInfo = DecryptWithPasswordFallback(asOpt.Digest.Contents, oid, param);
 
                 EncryptedContentInfo2 asInput = new EncryptedContentInfo2();
                 asInput.DecodeFully(privateKeyInfo);
-                keyAlgorithmOid = asInput.ContentType.X.ObjectId;
+                keyAlgorithmOid = asInput.ContentType.Algorithm.ObjectId;
 
                 if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) // RSA 
                 {
@@ -785,9 +786,9 @@ namespace Asn1Codec
                 EncryptedContentInfo2 asInput = null;
                 if (key.PrivateKeyInfo != null)
                 {  // encrypted private key
-                    String oid = key.PrivateKeyInfo.Y.X.ObjectId;
-                    Asn1Object param = key.PrivateKeyInfo.Y.G;
-                    privateKeyInfo = DecryptWithPasswordFallback(key.PrivateKeyInfo.i.Contents, oid, param);
+                    String oid = key.PrivateKeyInfo.SignatureAlgorithm.Algorithm.ObjectId;
+                    Asn1Object param = key.PrivateKeyInfo.SignatureAlgorithm.Parameters;
+                    privateKeyInfo = DecryptWithPasswordFallback(key.PrivateKeyInfo.Digest.Contents, oid, param);
                 }
                 else if (key.CertificateBag != null)
                 {
@@ -800,7 +801,7 @@ namespace Asn1Codec
                     asInput.DecodeFully(privateKeyInfo);
                 }
 
-                keyAlgorithmOid = asInput.ContentType.X.ObjectId;
+                keyAlgorithmOid = asInput.ContentType.Algorithm.ObjectId;
 
                 if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) // RSA 
                 {
@@ -822,7 +823,7 @@ namespace Asn1Codec
                 if (keyAlgorithmOid.Equals("1.2.840.10040.4.1")) // DSA
                 {
                     DsaParameters pub = new DsaParameters();
-                    pub.DecodeFully(asInput.ContentType.G.GetEncoded());
+                    pub.DecodeFully(asInput.ContentType.Parameters.GetEncoded());
                     DerIntegerValue pk = new DerIntegerValue();
                     pk.DecodeFully(asInput.EncryptedContent.Contents);
                     BigNumber p = new BigNumber(1, pub.Prime.Contents);
@@ -838,14 +839,14 @@ namespace Asn1Codec
                 {
                     KeyStoreContainer container = new KeyStoreContainer();
                     AsnKeyEncoder.ImportPrivateKeyBytes(container, 3, privateKeyInfo);
-                    return AsnKeyEncoder.BuildKeyData(container, keyPassword).p();
+                    return AsnKeyEncoder.BuildKeyData(container, keyPassword).GetPrivateKey();
                 }
 
                 if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
                 {
                     KeyStoreContainer container = new KeyStoreContainer();
                     AsnKeyEncoder.ImportPrivateKeyBytes(container, 4, privateKeyInfo);
-                    return AsnKeyEncoder.BuildKeyData(container, keyPassword).p();
+                    return AsnKeyEncoder.BuildKeyData(container, keyPassword).GetPrivateKey();
                 }
 
                 return null;
@@ -868,6 +869,7 @@ namespace Asn1Codec
 
         public override IPublicKey GetStream(string where, byte[] what)
         {
+            if (where.Equals("*") && alias.Length > 0) where = alias;
             CertificateEntry cert = null;
             AsnKeyEncoder.OrderEntries(certificates);
             for (int count = 0; count < certificates.Y(); count++)

@@ -152,7 +152,7 @@ name = LookupOidName(name);
 known = true;
 }
 if (!((known) || !useHex)) {
-value = "#" + TextUtil.kg(attribute.Payload.BuildEncoding().j);
+value = "#" + TextUtil.kg(attribute.Payload.BuildEncoding().Content);
 } else {
 value = DecodeAttributeValue(attribute.Payload);
 }
@@ -309,7 +309,7 @@ if (publicKey != null) {
 domain = publicKey.GetPart();
 if (curveId == -1) curveId = EcKeyData.GetCurveIdFromParameters(domain);
 key.SignatureR = CurveKeyPair.NormalizeLength(GetBytesOrNull(publicKey.GetAttachment().X()), CurveKeyPair.GetByteLengthFor(curveId));
-key.SignatureS = CurveKeyPair.NormalizeLength(GetBytesOrNull(publicKey.GetAttachment().k()), CurveKeyPair.GetByteLengthFor(curveId));
+key.SignatureS = CurveKeyPair.NormalizeLength(GetBytesOrNull(publicKey.GetAttachment().Y()), CurveKeyPair.GetByteLengthFor(curveId));
 }
 if (domain != null) {
 if (curveId == -1) {
@@ -654,7 +654,7 @@ return data;
 
 private static EncryptedContentInfo2 RsaToPrivateKeyInfo(RSAParameters parameters) {
 RsaPrivateKey rsaKey = new RsaPrivateKey();
-rsaKey.Version.k = 0;
+rsaKey.Version.Value = 0;
 rsaKey.Modulus.Contents = PrependZeroIfNegative(parameters.Modulus);
 rsaKey.PublicExponent.Contents = PrependZeroIfNegative(parameters.Exponent);
 rsaKey.PrivateExponent.Contents = PrependZeroIfNegative(parameters.D);
@@ -665,8 +665,8 @@ rsaKey.Exponent2.Contents = PrependZeroIfNegative(parameters.DQ);
 rsaKey.Coefficient.Contents = PrependZeroIfNegative(parameters.InverseQ);
 rsaKey.OtherPrimeInfos.Enabled = false;
 EncryptedContentInfo2 info = new EncryptedContentInfo2();
-info.Version.k = 0;
-info.ContentType.X.ObjectId = "1.2.840.113549.1.1.1";
+info.Version.Value = 0;
+info.ContentType.Algorithm.ObjectId = "1.2.840.113549.1.1.1";
 info.EncryptedContent.Contents = rsaKey.GetEncoded();
 info.ContentEncryptionParameters.Enabled = true;
 return info;
@@ -680,9 +680,9 @@ domain.SubPrime.Contents = PrependZeroIfNegative(parameters.Q);
 DerIntegerValue privateValue = new DerIntegerValue();
 privateValue.Contents = PrependZeroIfNegative(parameters.X);
 EncryptedContentInfo2 info = new EncryptedContentInfo2();
-info.Version.k = 0;
-info.ContentType.X.ObjectId = "1.2.840.10040.4.1";
-info.ContentType.G = domain;
+info.Version.Value = 0;
+info.ContentType.Algorithm.ObjectId = "1.2.840.10040.4.1";
+info.ContentType.Parameters = domain;
 info.EncryptedContent.Contents = privateValue.GetEncoded();
 info.ContentEncryptionParameters.Enabled = true;
 return info;
@@ -690,16 +690,16 @@ return info;
 
 private static EncryptedContentInfo2 EcToPrivateKeyInfo(CurveKeyPair key) {
 EncryptedContentInfo2 info = new EncryptedContentInfo2();
-info.Version.k = 0;
+info.Version.Value = 0;
 if (key.IsEdwardsCurve()) {
 BerStream writer = new BerStream();
 writer.WriteOctetString(key.PrivateKey);
 info.EncryptedContent.Contents = writer.GetEncoded();
-info.ContentType.X.ObjectId = key.GetAlgorithmOid();
-info.ContentType.G.Enabled = false;
+info.ContentType.Algorithm.ObjectId = key.GetAlgorithmOid();
+info.ContentType.Parameters.Enabled = false;
 info.ContentEncryptionParameters.Enabled = false;
 if (key.HasPublicKey()) {
-info.Version.k = 1;
+info.Version.Value = 1;
 BerStream publicWriter = new BerStream();
 publicWriter.WriteBytesWithTagAlias(key.PublicKey, 129);
 info.RawContent = publicWriter.GetEncoded();
@@ -717,8 +717,8 @@ writer.EndSequence();
 info.EncryptedContent.Contents = writer.GetEncoded();
 Asn1ObjectIdentifier curveOid = new Asn1ObjectIdentifier();
 curveOid.ObjectId = key.GetAlgorithmOid();
-info.ContentType.X.ObjectId = "1.2.840.10045.2.1";
-info.ContentType.G = curveOid;
+info.ContentType.Algorithm.ObjectId = "1.2.840.10045.2.1";
+info.ContentType.Parameters = curveOid;
 info.ContentEncryptionParameters.Enabled = true;
 }
 return info;
@@ -743,6 +743,57 @@ keyAlgorithm = "Ed25519";
 KeyStoreContainer key = GenerateKeyByAlgorithm(keyAlgorithm, keySize);
 SignedDataContent certificate = CreateSignedCertificate(key, subject, serialNumber, validityStart, validityEnd, issuer, extensions, signatureAlgorithm);
 return CreatePfx(certificate, password, key, issuer);
+}
+
+/// <summary>
+/// The password-based key derivation of OpenSSL's traditional encrypted PEM keys (EVP_BytesToKey) and of the
+/// PKCS#5 v1.5 schemes (PBKDF1): D1 = H^c(password | salt), Dn = H^c(Dn-1 | password | salt), and the key
+/// (then the IV) is filled from D1 | D2 | ...
+/// </summary>
+private sealed class hv {
+private string hashName = "MD5";
+private byte[] password = new byte[0];
+private byte[] salt = new byte[0];
+
+// Sets the digest (MD5 when none is set).
+public void X(string name) {
+if (!TextUtil.ky(name)) hashName = name;
+}
+
+// Sets the password (its bytes in the default code page).
+public void J(string value) {
+password = TextUtil.kP(value == null ? "" : value);
+}
+
+// Sets the salt (none for SSH.com keys).
+public void s(byte[] value) {
+salt = (value == null) ? new byte[0] : value;
+}
+
+// Fills key, then iv (when given and the IV is not zero), from the derived bytes.
+public void C(int iterations, byte[] key, byte[] iv, bool zeroIv) {
+HashAlgorithm hasher = CryptoUtil.CreateHashAlgorithm(hashName);
+int ivLength = (iv == null || zeroIv) ? 0 : iv.Length;
+int needed = key.Length + ivLength;
+byte[] material = new byte[needed];
+byte[] previous = new byte[0];
+int filled = 0;
+while (filled < needed) {
+byte[] input = new byte[previous.Length + password.Length + salt.Length];
+Array.Copy(previous, 0, input, 0, previous.Length);
+Array.Copy(password, 0, input, previous.Length, password.Length);
+Array.Copy(salt, 0, input, previous.Length + password.Length, salt.Length);
+previous = hasher.ComputeHash(input);
+for (int round = 1; round < iterations; round++) {
+previous = hasher.ComputeHash(previous);
+}
+int take = Math.Min(previous.Length, needed - filled);
+Array.Copy(previous, 0, material, filled, take);
+filled += take;
+}
+Array.Copy(material, 0, key, 0, key.Length);
+if (ivLength > 0) Array.Copy(material, key.Length, iv, 0, ivLength);
+}
 }
 
 }

@@ -67,7 +67,7 @@ namespace Asn1Codec {
 		}
 
 		public static string EncodeSessionId(byte[] id) {
-            return TextUtil.kV(MultiFormatCodec.t(id, true));
+            return TextUtil.kV(MultiFormatCodec.ToHex(id, true));
         }
 
 		public bool MatchesSessionId(byte[] id) {

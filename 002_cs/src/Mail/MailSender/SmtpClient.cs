@@ -670,7 +670,7 @@ namespace Asn1Codec
             hasStream = fileLength == 0 && InputStream != null && InputStream.b != null && InputStream.b.CanRead;
             if (total != 0 || hasStream)
             {
-                ChunkBuffers[0].r = total;
+                ChunkBuffers[0].total = total;
                 BytesTransferred = 0;
                 OnStateChanged(0);
                 buffer = new ByteBuffer().U(body);
@@ -1223,7 +1223,7 @@ namespace Asn1Codec
 
             if (events != null)
             {
-                events.ConnectionFailed(direction, bytesTransferred, ChunkBuffers[direction].X(bytesTransferred));
+                events.ConnectionFailed(direction, bytesTransferred, ChunkBuffers[direction].ComputePercent(bytesTransferred));
             }
         }
         public override void OnProgress(int direction)

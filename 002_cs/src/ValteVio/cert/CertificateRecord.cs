@@ -109,7 +109,7 @@ namespace Asn1Codec
 
                     type = pfx.GetIterationCount();
 
-                    if (pfx.HasBagEntry() && (pfx.GetCurrentKey().J() || pfx.GetCurrentKey().c()))
+                    if (pfx.HasBagEntry() && (pfx.GetCurrentKey().IsEc() || pfx.GetCurrentKey().IsEdDsa()))
                     {
                         useInternalSecurityApi = true;
                     }
@@ -304,6 +304,12 @@ namespace Asn1Codec
             return store;
         }
 
+        // The charset of the string forms of the encoded certificate and of the store (as the constructors read store names).
+        public String O()
+        {
+            return "UTF-8";
+        }
+
         public String GetStorePassword()
         {
             return storePassword;
@@ -418,7 +424,7 @@ namespace Asn1Codec
 
                 for (int i = 0; i < own.Y(); i++)
                 {
-                    pem += TextUtil.kV(TextUtil.P(((CertificateWrapper)own.e(i)).CertificateStructure.U.V(), "CERTIFICATE"));
+                    pem += TextUtil.kV(TextUtil.P(((CertificateWrapper)own.e(i)).CertificateStructure.SignedDataChoice.GetEncoded(), "CERTIFICATE"));
                 }
 
                 if (!TextUtil.ky(extraCertificates))
@@ -430,7 +436,7 @@ namespace Asn1Codec
 
                     for (int i = 0; i < others.Y(); i++)
                     {
-                        pem += TextUtil.kV(TextUtil.P(((CertificateWrapper)others.e(i)).CertificateStructure.U.V(), "CERTIFICATE"));
+                        pem += TextUtil.kV(TextUtil.P(((CertificateWrapper)others.e(i)).CertificateStructure.SignedDataChoice.GetEncoded(), "CERTIFICATE"));
                     }
                 }
 
@@ -1096,9 +1102,9 @@ namespace Asn1Codec
                         if (dsaKey != null)
                         {
                             buffer.WriteString("ssh-dss");
-                            buffer.WriteBlob(dsaKey.GetHeaders().gB().F());
-                            buffer.WriteBlob(dsaKey.GetHeaders().gu().F());
-                            buffer.WriteBlob(dsaKey.GetHeaders().gm().F());
+                            buffer.WriteBlob(dsaKey.GetHeaders().GetHandleA().F());
+                            buffer.WriteBlob(dsaKey.GetHeaders().GetHandleB().F());
+                            buffer.WriteBlob(dsaKey.GetHeaders().GetHandleC().F());
                             buffer.WriteBlob(dsaKey.GetItem().F());
                         }
                     }
@@ -1111,7 +1117,7 @@ namespace Asn1Codec
                             CurveKeyPair curveKey = new CurveKeyPair();
                             curveKey.AlgorithmId = EcKeyData.GetCurveIdFromParameters(ecKey.GetPart());
                             curveKey.SignatureR = CurveKeyPair.NormalizeLength(EcKeyData.GetBytesOrNull(ecKey.GetAttachment().X()), curveKey.GetKeyByteLength());
-                            curveKey.SignatureS = CurveKeyPair.NormalizeLength(EcKeyData.GetBytesOrNull(ecKey.GetAttachment().k()), curveKey.GetKeyByteLength());
+                            curveKey.SignatureS = CurveKeyPair.NormalizeLength(EcKeyData.GetBytesOrNull(ecKey.GetAttachment().Y()), curveKey.GetKeyByteLength());
 
                             String curveName = EcKeyData.GetCurveName(curveKey.AlgorithmId);
                             buffer.WriteString("ecdsa-sha2-" + curveName);
@@ -1126,7 +1132,7 @@ namespace Asn1Codec
                         if (edKey != null)
                         {
                             CurveKeyPair edPair = new CurveKeyPair();
-                            edPair.AlgorithmId = edKey.GetAlgorithm().a();
+                            edPair.AlgorithmId = edKey.GetAlgorithm().GetAlgorithm();
                             edPair.PublicKey = edKey.GetData();
 
                             if (edPair.AlgorithmId == 3)
@@ -1189,7 +1195,7 @@ namespace Asn1Codec
 
             if (pfx.GetCertificate() != null)
             {
-                return pfx.GetCertificate().CertificateStructure.U.C.any.C.X.s;
+                return pfx.GetCertificate().CertificateStructure.SignedDataChoice.CertificateInfo.PublicKeyInfo.Algorithm.Algorithm.ObjectId;
             }
 
             return "";
@@ -1203,7 +1209,7 @@ namespace Asn1Codec
 
             if (pfx.GetCertificate() != null)
             {
-                return pfx.GetCertificate().CertificateStructure.U.C.anv.X.s;
+                return pfx.GetCertificate().CertificateStructure.SignedDataChoice.CertificateInfo.SignatureAlgorithm.Algorithm.ObjectId;
             }
 
             return "";

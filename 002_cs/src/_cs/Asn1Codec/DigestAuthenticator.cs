@@ -203,7 +203,7 @@ namespace Asn1Codec
 				}	
 			}			
 			flag = (end == -1);
-			if (flag) end = text.Length - 1;
+			if (flag) end = (text[text.Length - 1] == '"') ? text.Length - 1 : text.Length;
 			return TextUtil.Slice(text, start, end);
 		}
 

@@ -2264,7 +2264,7 @@ VerifyCrc(trailer, " crc32=", totalCrc);
   public void ReportProgress(int percent)
   {
 if (notifier != null) {
-notifier.k(percent);
+notifier.Notify(percent);
 }
   }
 

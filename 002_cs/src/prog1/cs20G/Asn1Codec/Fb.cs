@@ -643,6 +643,11 @@ namespace Asn1Codec
 				return transform.TransformFinalBlock(inputBuffer, inputOffset, inputCount);
 			}
 
+			public byte[] GetDigest()
+			{
+				return transform.GetDigest();
+			}
+
 			public void SetKey(byte[] key)
 			{
 				transform.SetKey(key);

@@ -189,7 +189,7 @@ namespace Asn1Codec
             byte[] imgData;
             String cid;
             ObjectList parts;
-            Attachment part;
+            MimeEntity part;
             String fileext;
 
             try
@@ -327,7 +327,7 @@ namespace Asn1Codec
                         for (int a = 0; a < this.GetInputLength(); a++)
                         {
                             parts = mainpart.Z();
-                            part = (Attachment)attachments.e(a);
+                            part = (MimeEntity)attachments.e(a);
                             if (overrideFilename)
                             {
                                 part.X(part.k());
@@ -483,8 +483,8 @@ namespace Asn1Codec
             else if (id.Y("AttachmentType"))
             {
                 attindex = id.F();
-                if (id.a()) return ((Attachment)attachments.e(attindex)).I();
-                ((Attachment)attachments.e(attindex)).h(id.N());
+                if (id.a()) return ((MimeEntity)attachments.e(attindex)).I();
+                ((MimeEntity)attachments.e(attindex)).h(id.N());
             }
             else if (id.Y("MessageTextEncoding"))
             {
@@ -503,8 +503,8 @@ namespace Asn1Codec
             else if (id.Y("AttachmentEncoding"))
             {
                 attindex = id.F();
-                if (id.a()) return string.Concat("", (Object)(((Attachment)attachments.e(attindex)).d()));
-                ((Attachment)attachments.e(attindex)).Y(id.Y());
+                if (id.a()) return string.Concat("", (Object)(((MimeEntity)attachments.e(attindex)).d()));
+                ((MimeEntity)attachments.e(attindex)).Y(id.Y());
             }
             else if (id.Y("ConvertImgData2CID"))
             {
@@ -541,10 +541,10 @@ namespace Asn1Codec
             return attachments;
         }
 
-        public Attachment GetAttachment(int index)
+        public MimeEntity GetAttachment(int index)
         {
             EnsureAttachment(index);
-            return (Attachment)attachments.F(index);
+            return (MimeEntity)attachments.F(index);
         }
 
         internal void EnsureAttachment(int index)
@@ -555,7 +555,7 @@ namespace Asn1Codec
             }
             if (attachments.F(index) == null)
             {
-                attachments.i(new Attachment(), index);
+                attachments.i(new MimeEntity(), index);
             }
         }
 
@@ -917,7 +917,7 @@ namespace Asn1Codec
         override public void OnBlock(int progress, long offset, byte[] data)
         {
             base.lastResponseBytes = data;
-            if (this.events != null) this.events.TransferProgress(progress, offset, ChunkBuffers[progress].X(offset));
+            if (this.events != null) this.events.TransferProgress(progress, offset, ChunkBuffers[progress].ComputePercent(offset));
         }
 
         override public void OnProgress(int len)

@@ -29,7 +29,7 @@ namespace Asn1Codec
 			}
 			EmptyDigestParameters algorithm = new EmptyDigestParameters();
 			algorithm.Decode(body.GetChild(index++).GetBuffer(), 0);
-			Label = algorithm.X.s;
+			Label = algorithm.Algorithm.ObjectId;
 			RdnSequence name = new RdnSequence();
 			name.DecodeFully(body.GetChild(index++).GetBuffer());
 			Alias = AsnKeyEncoder.NormalizeDistinguishedName(AsnKeyEncoder.FormatDistinguishedName(name));

@@ -222,14 +222,16 @@ namespace Asn1Codec {
             } else if (d is Asn1RawInteger) {
                 return RoundUpToOctets(((Asn1RawInteger) d).Contents);
             } else if (d is Asn1BitString) {
-                return RoundUpToOctets(((Asn1BitString) d).Contents);
+                byte[] point = ((Asn1BitString) d).Contents;
+                if (b.Algorithm.Algorithm.ObjectId.Equals("1.2.840.10045.2.1") && point.Length > 1) return (point[0] == 4 ? (point.Length - 1) / 2 : point.Length - 1) * 8;
+                return RoundUpToOctets(point);
             }
 
             return 0;
         }
 
         public static string GetAlgorithmName(SubjectPublicKeyInfo b) {
-            String d = b.Algorithm.AlgorithmOid.ObjectId;
+            String d = b.Algorithm.Algorithm.ObjectId;
 
             if (d.Equals("1.2.840.113549.1.1.1")) {
                 return "RSA_RSA";
@@ -295,7 +297,7 @@ namespace Asn1Codec {
                         ai = ((Asn1ObjectIdentifier) aj).ObjectId;
 
                     if (aj.Enabled == false) {
-                        aj = b.Algorithm.AlgorithmOid;
+                        aj = b.Algorithm.Algorithm;
                         ai = ((Asn1ObjectIdentifier) aj).ObjectId;
                     }
 
