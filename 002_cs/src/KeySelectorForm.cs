@@ -1180,7 +1180,7 @@ namespace Asn1Codec
 		void IDataEvents.CacheName(byte[] data, string name, string issuer, string subject, bool hasPrivateKey)
 		{
 			if (!privateKeyOnly || hasPrivateKey)
-				certRecords.Add(new global::CertificateRecord(certManager.GetStoreType(), certManager.HasPendingState(), certManager.GetLastError(), data));
+				certRecords.Add(new CertificateRecord(certManager.GetStoreType(), certManager.HasPendingState(), certManager.GetLastError(), data));
 		}
 
 		void IDataEvents.NoOpStringIntInt(string text, int value, string detail, int flags)
@@ -1300,6 +1300,8 @@ namespace Asn1Codec
 			storeNames.Clear();
 			combo.Items.Clear();
 			certManager.SetStoreType(storeType);
+			if (SecurityProviderBase.IsMonoNonWindows())
+				return;
 			switch (storeType)
 			{
 				case 0:
@@ -1341,15 +1343,15 @@ namespace Asn1Codec
 			list.Focus();
 			certRecords.Clear();
 			certManager.ListCertificates();
-			foreach (global::CertificateRecord record in certRecords)
+			foreach (CertificateRecord record in certRecords)
 			{
 				ListViewItem item = new ListViewItem();
 				try
 				{
-					item.Text = record.GetIssuedTo();
-					item.SubItems.Add(record.GetIssuedBy());
-					item.SubItems.Add(FormatDate(record.GetExpirationDate()));
-					item.SubItems.Add(record.GetThumbprint());
+					item.Text = record.GetName();
+					item.SubItems.Add(record.GetDisplayName());
+					item.SubItems.Add(FormatDate(record.GetNotAfter()));
+					item.SubItems.Add(record.GetHashAlgorithmName());
 					item.Tag = record;
 					list.Items.Add(item);
 				}
@@ -1373,7 +1375,7 @@ namespace Asn1Codec
 			tab.Tag = null;
 			if (list != null && list.SelectedItems.Count > 0)
 			{
-				CertificateRecord entry = ((global::CertificateRecord)list.SelectedItems[0].Tag).GetCertificate();
+				CertificateRecord entry = (CertificateRecord)list.SelectedItems[0].Tag;
 				certManager.SetCertificate(entry);
 				tab.Tag = entry;
 			}
@@ -1400,7 +1402,7 @@ namespace Asn1Codec
 			}
 			foreach (ListViewItem item in list.Items)
 			{
-				CertificateRecord candidate = ((global::CertificateRecord)item.Tag).GetCertificate();
+				CertificateRecord candidate = (CertificateRecord)item.Tag;
 				if (candidate.GetDisplayName() == entry.GetDisplayName() && candidate.GetSerialNumber() == entry.GetSerialNumber())
 				{
 					item.Selected = true;

@@ -998,7 +998,7 @@ namespace Asn1Codec
 			{
 				throw;
 			}
-			catch (IOException ex)
+			catch (Exception ex)
 			{
 				throw new ErrorCodeException(ex);
 			}

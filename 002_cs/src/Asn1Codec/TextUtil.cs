@@ -627,10 +627,10 @@ namespace Asn1Codec
 			return result;
 		}
 
-		/// <summary>The value as a count-byte little-endian array.</summary>
+		/// <summary>The value as a count-byte big-endian array.</summary>
 		public static byte[] F(int value, int count)
 		{
-			return nQ(value, count);
+			return IntToBytes(value, count);
 		}
 
 		/// <summary>Writes the value little-endian into count bytes of buffer from offset.</summary>
@@ -668,16 +668,16 @@ namespace Asn1Codec
 			return value;
 		}
 
-		/// <summary>Reads a little-endian int from count bytes of buffer at offset.</summary>
+		/// <summary>Reads a big-endian int from count bytes of buffer at offset.</summary>
 		public static int x(byte[] buffer, int offset, int count)
 		{
-			return (int)ReadLittleEndian(buffer, offset, count);
+			return (int)M(buffer, offset, count);
 		}
 
-		/// <summary>Reads a little-endian int from count bytes of buffer at offset.</summary>
+		/// <summary>Reads a big-endian int from count bytes of buffer at offset.</summary>
 		public static int ReadInteger(byte[] buffer, int offset, int count)
 		{
-			return (int)ReadLittleEndian(buffer, offset, count);
+			return (int)M(buffer, offset, count);
 		}
 
 		/// <summary>Reads a little-endian int from count bytes of buffer at offset.</summary>

@@ -276,7 +276,7 @@ namespace Asn1Codec {
 		public static byte[] ClientApplicationTrafficLabel=TextUtil.GetBytes("c ap traffic");
 		public static byte[] ServerApplicationTrafficLabel=TextUtil.GetBytes("s ap traffic");
 		public static byte[] DerivedLabel=TextUtil.GetBytes("derived");
-		public static byte[] EmptyLabel=TextUtil.GetBytes("");
+		public static byte[] EmptyLabel=TextUtil.GetBytes("tls13 ");
 		public static byte[] DowngradeTls13Marker={68,79,87,78,71,82,68,1};
 		public static byte[] DowngradeTls12Marker={68,79,87,78,71,82,68,0};
 		public static byte[] EmptyBytes={};

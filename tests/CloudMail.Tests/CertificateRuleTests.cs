@@ -1,0 +1,83 @@
+using System;
+using System.Linq;
+using System.Text;
+using Asn1Codec;
+using nsoftware.CloudMail;
+using Xunit;
+
+namespace CloudMail.Tests
+{
+    public class CertificateRuleTests
+    {
+        private static byte[] Bytes(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+
+        [Theory]
+        [InlineData(5, "0405")]
+        [InlineData(200, "0481C8")]
+        [InlineData(70000, "0483011170")]
+        public void EncodesAndDecodesDerLengthsAndTags(int length, string header)
+        {
+            var content = Enumerable.Range(0, length).Select(i => (byte)i).ToArray();
+            var stream = new BerStream();
+            stream.WriteBytesWithTag(content, 4);
+            var encoded = stream.GetEncoded();
+            Assert.Equal(header, BitConverter.ToString(encoded, 0, header.Length / 2).Replace("-", ""));
+
+            var decoded = new Asn1Object { Tag = 4 };
+            decoded.DecodeFully(encoded);
+            Assert.Equal(content, decoded.Contents);
+
+            var wrongTag = new Asn1Object { Tag = 2 };
+            Assert.ThrowsAny<Exception>(() => wrongTag.DecodeFully(encoded));
+            var truncated = new Asn1Object { Tag = 4 };
+            Assert.ThrowsAny<Exception>(() => truncated.DecodeFully(encoded.Take(encoded.Length - 1).ToArray()));
+        }
+
+        [Fact]
+        public void DistinguishedNamesKeepOrderQuotingAndAttributeNames()
+        {
+            const string name = "C=US, S=North Carolina, O=\"Test Org, Inc.\", CN=host.example.com, E=admin@example.com";
+            var sequence = AsnKeyEncoder.ParseDistinguishedName(name);
+            Assert.Equal(name, AsnKeyEncoder.FormatDistinguishedName(sequence));
+
+            var encoded = new BerStream();
+            sequence.Encode(encoded);
+            // C is the first RDN: SET { SEQUENCE { OID 2.5.4.6, PrintableString "US" } }
+            Assert.Contains("0603550406", BitConverter.ToString(encoded.GetEncoded()).Replace("-", ""));
+        }
+
+        [Fact]
+        public void PemArmourRoundTripsAndChecksItsLabel()
+        {
+            var der = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+            var pem = Encoding.ASCII.GetString(TextUtil.ToPem(der, "CERTIFICATE"));
+            Assert.StartsWith("-----BEGIN CERTIFICATE-----", pem);
+            Assert.True(pem.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).All(line => line.Length <= 64));
+            Assert.Equal(der, TextUtil.FromPem(Encoding.ASCII.GetBytes(pem), "CERTIFICATE"));
+            Assert.ThrowsAny<Exception>(() => TextUtil.FromPem(Encoding.ASCII.GetBytes(pem), "PRIVATE KEY"));
+        }
+
+        [Fact]
+        public void Pkcs12KeyDerivationAndLegacyStoresFollowRfc7292()
+        {
+            // RFC 7292 appendix B test vectors as published with the algorithm ("smeg", SHA-1, one iteration)
+            var deriver = new PbkdfDeriver();
+            deriver.SetSalt(Bytes("0A58CF64530D823F"));
+            deriver.SetHashAlgorithm("SHA1");
+            deriver.SetPassword("smeg");
+            Assert.Equal("8AAAE6297B6CB04642AB5B077851284EB7128F1A2A7FBCA3", BitConverter.ToString(deriver.DeriveKey(1, 24)).Replace("-", ""));
+            Assert.Equal("79993DFE048D3B76", BitConverter.ToString(deriver.DeriveIV(1, 8)).Replace("-", ""));
+
+            using (var ssl = new Openssl())
+            {
+                ssl.SelfSigned("ec", "/CN=ec.example.com", ec: true);
+                ssl.Run("pkcs12 -export -in ec.pem -inkey ec.key -passout pass:secret -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -out legacy.pfx");
+                var certificate = new Certificate(CertStoreTypes.cstPFXFile, ssl["legacy.pfx"], "secret", "*");
+                Assert.Equal("CN=ec.example.com", certificate.Subject);
+                Assert.True(certificate.PrivateKeyAvailable);
+                Assert.Equal(256, certificate.PublicKeyLength);
+                Assert.Throws<CloudMailException>(() => new Certificate(CertStoreTypes.cstPFXFile, ssl["legacy.pfx"], "Secret", "*").Subject);
+            }
+        }
+    }
+}
