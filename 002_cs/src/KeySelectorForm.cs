@@ -1200,12 +1200,12 @@ namespace Asn1Codec
 		{
 		}
 
-		protected CertificateRecord GetCurrentEntry()
+		protected internal CertificateRecord GetCurrentEntry()
 		{
 			return currentEntry;
 		}
 
-		protected void ReloadCertificate(CertificateRecord entry)
+		protected internal void ReloadCertificate(CertificateRecord entry)
 		{
 			try
 			{

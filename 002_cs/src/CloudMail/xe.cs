@@ -778,7 +778,7 @@ namespace Asn1Codec
 				}
 			}
 			
-			if (ex != null)
+			if ((ex != null) && raiseError)
 				throw ex;
 
 			// we want to be able to access any error message attributes returned with the error response
@@ -1753,7 +1753,7 @@ namespace Asn1Codec
 
 				webServer.WriteToConnection(sk, TextUtil.kN(page));
 				webServer.CloseConnection(sk);
-				if (notFound) {
+				if (!notFound) {
 					webServer.SetCapturing(false);
 					((ConnectionBase2) webServer).k();
 				}
@@ -1824,6 +1824,14 @@ namespace Asn1Codec
 
 		public override void OnStatus(string s, int i, string s2) {
 			if (events != null) events.FireStatus(s, i, s2);
+		}
+
+		public override void FireSSLStatus(string s) {
+			if (events != null) events.FireSSLStatus(s);
+		}
+
+		public override void FireSSLServerAuthentication(byte[] bytes, string s, string s2, string s3, bool[] b) {
+			if (events != null) events.FireSSLServerAuthentication(bytes, s, s2, s3, b);
 		}
 
 		public override void FireLog(int i, string s, string s2) {

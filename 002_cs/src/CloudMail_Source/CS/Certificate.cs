@@ -4,6 +4,7 @@ namespace nsoftware.CloudMail {
 	
 	[System.ComponentModel.Design.Serialization.DesignerSerializer("nsoftware.CloudMail.ObjectInstanceSerializer, nsoftware.CloudMail.Design, Version=20.0.0.0, Culture=neutral, PublicKeyToken=cdc168f89cffe9cf", "System.ComponentModel.Design.Serialization.CodeDomSerializer, System.Design, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
 	[TypeConverterAttribute("nsoftware.CloudMail.ObjectInstanceConverter, nsoftware.CloudMail.Design, Version=20.0.0.0, Culture=neutral, PublicKeyToken=cdc168f89cffe9cf")]
+	[Editor(typeof(CertificateTypeEditor), typeof(System.Drawing.Design.UITypeEditor))]
 	public class Certificate : ICloneable, IDisposable, Asn1Codec.IDescriptiveProps {
 		private Asn1Codec.CertificateRecord obj = null;
 		public Certificate() {

@@ -3248,6 +3248,7 @@ namespace Asn1Codec {
 				string hashName;
 				hashName = pendingContext.ClientState.Transform.IsRsaAuth() ? "MD5SHA1" : "SHA1";
 
+				bool isPss = false;
 				if (pendingContext.IsTls12()) {
 					int scheme = message.ReadInt16();
 					if (pendingContext.ClientState.Transform.IsRsaAuth()) {
@@ -3261,14 +3262,19 @@ namespace Asn1Codec {
 						hashName = "SHA1";
 					} else if (scheme == 0x401) {
 						hashName = "SHA256";
+					} else if (scheme == 0x501) {
+						hashName = "SHA384";
 					} else if (scheme == 0x601) {
 						hashName = "SHA512";
+					} else if (scheme == 0x804 || scheme == 0x805 || scheme == 0x806) {
+						hashName = scheme == 0x804 ? "SHA256" : (scheme == 0x805 ? "SHA384" : "SHA512");
+						isPss = true;
 					} else {
 						FireStatus("onServerDHKeyExchange: Unknown hash algorithm value 0x" + TextUtil.kA(scheme));
 					}
 				}
 
-				VerifyKeyExchangeSignature(parameters, message, hashName, false);
+				VerifyKeyExchangeSignature(parameters, message, hashName, isPss);
 			}
 			pendingContext.Session = agreement;
 		}
