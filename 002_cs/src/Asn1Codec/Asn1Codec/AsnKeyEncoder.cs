@@ -234,7 +234,7 @@ namespace Asn1Codec {
             ByteBuffer signatureBytes;
             if (certificate.GetKeyAlgorithm() == 1) {
                 rsaParameters = (RSAParameters)ExtractRsaKey(certificate);
-                return CryptoUtil.VerifyData((object)rsaParameters, signature, data, HashAlgorithmFromOid(signatureOid));
+                return CryptoUtil.VerifyData((object)rsaParameters, new ByteBuffer(signature, 1, signature.Length - 1).U(), data, HashAlgorithmFromOid(signatureOid));
             } else if (certificate.GetKeyAlgorithm() == 2) {
                 dsaParameters = (DSAParameters)ExtractDsaKey(certificate);
                 dsaSignature = new RsaPublicKey();

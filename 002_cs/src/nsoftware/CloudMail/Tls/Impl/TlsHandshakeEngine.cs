@@ -3084,25 +3084,28 @@ namespace Asn1Codec {
 			length -= contextLength;
 
 			PacketBuffer extension = new PacketBuffer();
+			message.ReadInt16();
+			length -= 2;
 			while (length > 0) {
+				int type = message.ReadInt16();
 				int size = message.ReadInt16();
 				extension.SetBuffer(message.ReadBytes(size));
 
-				length = length - 2 - size;
+				length = length - 4 - size;
 				if (length < 0) {
 					ThrowAlert(40, "Failed to parse the extensions of CertificateRequest.");
 					return;
 				}
 
-				int type = extension.ReadInt16();
 				switch (type) {
 					case 0x0D: {
-						if (extension.ReadInt16() != extension.GetRemaining()) {
+						if (size < 2) {
 							ThrowAlert(40, "Invalid signature schemes: bad length.");
 							return;
 						}
 						ObjectList peerSchemes = new ObjectList();
 						ReadIntList(extension, 2, 2, peerSchemes);
+						if (localCertificate == null) break;
 						ObjectList usableSchemes = GetUsableSignatureSchemes(localCertificate, signatureSchemes);
 						if (usableSchemes.Y() == 0) {
 							ThrowAlert(40, "Invalid signature schemes: " + signatureSchemes);
@@ -3538,6 +3541,7 @@ namespace Asn1Codec {
 			NetworkHelper.SetDictionaryValue(connectionInfo, "SSLNegotiatedKeySize", "" + (suite.KeyLength() * 8));
 			NetworkHelper.SetDictionaryValue(connectionInfo, "SSLNegotiatedKeyExchange", keyExchange);
 			NetworkHelper.SetDictionaryValue(connectionInfo, "SSLNegotiatedKeyExchangeSize", "" + activeContext.GetSecurityBits());
+			NetworkHelper.SetDictionaryValue(connectionInfo, "SSLNegotiatedALPN", negotiatedAlpn);
 
 			FireStatus(message);
 
