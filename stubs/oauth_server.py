@@ -199,7 +199,8 @@ class Handler(BaseHTTPRequestHandler):
             answer["refresh_token"] = form["refresh_token"]
             return self.answer(200, answer)
         if grant in ("urn:ietf:params:oauth:grant-type:device_code", "http://oauth.net/grant_type/device/1.0"):
-            code = form.get("device_code") or form.get("code", "")
+            # RFC 8628 names the parameter device_code; the older Google form sends it as code
+            code = form.get("device_code" if grant.startswith("urn:") else "code", "")
             with lock:
                 device = devices.get(code)
                 if device is None:

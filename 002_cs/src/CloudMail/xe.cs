@@ -1045,7 +1045,7 @@ namespace Asn1Codec
 			AddParamIfAbsent("state", state);
 			for (int i = 0; i < requestParams.Y(); i++) {
 				NameValuePair param = (NameValuePair)requestParams.e(i);
-				if (!param.IsEnabled()) {
+				if (param.IsEnabled()) {
 					sb.NW(param.GetName());
 					sb.q('=');
 					sb.NW(param.GetValue());
@@ -1309,7 +1309,7 @@ namespace Asn1Codec
 			}
 			for (int i = 0; i < requestParams.Y(); i++) {
 				NameValuePair param = (NameValuePair)requestParams.e(i);
-				if (!param.IsEnabled()) {
+				if (param.IsEnabled()) {
 					am.NW(param.GetName());
 					am.q('=');
 					am.NW(param.GetValue());

@@ -17,12 +17,15 @@ namespace nsoftware.CloudMail
 	{
 		private OAuthAuthorizer engine;
 		private OauthFollowRedirects followRedirects = OauthFollowRedirects.frAlways;
-		private Proxy proxy = null;
+		private Proxy proxy = new Proxy();
+		private Firewall firewall = new Firewall();
 
 		public Oauth()
 		{
 			LicenseManager.Validate(typeof(Oauth), this);
 			engine = new OAuthAuthorizer(this, new object());
+			engine.SetProxy(proxy.Unwrap());
+			engine.SetFirewall(firewall.Unwrap());
 		}
 
 		/// <summary>The runtime licence key that the licence provider found for this component, if any.</summary>
@@ -126,17 +129,13 @@ namespace nsoftware.CloudMail
 		[Browsable(false)]
 		public Firewall Firewall
 		{
-			get
+			get { return firewall; }
+			set
 			{
-				FirewallSettings settings = engine.GetFirewall();
-				if (settings == null)
-				{
-					settings = new FirewallSettings();
-					Run(() => engine.SetFirewall(settings));
-				}
-				return new Firewall(settings);
+				Firewall settings = value == null ? new Firewall() : value;
+				Run(() => engine.SetFirewall(settings.Unwrap()));
+				firewall = settings;
 			}
-			set { Run(() => engine.SetFirewall(value == null ? null : value.Unwrap())); }
 		}
 
 		/// <summary>Whether the redirects of the token server are followed.</summary>
@@ -181,18 +180,12 @@ namespace nsoftware.CloudMail
 		[Browsable(false)]
 		public Proxy Proxy
 		{
-			get
-			{
-				if (proxy == null)
-				{
-					Proxy = new Proxy();
-				}
-				return proxy;
-			}
+			get { return proxy; }
 			set
 			{
-				Run(() => engine.SetProxy(value == null ? null : value.Unwrap()));
-				proxy = value;
+				Proxy settings = value == null ? new Proxy() : value;
+				Run(() => engine.SetProxy(settings.Unwrap()));
+				proxy = settings;
 			}
 		}
 

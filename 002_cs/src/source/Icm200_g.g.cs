@@ -114,9 +114,11 @@ namespace Asn1Codec
 		}
 	
 		internal void Enqueue(string connectionId, string request) {
-			state = 1;
-			this.connectionIds.Add(connectionId);
-			requests.Add(request);
+			lock (syncRoot) {
+				this.connectionIds.Add(connectionId);
+				requests.Add(request);
+				state = 1;
+			}
 		}
 	}
 }
@@ -168,6 +170,7 @@ namespace Asn1Codec
 			SignCustomRequest = true;
 			closed = false;
 			jsonResponse = false;
+			useHttps = true;
 		}
 	
 		protected internal string GetUrl() {
@@ -250,7 +253,7 @@ namespace Asn1Codec
 		}
 	
 		protected internal void AppendEncodedValue(string value, DistinguishedNameReader output){
-			bool[] unreserved = {false, false, false, false, false, false, false, false, false, false, false, false, false, true, true, false, true, true, true, true, true, true, true, true, true, true, false, false, false, false, false, false, false, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, false, false, false, false, true, false, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, false, false, false, true, false};
+			bool[] unreserved = {false, false, false, false, false, false, false, false, false, false, false, false, false, true, true, false, true, true, true, true, true, true, true, true, true, true, false, false, false, false, false, false, false, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, false, false, false, false, true, false, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, true, false, false, false, true, false, false};
 			output.c(value,unreserved,"");
 		}
 	
@@ -462,6 +465,7 @@ namespace Asn1Codec
 			DistinguishedNameReader payloadHash;
 			DistinguishedNameReader target;
 	
+			ClearHeaders();
 			bool check = headers == null;
 			if (!check) {
 				iR(headers);
@@ -492,6 +496,13 @@ namespace Asn1Codec
 	
 				KJ(requestUrl);
 				SetResourcePath(qk());
+				ClearParams();
+				target = new DistinguishedNameReader();
+				target.W(requestUrl);
+				check = target.J("?") <= -1;
+				if (!check) {
+					this.ParseQueryParams(target.NN(target.J("?") + 1));
+				}
 				payload.W(data);
 	
 				SetRequestUrl(data);
@@ -1091,7 +1102,6 @@ namespace Asn1Codec
 			DistinguishedNameReader amzDate = new DistinguishedNameReader();
 			DistinguishedNameReader versionHeader = new DistinguishedNameReader();
 			DistinguishedNameReader signedHeaders = new DistinguishedNameReader();
-			DistinguishedNameReader host = new DistinguishedNameReader();
 			AwsUtilities.J(date,amzDate);
 			this.AddHeader("Date",date.G());
 			this.AddHeader("x-amz-date",amzDate.G());
@@ -1103,6 +1113,37 @@ namespace Asn1Codec
 				this.AddHeader(versionHeader.G(),this.GetApiVersion());
 			}
 	
+			DistinguishedNameReader canonicalRequest = new DistinguishedNameReader();
+			BuildCanonicalRequest(payloadHash,decodeSlashes,signedHeaders,canonicalRequest);
+	
+			DistinguishedNameReader stringToSign = new DistinguishedNameReader();
+			DistinguishedNameReader scope = new DistinguishedNameReader();
+			BuildStringToSign(amzDate.G(),canonicalRequest,scope,stringToSign);
+	
+			DistinguishedNameReader mac = new DistinguishedNameReader();
+			DistinguishedNameReader signature = new DistinguishedNameReader();
+			DistinguishedNameReader key = new DistinguishedNameReader();
+			DeriveSigningKey(amzDate.G().Substring(0,8),key);
+			ComputeHmacStep(key,stringToSign.G(),mac);
+	
+			Base64Encode(mac,signature);
+			authorization.W("AWS4-HMAC-SHA256 Credential=");
+			authorization.N(GetAccessKeyId());
+			authorization.N("/");
+			authorization.N(scope.G());
+			authorization.N(",SignedHeaders=");
+			authorization.N(signedHeaders.G());
+			authorization.N(",Signature=");
+			authorization.N(signature.G());
+			this.AddHeader("Authorization",authorization.G());
+		}
+	
+		/// <summary>
+		/// The Signature V4 canonical request of the request set (method, resource path, query parameters, the
+		/// headers added and the host of the URL) and its signed header names.
+		/// </summary>
+		protected internal void BuildCanonicalRequest(string payloadHash, bool decodeSlashes, DistinguishedNameReader signedHeaders, DistinguishedNameReader canonicalRequest){
+			DistinguishedNameReader host = new DistinguishedNameReader();
 			ItemListWrapper names = new ItemListWrapper();
 			ItemListWrapper values = new ItemListWrapper();
 			DistinguishedNameReader name = new DistinguishedNameReader();
@@ -1119,12 +1160,11 @@ namespace Asn1Codec
 			SortHeaders(names,values);
 			this.AppendSignedHeaders(signedHeaders,names);
 	
-			DistinguishedNameReader canonicalRequest = new DistinguishedNameReader();
 			DistinguishedNameReader path = new DistinguishedNameReader();
 			canonicalRequest.N(GetRequestMethod());
 			canonicalRequest.N("\n");
 			path.W(GetResourcePath());
-			check = path.X() != 0 && path.e("/");
+			bool check = path.X() != 0 && path.e("/");
 			if (!check) {
 				path.d("/%s",GetResourcePath());
 			}
@@ -1140,17 +1180,17 @@ namespace Asn1Codec
 			canonicalRequest.N(signedHeaders.G());
 			canonicalRequest.N("\n");
 			canonicalRequest.N(payloadHash);
+		}
 	
-			DistinguishedNameReader stringToSign = new DistinguishedNameReader();
+		/// <summary> The Signature V4 string to sign of a canonical request made at amzDate, and its credential scope. </summary>
+		protected internal void BuildStringToSign(string amzDate, DistinguishedNameReader canonicalRequest, DistinguishedNameReader scope, DistinguishedNameReader stringToSign){
 			stringToSign.N("AWS4-HMAC-SHA256\n");
-			stringToSign.N(amzDate.G());
+			stringToSign.N(amzDate);
 			stringToSign.N("\n");
-			DistinguishedNameReader scope = new DistinguishedNameReader();
 			DistinguishedNameReader day;
 			DistinguishedNameReader requestHash;
-			DistinguishedNameReader key;
 			day = new DistinguishedNameReader();
-			day.W(amzDate.G());
+			day.W(amzDate);
 			day.L(0,8);
 			scope.W(day.G());
 			scope.N("/");
@@ -1163,12 +1203,14 @@ namespace Asn1Codec
 			requestHash = new DistinguishedNameReader();
 			this.ComputeSha256(canonicalRequest,requestHash);
 			stringToSign.N(requestHash.G());
+		}
+	
+		/// <summary> The Signature V4 signing key of the day (yyyyMMdd), region and service, from the secret key. </summary>
+		protected internal void DeriveSigningKey(string day, DistinguishedNameReader key){
 			DistinguishedNameReader mac = new DistinguishedNameReader();
-			DistinguishedNameReader signature = new DistinguishedNameReader();
-			key = new DistinguishedNameReader();
-			key.N("AWS4");
+			key.W("AWS4");
 			key.N(GetSecretKey());
-			ComputeHmacStep(key,day.G(),mac);
+			ComputeHmacStep(key,day,mac);
 			key.J(mac.G(),mac.X());
 			ComputeHmacStep(key,region.G(),mac);
 			key.J(mac.G(),mac.X());
@@ -1176,18 +1218,6 @@ namespace Asn1Codec
 			key.J(mac.G(),mac.X());
 			ComputeHmacStep(key,"aws4_request",mac);
 			key.J(mac.G(),mac.X());
-			ComputeHmacStep(key,stringToSign.G(),mac);
-	
-			Base64Encode(mac,signature);
-			authorization.W("AWS4-HMAC-SHA256 Credential=");
-			authorization.N(GetAccessKeyId());
-			authorization.N("/");
-			authorization.N(scope.G());
-			authorization.N(",SignedHeaders=");
-			authorization.N(signedHeaders.G());
-			authorization.N(",Signature=");
-			authorization.N(signature.G());
-			this.AddHeader("Authorization",authorization.G());
 		}
 	
 		protected internal void ComputeHmacStep(DistinguishedNameReader key, string data, DistinguishedNameReader output){
