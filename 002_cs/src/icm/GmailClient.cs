@@ -1029,11 +1029,11 @@ namespace Asn1Codec
 						{
 							returnMsg.SetPrefix(hValue);
 						}
-						else if (hLabel.Equals("CC"))
+						else if (TextUtil.W(hLabel, "CC"))
 						{
 							returnMsg.SetFormat(hValue);
 						}
-						else if (hLabel.Equals("BCC"))
+						else if (TextUtil.W(hLabel, "BCC"))
 						{
 							returnMsg.SetVersion(hValue);
 						}
@@ -1106,7 +1106,7 @@ namespace Asn1Codec
 				PathNode currentNode = payloadNode.ChildAt(i);
 
 				ContactDetails part = parsePart(currentNode);
-				parts.a(i, (object)part);
+				parts.Add((object)part);
 				FireMessagePart(part.GetName(), part.GetEmail(), part.GetPhone(), part.GetAddress(), part.GetRating(), part.GetNotes());
 
 				// while there are nested parts, make recursive calls to accumulate them
@@ -1185,6 +1185,7 @@ namespace Asn1Codec
 				((MimeEntity)rfc2822.Z().e(0)).h("text/plain");
 			}
 			((MimeEntity)rfc2822.Z().e(0)).Y(1);
+			rfc2822.U(0, "charset=\"utf-8\"");
 			((MimeEntity)rfc2822.Z().e(0)).Rn(TextUtil.kN(bodyText));
 			string[] attachmentsArr = TextUtil.v(attachmentList, ";", true);
 			for (int i = 0; i < attachmentsArr.Length; i++)

@@ -231,7 +231,7 @@ namespace nsoftware.CloudMail
 			{
 				if (value < 0 || value >= client.GetMessageList().Y())
 				{
-					throw new CloudMailException(new ErrorCodeException(201, "Invalid message index: " + value + "."));
+					throw new CloudMailException(new ErrorCodeException(202, "Invalid message index: " + value + "."));
 				}
 				client.SelectMessage(value);
 			}

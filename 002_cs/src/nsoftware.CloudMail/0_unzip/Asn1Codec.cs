@@ -241,7 +241,7 @@ namespace Asn1Codec {
 				start += 2;
 				if (text.IndexOf("?=", start, System.StringComparison.Ordinal) == -1) break;
 				string plain = TextUtil.Substring(text, pos, start - 2);
-				result += result.Length > 0 ? plain.Trim() : plain;
+				result += result.Length > 0 && plain.Trim().Length == 0 ? "" : plain;
 				int encodingStart = text.IndexOf("?", start, System.StringComparison.Ordinal);
 				if (encodingStart == -1) break;
 				string charset = TextUtil.Substring(text, start, encodingStart);
@@ -269,7 +269,6 @@ namespace Asn1Codec {
 				catch (System.Exception) {
 				}
 				pos += 2;
-				if (text.IndexOf(" ", pos, System.StringComparison.Ordinal) == pos) pos++;
 			}
 			result += TextUtil.SubstringFrom(text, pos);
 			string decoded = "";
