@@ -14,7 +14,8 @@ the Gmail API v1 resources under /gmail/v1/users/me over https:
   DELETE messages/{id}
   GET    threads/{id}                          the thread's messages (format as above)
   POST   drafts  GET drafts  GET drafts/{id}  POST drafts/send  DELETE drafts/{id}
-Every request needs "Authorization: Bearer <token>" with a token given by --token. The messages it receives are
+Every request needs "Authorization: Bearer <token>" with a token given by --token, or one that the
+token-info endpoint given by --tokeninfo (e.g. the OAuth stand-in's /tokeninfo) describes. The messages it receives are
 parsed (Python's email package) into the payload/parts/headers structure Gmail returns and kept, so a later
 list or search shows them.
 
@@ -26,7 +27,7 @@ directly; a connection that starts with a TLS handshake is served as https. It p
 --seed FILE: a JSON list of {"raw": RFC 822 text, "labelIds": [...], "threadId": optional}; without it the
 mailbox holds the messages built in default_seed().
 
-usage: gmail_server.py --cert CERT --key KEY --token TOKEN [--token TOKEN2] [--user ADDRESS] [--seed FILE]
+usage: gmail_server.py --cert CERT --key KEY [--token TOKEN ...] [--tokeninfo URL] [--user ADDRESS] [--seed FILE]
 """
 import argparse, base64, email, email.policy, email.utils, html, json, re, socket, socketserver, ssl, sys, threading, time
 from email.message import EmailMessage
@@ -40,6 +41,23 @@ SYSTEM_LABELS = ["INBOX", "SENT", "DRAFT", "TRASH", "SPAM", "UNREAD", "STARRED",
 args = None
 context = None
 lock = threading.RLock()
+
+
+def authorized(header):
+    """A Bearer token given by --token, or one the --tokeninfo endpoint knows (its certificate is the test's own)."""
+    if not header.startswith("Bearer "):
+        return False
+    token = header[7:]
+    if token in args.token:
+        return True
+    if not args.tokeninfo:
+        return False
+    import urllib.request
+    try:
+        with urllib.request.urlopen(args.tokeninfo + "?access_token=" + token, context=ssl._create_unverified_context(), timeout=10) as answer:
+            return answer.status == 200
+    except OSError:
+        return False
 
 
 class ApiError(Exception):
@@ -371,7 +389,7 @@ class Handler(BaseHTTPRequestHandler):
         url = urlparse(target)
         query = parse_qs(url.query)
         try:
-            if self.headers.get("Authorization", "") not in ["Bearer " + t for t in args.token]:
+            if not authorized(self.headers.get("Authorization", "")):
                 raise ApiError(401, "Request had invalid authentication credentials. Expected OAuth 2 access token.", "UNAUTHENTICATED")
             if not url.path.startswith(PREFIX + "/") and url.path != PREFIX:
                 raise not_found()
@@ -584,7 +602,8 @@ def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--cert", required=True)
     parser.add_argument("--key", required=True)
-    parser.add_argument("--token", action="append", required=True)
+    parser.add_argument("--token", action="append", default=[])
+    parser.add_argument("--tokeninfo", default="")
     parser.add_argument("--user", default="me@example.com")
     parser.add_argument("--seed", default="")
     parser.add_argument("--port", type=int, default=0)
