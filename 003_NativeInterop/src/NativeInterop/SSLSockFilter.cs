@@ -32,7 +32,6 @@ namespace nsoftware.Sys.Internal.Public
 			public IntPtr pvExtraPolicyPara;
 		}
 
-		private const uint SECBUFFER_VERSION = 0;
 		private const uint SECBUFFER_EMPTY = 0;
 		private const uint SECBUFFER_DATA = 1;
 		private const uint SECBUFFER_TOKEN = 2;
@@ -83,25 +82,19 @@ namespace nsoftware.Sys.Internal.Public
 			SecHandle newContext = context ?? new SecHandle();
 			SecBuffer output = new SecBuffer();
 			output.BufferType = SECBUFFER_TOKEN;
-			SecBufferDesc outputDesc = new SecBufferDesc();
-			outputDesc.ulVersion = SECBUFFER_VERSION;
-			outputDesc.cBuffers = 1;
-			outputDesc.pBuffers = (IntPtr)(&output);
+			SecBufferDesc outputDesc = SecBufferDesc.Create(&output, 1);
 			uint attributes;
 			long expires;
 			int status;
 			fixed (byte* data = input)
 			{
 				SecBuffer inputBuffer = new SecBuffer();
-				SecBufferDesc inputDesc = new SecBufferDesc();
+				SecBufferDesc inputDesc = SecBufferDesc.Create(&inputBuffer, 1);
 				if (input != null)
 				{
 					inputBuffer.cbBuffer = input.Length;
 					inputBuffer.BufferType = inputType;
 					inputBuffer.pvBuffer = (IntPtr)data;
-					inputDesc.ulVersion = SECBUFFER_VERSION;
-					inputDesc.cBuffers = 1;
-					inputDesc.pBuffers = (IntPtr)(&inputBuffer);
 				}
 				status = SecurityBase.InitializeSecurityContext(credential, context, serverName, requestFlags, 0, 0,
 					input == null ? IntPtr.Zero : (IntPtr)(&inputDesc), 0, newContext, (IntPtr)(&outputDesc), out attributes, out expires);
@@ -128,10 +121,7 @@ namespace nsoftware.Sys.Internal.Public
 			SecHandle newContext = context ?? new SecHandle();
 			SecBuffer output = new SecBuffer();
 			output.BufferType = SECBUFFER_TOKEN;
-			SecBufferDesc outputDesc = new SecBufferDesc();
-			outputDesc.ulVersion = SECBUFFER_VERSION;
-			outputDesc.cBuffers = 1;
-			outputDesc.pBuffers = (IntPtr)(&output);
+			SecBufferDesc outputDesc = SecBufferDesc.Create(&output, 1);
 			int inputLength = bufferLength - decryptedLength;
 			uint attributes;
 			long expires;
@@ -145,21 +135,8 @@ namespace nsoftware.Sys.Internal.Public
 				input[1].cbBuffer = 0;
 				input[1].BufferType = SECBUFFER_EMPTY;
 				input[1].pvBuffer = IntPtr.Zero;
-				SecBufferDesc inputDesc = new SecBufferDesc();
-				inputDesc.ulVersion = SECBUFFER_VERSION;
-				inputDesc.cBuffers = 2;
-				inputDesc.pBuffers = (IntPtr)input;
-				if (isServer)
-				{
-					status = SecurityBase.AcceptSecurityContext(credential, context, (IntPtr)(&inputDesc), ToAcceptFlags(requestFlags), SECURITY_NATIVE_DREP,
-						newContext, (IntPtr)(&outputDesc), out attributes, out expires);
-					attributes = FromAcceptFlags(attributes);
-				}
-				else
-				{
-					status = SecurityBase.InitializeSecurityContext(credential, context, null, requestFlags, 0, 0,
-						(IntPtr)(&inputDesc), 0, newContext, (IntPtr)(&outputDesc), out attributes, out expires);
-				}
+				SecBufferDesc inputDesc = SecBufferDesc.Create(input, 2);
+				status = HandshakeCall(credential, context, isServer, requestFlags, (IntPtr)(&inputDesc), newContext, (IntPtr)(&outputDesc), out attributes, out expires);
 				// The buffer is unpinned from here on: keep the input length, drop its address.
 				input[0].cbBuffer = inputLength;
 				input[0].pvBuffer = IntPtr.Zero;
@@ -172,6 +149,21 @@ namespace nsoftware.Sys.Internal.Public
 			contextAttributes = attributes;
 			expiry = (ulong)expires;
 			outBuffer = output;
+			return status;
+		}
+
+		/// <summary>
+		/// AcceptSecurityContext for a server (its flags translated both ways), InitializeSecurityContext for a client.
+		/// </summary>
+		private static int HandshakeCall(SecHandle credential, SecHandle context, bool isServer, uint requestFlags, IntPtr input, SecHandle newContext, IntPtr output, out uint attributes, out long expires)
+		{
+			if (!isServer)
+			{
+				return SecurityBase.InitializeSecurityContext(credential, context, null, requestFlags, 0, 0, input, 0, newContext, output, out attributes, out expires);
+			}
+			int status = SecurityBase.AcceptSecurityContext(credential, context, input, ToAcceptFlags(requestFlags), SECURITY_NATIVE_DREP,
+				newContext, output, out attributes, out expires);
+			attributes = FromAcceptFlags(attributes);
 			return status;
 		}
 
@@ -210,10 +202,7 @@ namespace nsoftware.Sys.Internal.Public
 					message[index].BufferType = SECBUFFER_EMPTY;
 					message[index].pvBuffer = IntPtr.Zero;
 				}
-				SecBufferDesc desc = new SecBufferDesc();
-				desc.ulVersion = SECBUFFER_VERSION;
-				desc.cBuffers = (uint)buffers.Length;
-				desc.pBuffers = (IntPtr)message;
+				SecBufferDesc desc = SecBufferDesc.Create(message, (uint)buffers.Length);
 				status = WinSSL.DecryptMessage(context, &desc, 0, null);
 				for (int index = 0; index < buffers.Length; index++)
 				{
@@ -277,10 +266,7 @@ namespace nsoftware.Sys.Internal.Public
 				message[3].cbBuffer = 0;
 				message[3].BufferType = SECBUFFER_EMPTY;
 				message[3].pvBuffer = IntPtr.Zero;
-				SecBufferDesc desc = new SecBufferDesc();
-				desc.ulVersion = SECBUFFER_VERSION;
-				desc.cBuffers = 4;
-				desc.pBuffers = (IntPtr)message;
+				SecBufferDesc desc = SecBufferDesc.Create(message, 4);
 				status = WinSSL.EncryptMessage(context, 0, &desc, 0);
 			}
 			if (status != 0)
@@ -301,10 +287,7 @@ namespace nsoftware.Sys.Internal.Public
 			control.cbBuffer = sizeof(uint);
 			control.BufferType = SECBUFFER_TOKEN;
 			control.pvBuffer = (IntPtr)(&shutdown);
-			SecBufferDesc desc = new SecBufferDesc();
-			desc.ulVersion = SECBUFFER_VERSION;
-			desc.cBuffers = 1;
-			desc.pBuffers = (IntPtr)(&control);
+			SecBufferDesc desc = SecBufferDesc.Create(&control, 1);
 			int status = WinSSL.ApplyControlToken(context, ref desc);
 			token.cbBuffer = 0;
 			token.BufferType = SECBUFFER_TOKEN;
@@ -327,10 +310,7 @@ namespace nsoftware.Sys.Internal.Public
 			control.cbBuffer = 3 * sizeof(uint);
 			control.BufferType = SECBUFFER_TOKEN;
 			control.pvBuffer = (IntPtr)alert;
-			SecBufferDesc controlDesc = new SecBufferDesc();
-			controlDesc.ulVersion = SECBUFFER_VERSION;
-			controlDesc.cBuffers = 1;
-			controlDesc.pBuffers = (IntPtr)(&control);
+			SecBufferDesc controlDesc = SecBufferDesc.Create(&control, 1);
 			int status = WinSSL.ApplyControlToken(context, ref controlDesc);
 			if (status < 0)
 			{
@@ -338,22 +318,10 @@ namespace nsoftware.Sys.Internal.Public
 			}
 			SecBuffer output = new SecBuffer();
 			output.BufferType = SECBUFFER_TOKEN;
-			SecBufferDesc outputDesc = new SecBufferDesc();
-			outputDesc.ulVersion = SECBUFFER_VERSION;
-			outputDesc.cBuffers = 1;
-			outputDesc.pBuffers = (IntPtr)(&output);
+			SecBufferDesc outputDesc = SecBufferDesc.Create(&output, 1);
 			uint attributes;
 			long expires;
-			if (isServer)
-			{
-				status = SecurityBase.AcceptSecurityContext(credential, context, IntPtr.Zero, ToAcceptFlags(requestFlags), SECURITY_NATIVE_DREP,
-					context, (IntPtr)(&outputDesc), out attributes, out expires);
-			}
-			else
-			{
-				status = SecurityBase.InitializeSecurityContext(credential, context, null, requestFlags, 0, 0,
-					IntPtr.Zero, 0, context, (IntPtr)(&outputDesc), out attributes, out expires);
-			}
+			status = HandshakeCall(credential, context, isServer, requestFlags, IntPtr.Zero, context, (IntPtr)(&outputDesc), out attributes, out expires);
 			token = output;
 			return status;
 		}

@@ -35,6 +35,18 @@ namespace nsoftware.Sys.Internal.Public
 		public uint ulVersion;
 		public uint cBuffers;
 		public IntPtr pBuffers;
+
+		/// <summary>
+		/// The list of the <paramref name="count"/> buffers at <paramref name="buffers"/> (SECBUFFER_VERSION).
+		/// </summary>
+		internal static unsafe SecBufferDesc Create(SecBuffer* buffers, uint count)
+		{
+			SecBufferDesc desc = new SecBufferDesc();
+			desc.ulVersion = 0;
+			desc.cBuffers = count;
+			desc.pBuffers = (IntPtr)buffers;
+			return desc;
+		}
 	}
 
 	/// <summary>

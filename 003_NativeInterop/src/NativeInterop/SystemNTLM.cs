@@ -40,7 +40,6 @@ namespace nsoftware.Sys.Internal.Public
 			public IntPtr Bindings;
 		}
 
-		private const uint SECBUFFER_VERSION = 0;
 		private const uint SECBUFFER_DATA = 1;
 		private const uint SECBUFFER_TOKEN = 2;
 		private const uint SECBUFFER_CHANNEL_BINDINGS = 14;
@@ -101,10 +100,7 @@ namespace nsoftware.Sys.Internal.Public
 			}
 			SecBuffer output = new SecBuffer();
 			output.BufferType = SECBUFFER_TOKEN;
-			SecBufferDesc outputDesc = new SecBufferDesc();
-			outputDesc.ulVersion = SECBUFFER_VERSION;
-			outputDesc.cBuffers = 1;
-			outputDesc.pBuffers = (IntPtr)(&output);
+			SecBufferDesc outputDesc = SecBufferDesc.Create(&output, 1);
 			SecHandle newContext = context ?? new SecHandle();
 			uint request = (uint)flags | REQ_ALLOCATE_MEMORY;
 			uint attributes;
@@ -121,10 +117,7 @@ namespace nsoftware.Sys.Internal.Public
 						inputBuffers[inputCount].pvBuffer = (IntPtr)token;
 						inputCount++;
 					}
-					SecBufferDesc inputDesc = new SecBufferDesc();
-					inputDesc.ulVersion = SECBUFFER_VERSION;
-					inputDesc.cBuffers = inputCount;
-					inputDesc.pBuffers = (IntPtr)inputBuffers;
+					SecBufferDesc inputDesc = SecBufferDesc.Create(inputBuffers, inputCount);
 					IntPtr inputPointer = inputCount > 0 ? (IntPtr)(&inputDesc) : IntPtr.Zero;
 					if (isServer)
 					{
@@ -153,12 +146,7 @@ namespace nsoftware.Sys.Internal.Public
 						throw new NSSystemException("Cannot complete the authentication token: " + NSSystem.FormatMessage(status));
 					}
 				}
-				byte[] result = new byte[output.pvBuffer == IntPtr.Zero ? 0 : output.cbBuffer];
-				if (result.Length > 0)
-				{
-					Marshal.Copy(output.pvBuffer, result, 0, result.Length);
-				}
-				return result;
+				return SSLSockFilter.GetBuffer(output);
 			}
 			finally
 			{
@@ -241,10 +229,7 @@ namespace nsoftware.Sys.Internal.Public
 				buffers[1].cbBuffer = message.Length;
 				buffers[1].BufferType = SECBUFFER_DATA;
 				buffers[1].pvBuffer = (IntPtr)messagePointer;
-				SecBufferDesc desc = new SecBufferDesc();
-				desc.ulVersion = SECBUFFER_VERSION;
-				desc.cBuffers = 2;
-				desc.pBuffers = (IntPtr)buffers;
+				SecBufferDesc desc = SecBufferDesc.Create(buffers, 2);
 				status = WinSSL.EncryptMessage(context, encrypt ? 0 : SECQOP_WRAP_NO_ENCRYPT, &desc, 0);
 			}
 			if (status != 0)
@@ -281,10 +266,7 @@ namespace nsoftware.Sys.Internal.Public
 				buffers[1].cbBuffer = length - signatureLength;
 				buffers[1].BufferType = SECBUFFER_DATA;
 				buffers[1].pvBuffer = (IntPtr)(messagePointer + signatureLength);
-				SecBufferDesc desc = new SecBufferDesc();
-				desc.ulVersion = SECBUFFER_VERSION;
-				desc.cBuffers = 2;
-				desc.pBuffers = (IntPtr)buffers;
+				SecBufferDesc desc = SecBufferDesc.Create(buffers, 2);
 				status = WinSSL.DecryptMessage(context, &desc, 0, &quality);
 				result = new byte[status == 0 && buffers[1].pvBuffer != IntPtr.Zero ? buffers[1].cbBuffer : 0];
 				if (result.Length > 0)
@@ -310,18 +292,8 @@ namespace nsoftware.Sys.Internal.Public
 				return "";
 			}
 			IntPtr name = IntPtr.Zero;
-			if (SecurityBase.QueryContextAttributes(context, SECPKG_ATTR_NAMES, (IntPtr)(&name)) != 0 || name == IntPtr.Zero)
-			{
-				return "";
-			}
-			try
-			{
-				return Marshal.PtrToStringUni(name);
-			}
-			finally
-			{
-				SecurityBase.FreeContextBuffer(name);
-			}
+			int status = SecurityBase.QueryContextAttributes(context, SECPKG_ATTR_NAMES, (IntPtr)(&name));
+			return TakeName(status, name);
 		}
 
 		/// <summary>
@@ -334,7 +306,16 @@ namespace nsoftware.Sys.Internal.Public
 				return "";
 			}
 			IntPtr name = IntPtr.Zero;
-			if (SecurityBase.QueryCredentialsAttributes(credentials, SECPKG_CRED_ATTR_NAMES, (IntPtr)(&name)) != 0 || name == IntPtr.Zero)
+			int status = SecurityBase.QueryCredentialsAttributes(credentials, SECPKG_CRED_ATTR_NAMES, (IntPtr)(&name));
+			return TakeName(status, name);
+		}
+
+		/// <summary>
+		/// The name a names query returned (freed here), or "" when the query failed.
+		/// </summary>
+		private static string TakeName(int status, IntPtr name)
+		{
+			if (status != 0 || name == IntPtr.Zero)
 			{
 				return "";
 			}

@@ -61,60 +61,28 @@ namespace nsoftware.Sys.Internal.Public
 		internal static readonly NCryptExportKeyFunc NCryptExportKey = new NCryptExportKeyFunc(NativeMethods.NCryptExportKey);
 
 		// SSPI: security.dll on Windows NT, schannel.dll on Windows 9x, secur32.dll on Windows CE.
-		internal static readonly DeleteSecurityContextFunc DeleteSecurityContext = SelectDeleteSecurityContext();
-		internal static readonly EncryptMessageFunc EncryptMessage = SelectEncryptMessage();
-		internal static readonly DecryptMessageFunc DecryptMessage = SelectDecryptMessage();
-		internal static readonly ApplyControlTokenFunc ApplyControlToken = SelectApplyControlToken();
+		internal static readonly DeleteSecurityContextFunc DeleteSecurityContext = ForPlatform<DeleteSecurityContextFunc>(
+			NativeMethods.DeleteSecurityContext, NativeMethods.DeleteSecurityContextSchannel, NativeMethods.DeleteSecurityContextSecur32);
+		internal static readonly unsafe EncryptMessageFunc EncryptMessage = ForPlatform<EncryptMessageFunc>(
+			NativeMethods.EncryptMessage, NativeMethods.SealMessageSchannel, NativeMethods.SealMessageSecur32);
+		internal static readonly unsafe DecryptMessageFunc DecryptMessage = ForPlatform<DecryptMessageFunc>(
+			NativeMethods.DecryptMessage, NativeMethods.UnsealMessageSchannel, NativeMethods.UnsealMessageSecur32);
+		internal static readonly ApplyControlTokenFunc ApplyControlToken = ForPlatform<ApplyControlTokenFunc>(
+			NativeMethods.ApplyControlToken, NativeMethods.ApplyControlTokenSchannel, NativeMethods.ApplyControlTokenSecur32);
 
-		private static DeleteSecurityContextFunc SelectDeleteSecurityContext()
+		/// <summary>
+		/// The declaration for this platform: Windows NT, Windows 9x or Windows CE.
+		/// </summary>
+		private static T ForPlatform<T>(T windowsNT, T windows9x, T windowsCE)
 		{
 			switch (Environment.OSVersion.Platform)
 			{
 			case PlatformID.Win32Windows:
-				return NativeMethods.DeleteSecurityContextSchannel;
+				return windows9x;
 			case PlatformID.WinCE:
-				return NativeMethods.DeleteSecurityContextSecur32;
+				return windowsCE;
 			default:
-				return NativeMethods.DeleteSecurityContext;
-			}
-		}
-
-		private static unsafe EncryptMessageFunc SelectEncryptMessage()
-		{
-			switch (Environment.OSVersion.Platform)
-			{
-			case PlatformID.Win32Windows:
-				return NativeMethods.SealMessageSchannel;
-			case PlatformID.WinCE:
-				return NativeMethods.SealMessageSecur32;
-			default:
-				return NativeMethods.EncryptMessage;
-			}
-		}
-
-		private static unsafe DecryptMessageFunc SelectDecryptMessage()
-		{
-			switch (Environment.OSVersion.Platform)
-			{
-			case PlatformID.Win32Windows:
-				return NativeMethods.UnsealMessageSchannel;
-			case PlatformID.WinCE:
-				return NativeMethods.UnsealMessageSecur32;
-			default:
-				return NativeMethods.DecryptMessage;
-			}
-		}
-
-		private static ApplyControlTokenFunc SelectApplyControlToken()
-		{
-			switch (Environment.OSVersion.Platform)
-			{
-			case PlatformID.Win32Windows:
-				return NativeMethods.ApplyControlTokenSchannel;
-			case PlatformID.WinCE:
-				return NativeMethods.ApplyControlTokenSecur32;
-			default:
-				return NativeMethods.ApplyControlToken;
+				return windowsNT;
 			}
 		}
 

@@ -64,25 +64,8 @@ namespace Asn1Codec
 			}
 		}
 
-		public AesCore()
+		public AesCore() : base(new KeySizes(128, 256, 64), new KeySizes(128, 128, 0), 256, 128)
 		{
-			LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 256, 64) };
-			LegalBlockSizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
-			BlockSizeValue = 128;
-			FeedbackSizeValue = 128;
-			KeySizeValue = 256;
-			ModeValue = CipherMode.CBC;
-			PaddingValue = PaddingMode.None;
-		}
-
-		public override void GenerateKey()
-		{
-			SetKey(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
-		}
-
-		public override void GenerateIV()
-		{
-			SetIV(CryptoUtil.GenerateRandomBytes(BlockSizeValue / 8));
 		}
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
@@ -134,19 +117,6 @@ namespace Asn1Codec
 			return Td0[Sbox[value >> 24]] ^ Td1[Sbox[(value >> 16) & 0xFF]] ^ Td2[Sbox[(value >> 8) & 0xFF]] ^ Td3[Sbox[value & 0xFF]];
 		}
 
-		internal static uint ReadWord(byte[] data, int offset)
-		{
-			return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-		}
-
-		internal static void WriteWord(uint value, byte[] data, int offset)
-		{
-			data[offset] = (byte)(value >> 24);
-			data[offset + 1] = (byte)(value >> 16);
-			data[offset + 2] = (byte)(value >> 8);
-			data[offset + 3] = (byte)value;
-		}
-
 		/// <summary>
 		/// Rijndael key expansion for a block of <paramref name="blockWords" /> 32-bit words: fills the encryption
 		/// schedule and the decryption schedule (equivalent inverse cipher) and returns the number of rounds.
@@ -162,7 +132,7 @@ namespace Asn1Codec
 			int total = blockWords * (rounds + 1);
 			for (int i = 0; i < keyWords; i++)
 			{
-				encryptKeys[i] = ReadWord(key, offset + 4 * i);
+				encryptKeys[i] = ReadBigEndian(key, offset + 4 * i);
 			}
 			uint roundConstant = 1;
 			for (int i = keyWords; i < total; i++)
@@ -206,10 +176,10 @@ namespace Asn1Codec
 		/// </summary>
 		internal static void EncryptBlock(byte[] block, uint[] keys, int rounds)
 		{
-			uint s0 = ReadWord(block, 0) ^ keys[0];
-			uint s1 = ReadWord(block, 4) ^ keys[1];
-			uint s2 = ReadWord(block, 8) ^ keys[2];
-			uint s3 = ReadWord(block, 12) ^ keys[3];
+			uint s0 = ReadBigEndian(block, 0) ^ keys[0];
+			uint s1 = ReadBigEndian(block, 4) ^ keys[1];
+			uint s2 = ReadBigEndian(block, 8) ^ keys[2];
+			uint s3 = ReadBigEndian(block, 12) ^ keys[3];
 			int k = 4;
 			for (int round = 1; round < rounds; round++)
 			{
@@ -223,10 +193,10 @@ namespace Asn1Codec
 				s3 = t3;
 				k += 4;
 			}
-			WriteWord(LastRound(s0, s1, s2, s3, Sbox) ^ keys[k], block, 0);
-			WriteWord(LastRound(s1, s2, s3, s0, Sbox) ^ keys[k + 1], block, 4);
-			WriteWord(LastRound(s2, s3, s0, s1, Sbox) ^ keys[k + 2], block, 8);
-			WriteWord(LastRound(s3, s0, s1, s2, Sbox) ^ keys[k + 3], block, 12);
+			WriteBigEndian(LastRound(s0, s1, s2, s3, Sbox) ^ keys[k], block, 0);
+			WriteBigEndian(LastRound(s1, s2, s3, s0, Sbox) ^ keys[k + 1], block, 4);
+			WriteBigEndian(LastRound(s2, s3, s0, s1, Sbox) ^ keys[k + 2], block, 8);
+			WriteBigEndian(LastRound(s3, s0, s1, s2, Sbox) ^ keys[k + 3], block, 12);
 		}
 
 		/// <summary>
@@ -234,10 +204,10 @@ namespace Asn1Codec
 		/// </summary>
 		internal static void DecryptBlock(byte[] block, uint[] keys, int rounds)
 		{
-			uint s0 = ReadWord(block, 0) ^ keys[0];
-			uint s1 = ReadWord(block, 4) ^ keys[1];
-			uint s2 = ReadWord(block, 8) ^ keys[2];
-			uint s3 = ReadWord(block, 12) ^ keys[3];
+			uint s0 = ReadBigEndian(block, 0) ^ keys[0];
+			uint s1 = ReadBigEndian(block, 4) ^ keys[1];
+			uint s2 = ReadBigEndian(block, 8) ^ keys[2];
+			uint s3 = ReadBigEndian(block, 12) ^ keys[3];
 			int k = 4;
 			for (int round = 1; round < rounds; round++)
 			{
@@ -251,10 +221,10 @@ namespace Asn1Codec
 				s3 = t3;
 				k += 4;
 			}
-			WriteWord(LastRound(s0, s3, s2, s1, InvSbox) ^ keys[k], block, 0);
-			WriteWord(LastRound(s1, s0, s3, s2, InvSbox) ^ keys[k + 1], block, 4);
-			WriteWord(LastRound(s2, s1, s0, s3, InvSbox) ^ keys[k + 2], block, 8);
-			WriteWord(LastRound(s3, s2, s1, s0, InvSbox) ^ keys[k + 3], block, 12);
+			WriteBigEndian(LastRound(s0, s3, s2, s1, InvSbox) ^ keys[k], block, 0);
+			WriteBigEndian(LastRound(s1, s0, s3, s2, InvSbox) ^ keys[k + 1], block, 4);
+			WriteBigEndian(LastRound(s2, s1, s0, s3, InvSbox) ^ keys[k + 2], block, 8);
+			WriteBigEndian(LastRound(s3, s2, s1, s0, InvSbox) ^ keys[k + 3], block, 12);
 		}
 
 		/// <summary>

@@ -26,36 +26,8 @@ namespace Asn1Codec
 		internal static void R(byte[] block, uint[] keys, int rounds, int blockSize)
 		{
 			int columns = blockSize / 4;
-			int shift1 = 1;
-			int shift2 = columns == 8 ? 3 : 2;
-			int shift3 = columns == 8 ? 4 : 3;
-			uint[] state = new uint[columns];
-			uint[] next = new uint[columns];
-			for (int j = 0; j < columns; j++)
-			{
-				state[j] = AesCore.ReadWord(block, 4 * j) ^ keys[j];
-			}
-			int k = columns;
-			for (int round = 1; round < rounds; round++)
-			{
-				for (int j = 0; j < columns; j++)
-				{
-					next[j] = AesCore.Te0[state[j] >> 24]
-						^ AesCore.Te1[(state[(j + shift1) % columns] >> 16) & 0xFF]
-						^ AesCore.Te2[(state[(j + shift2) % columns] >> 8) & 0xFF]
-						^ AesCore.Te3[state[(j + shift3) % columns] & 0xFF]
-						^ keys[k + j];
-				}
-				uint[] swap = state;
-				state = next;
-				next = swap;
-				k += columns;
-			}
-			for (int j = 0; j < columns; j++)
-			{
-				uint word = AesCore.LastRound(state[j], state[(j + shift1) % columns], state[(j + shift2) % columns], state[(j + shift3) % columns], AesCore.Sbox);
-				AesCore.WriteWord(word ^ keys[k + j], block, 4 * j);
-			}
+			Crypt(block, keys, rounds, columns, 1, columns == 8 ? 3 : 2, columns == 8 ? 4 : 3,
+				AesCore.Te0, AesCore.Te1, AesCore.Te2, AesCore.Te3, AesCore.Sbox);
 		}
 
 		/// <summary>
@@ -64,24 +36,32 @@ namespace Asn1Codec
 		internal static void V(byte[] block, uint[] keys, int rounds, int blockSize)
 		{
 			int columns = blockSize / 4;
-			int shift1 = columns - 1;
-			int shift2 = columns - (columns == 8 ? 3 : 2);
-			int shift3 = columns - (columns == 8 ? 4 : 3);
+			Crypt(block, keys, rounds, columns, columns - 1, columns - (columns == 8 ? 3 : 2), columns - (columns == 8 ? 4 : 3),
+				AesCore.Td0, AesCore.Td1, AesCore.Td2, AesCore.Td3, AesCore.InvSbox);
+		}
+
+		/// <summary>
+		/// The rounds of either direction: the tables, the S-box of the last round and the column offsets of the
+		/// (inverse) ShiftRows are what differ.
+		/// </summary>
+		private static void Crypt(byte[] block, uint[] keys, int rounds, int columns, int shift1, int shift2, int shift3,
+			uint[] t0, uint[] t1, uint[] t2, uint[] t3, byte[] box)
+		{
 			uint[] state = new uint[columns];
 			uint[] next = new uint[columns];
 			for (int j = 0; j < columns; j++)
 			{
-				state[j] = AesCore.ReadWord(block, 4 * j) ^ keys[j];
+				state[j] = ReadBigEndian(block, 4 * j) ^ keys[j];
 			}
 			int k = columns;
 			for (int round = 1; round < rounds; round++)
 			{
 				for (int j = 0; j < columns; j++)
 				{
-					next[j] = AesCore.Td0[state[j] >> 24]
-						^ AesCore.Td1[(state[(j + shift1) % columns] >> 16) & 0xFF]
-						^ AesCore.Td2[(state[(j + shift2) % columns] >> 8) & 0xFF]
-						^ AesCore.Td3[state[(j + shift3) % columns] & 0xFF]
+					next[j] = t0[state[j] >> 24]
+						^ t1[(state[(j + shift1) % columns] >> 16) & 0xFF]
+						^ t2[(state[(j + shift2) % columns] >> 8) & 0xFF]
+						^ t3[state[(j + shift3) % columns] & 0xFF]
 						^ keys[k + j];
 				}
 				uint[] swap = state;
@@ -91,8 +71,8 @@ namespace Asn1Codec
 			}
 			for (int j = 0; j < columns; j++)
 			{
-				uint word = AesCore.LastRound(state[j], state[(j + shift1) % columns], state[(j + shift2) % columns], state[(j + shift3) % columns], AesCore.InvSbox);
-				AesCore.WriteWord(word ^ keys[k + j], block, 4 * j);
+				uint word = AesCore.LastRound(state[j], state[(j + shift1) % columns], state[(j + shift2) % columns], state[(j + shift3) % columns], box);
+				WriteBigEndian(word ^ keys[k + j], block, 4 * j);
 			}
 		}
 	}

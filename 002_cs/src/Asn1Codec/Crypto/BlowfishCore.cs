@@ -30,10 +30,10 @@ namespace Asn1Codec
 		/// </summary>
 		internal static void EncryptBlock(byte[] block, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3)
 		{
-			uint[] halves = new uint[] { ReadWord(block, 0), ReadWord(block, 4) };
+			uint[] halves = new uint[] { ReadBigEndian(block, 0), ReadBigEndian(block, 4) };
 			Encipher(halves, 0, p, s0, s1, s2, s3);
-			WriteWord(halves[0], block, 0);
-			WriteWord(halves[1], block, 4);
+			WriteBigEndian(halves[0], block, 0);
+			WriteBigEndian(halves[1], block, 4);
 		}
 
 		/// <summary>
@@ -41,8 +41,8 @@ namespace Asn1Codec
 		/// </summary>
 		internal static void DecryptBlock(byte[] block, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3)
 		{
-			uint left = ReadWord(block, 0);
-			uint right = ReadWord(block, 4);
+			uint left = ReadBigEndian(block, 0);
+			uint right = ReadBigEndian(block, 4);
 			for (int i = 17; i > 1; i--)
 			{
 				left ^= p[i];
@@ -54,8 +54,8 @@ namespace Asn1Codec
 			uint last = left;
 			left = right ^ p[0];
 			right = last ^ p[1];
-			WriteWord(left, block, 0);
-			WriteWord(right, block, 4);
+			WriteBigEndian(left, block, 0);
+			WriteBigEndian(right, block, 4);
 		}
 
 		/// <summary>
@@ -80,7 +80,7 @@ namespace Asn1Codec
 			uint[] data = new uint[8];
 			for (int i = 0; i < 8; i++)
 			{
-				data[i] = ReadWord(BcryptText, 4 * i);
+				data[i] = ReadBigEndian(BcryptText, 4 * i);
 			}
 			for (int i = 0; i < 64; i++)
 			{
@@ -192,19 +192,6 @@ namespace Asn1Codec
 			right = last ^ p[16];
 			data[offset] = left;
 			data[offset + 1] = right;
-		}
-
-		private static uint ReadWord(byte[] data, int offset)
-		{
-			return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-		}
-
-		private static void WriteWord(uint value, byte[] data, int offset)
-		{
-			data[offset] = (byte)(value >> 24);
-			data[offset + 1] = (byte)(value >> 16);
-			data[offset + 2] = (byte)(value >> 8);
-			data[offset + 3] = (byte)value;
 		}
 
 		private static readonly uint[] InitialP = new uint[]

@@ -12,14 +12,8 @@ namespace Asn1Codec
 	{
 		private const int NonceLength = 12;
 
-		public ChaCha20Algorithm()
+		public ChaCha20Algorithm() : base(new KeySizes(256, 256, 0), new KeySizes(512, 512, 0), 256, 512)
 		{
-			LegalKeySizesValue = new KeySizes[] { new KeySizes(256, 256, 0) };
-			LegalBlockSizesValue = new KeySizes[] { new KeySizes(512, 512, 0) };
-			BlockSizeValue = 512;
-			FeedbackSizeValue = 512;
-			KeySizeValue = 256;
-			PaddingValue = PaddingMode.None;
 		}
 
 		public override byte[] IV
@@ -44,11 +38,6 @@ namespace Asn1Codec
 			return IVValue;
 		}
 
-		public override void GenerateKey()
-		{
-			T(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
-		}
-
 		public override void GenerateIV()
 		{
 			SetIV(CryptoUtil.GenerateRandomBytes(NonceLength));
@@ -56,12 +45,13 @@ namespace Asn1Codec
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new Encryptor(rgbKey, rgbIV, ModeValue, PaddingValue);
+			return CreateBlockEncryptor(rgbIV, new KeyStream(rgbKey, rgbIV).Apply, true);
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new Decryptor(rgbKey, rgbIV, ModeValue, PaddingValue);
+			KeyStream keyStream = new KeyStream(rgbKey, rgbIV);
+			return CreateBlockDecryptor(rgbIV, keyStream.Apply, keyStream.Apply, true);
 		}
 
 		/// <summary>
@@ -157,9 +147,12 @@ namespace Asn1Codec
 				SetupState(state, key, nonce, 0);
 			}
 
-			internal void Apply(byte[] data, int offset, int count)
+			/// <summary>
+			/// XORs the data in place with the next bytes of the key stream.
+			/// </summary>
+			internal void Apply(byte[] data)
 			{
-				for (int i = 0; i < count; i++)
+				for (int i = 0; i < data.Length; i++)
 				{
 					if (position == 64)
 					{
@@ -167,44 +160,8 @@ namespace Asn1Codec
 						state[12]++;
 						position = 0;
 					}
-					data[offset + i] ^= block[position++];
+					data[i] ^= block[position++];
 				}
-			}
-		}
-
-		private sealed class Encryptor : CipherModeBase
-		{
-			private readonly KeyStream keyStream;
-
-			internal Encryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding) : base(iv, 64, 64, mode, padding, 64)
-			{
-				keyStream = new KeyStream(key, iv);
-				IsInitialized = true;
-				IsKeySet = true;
-				DirectMode = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				keyStream.Apply(WorkBlock, 0, WorkBlock.Length);
-			}
-		}
-
-		private sealed class Decryptor : DecryptModeBase
-		{
-			private readonly KeyStream keyStream;
-
-			internal Decryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding) : base(iv, 64, 64, mode, padding, 64)
-			{
-				keyStream = new KeyStream(key, iv);
-				IsInitialized = true;
-				IsKeySet = true;
-				DirectMode = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				keyStream.Apply(WorkBlock, 0, WorkBlock.Length);
 			}
 		}
 	}

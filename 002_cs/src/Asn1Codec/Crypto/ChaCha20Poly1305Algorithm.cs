@@ -5,9 +5,7 @@ namespace Asn1Codec
 {
 	/// <summary>
 	/// The ChaCha20-Poly1305 authenticated cipher of RFC 8439 section 2.8 (256-bit key, 96-bit nonce, 128-bit tag),
-	/// as TLS_CHACHA20_POLY1305_SHA256 uses it. Its transforms take a fresh nonce and associated data for every
-	/// record (<see cref="CipherModeBase.ProcessFinalBlock" />, <see cref="DecryptModeBase.FinishDecryption" />);
-	/// the encryptor hands out the tag through GetDigest and the decryptor checks it in TransformFinalBlock.
+	/// as TLS_CHACHA20_POLY1305_SHA256 uses it, with the transforms of <see cref="AeadMessage" />.
 	/// </summary>
 	internal sealed class ChaCha20Poly1305Algorithm : AeadCipher
 	{
@@ -28,17 +26,12 @@ namespace Asn1Codec
 
 		public override IDigestTransform CreateEncryptorInternal(byte[] key, byte[] iv, byte[] associatedData)
 		{
-			return new Encryptor(key, iv, associatedData, FeedbackSizeValue);
+			return new AeadMessage.Encryptor(new MessageState(key), iv, associatedData, 0, 64, FeedbackSizeValue);
 		}
 
 		public override IDigestTransform CreateDecryptorInternal(byte[] key, byte[] iv, byte[] associatedData, byte[] tag)
 		{
-			return new Decryptor(key, iv, associatedData, tag, FeedbackSizeValue);
-		}
-
-		public override void GenerateKey()
-		{
-			SetKey(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
+			return new AeadMessage.Decryptor(new MessageState(key), iv, associatedData, tag, 0, 64, FeedbackSizeValue);
 		}
 
 		public override void GenerateIV()
@@ -55,7 +48,7 @@ namespace Asn1Codec
 		/// The state of one message: key stream from block 1 on, and the Poly1305 MAC over
 		/// AAD || pad16 || ciphertext || pad16 || len(AAD) || len(ciphertext).
 		/// </summary>
-		private sealed class MessageState
+		private sealed class MessageState : AeadMessage
 		{
 			private readonly byte[] key;
 			private readonly uint[] state = new uint[16];
@@ -76,7 +69,34 @@ namespace Asn1Codec
 				this.key = (byte[])key.Clone();
 			}
 
-			internal void Start(byte[] nonce, byte[] associatedData)
+			internal override int TagBytes
+			{
+				get
+				{
+					return TagLength;
+				}
+			}
+
+			/// <summary>
+			/// Only a 96-bit nonce starts a message.
+			/// </summary>
+			internal override bool CanStart(byte[] nonce)
+			{
+				return nonce != null && nonce.Length == NonceLength;
+			}
+
+			/// <summary>
+			/// Only a 128-bit expected tag is checked.
+			/// </summary>
+			internal override bool AcceptsTagLength(int length)
+			{
+				return length == TagLength;
+			}
+
+			/// <summary>
+			/// Starts a message; the tag length is always 128 bits.
+			/// </summary>
+			internal override void Start(byte[] nonce, byte[] associatedData, int tagBits)
 			{
 				ChaCha20Algorithm.SetupState(state, key, nonce, 0);
 				ChaCha20Algorithm.ComputeBlock(state, work, block);
@@ -97,7 +117,7 @@ namespace Asn1Codec
 				active = true;
 			}
 
-			internal void Process(byte[] input, int inputOffset, int count, byte[] output, int outputOffset, bool encrypt)
+			internal override void Process(byte[] input, int inputOffset, int count, byte[] output, int outputOffset, bool encrypt)
 			{
 				if (!active)
 				{
@@ -124,7 +144,7 @@ namespace Asn1Codec
 				dataLength += count;
 			}
 
-			internal byte[] Finish()
+			internal override byte[] Finish()
 			{
 				if (!active)
 				{
@@ -140,135 +160,6 @@ namespace Asn1Codec
 				}
 				mac.Update(lengths, 0, 16);
 				return mac.Final();
-			}
-		}
-
-		private sealed class Encryptor : CipherModeBase, IDigestTransform, ICryptoTransform, IDisposable
-		{
-			private readonly MessageState message;
-			private byte[] tag = new byte[0];
-
-			internal Encryptor(byte[] key, byte[] nonce, byte[] associatedData, int feedbackSize) : base(nonce, 64, 64, CipherMode.CBC, PaddingMode.None, feedbackSize)
-			{
-				IsInitialized = true;
-				IsKeySet = true;
-				DirectMode = true;
-				message = new MessageState(key);
-				if (nonce != null && nonce.Length == NonceLength)
-				{
-					message.Start(nonce, associatedData);
-				}
-			}
-
-			/// <summary>
-			/// Starts the next message with its nonce and associated data; the tag length is always 128 bits.
-			/// </summary>
-			public override void ProcessFinalBlock(byte[] nonce, byte[] associatedData, int tagLength)
-			{
-				tag = new byte[0];
-				message.Start(nonce, associatedData);
-			}
-
-			protected override void ProcessBlock()
-			{
-				// The data is processed in TransformEcb and TransformFinalBlock.
-			}
-
-			protected override void TransformEcb(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
-			{
-				message.Process(input, inputOffset, count, output, outputOffset, true);
-			}
-
-			public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
-			{
-				byte[] result = new byte[inputCount];
-				message.Process(inputBuffer, inputOffset, inputCount, result, 0, true);
-				tag = message.Finish();
-				return result;
-			}
-
-			public byte[] GetDigest()
-			{
-				return tag;
-			}
-
-			public void SetKey(byte[] value)
-			{
-				tag = value;
-			}
-		}
-
-		private sealed class Decryptor : DecryptModeBase, IDigestTransform, ICryptoTransform, IDisposable
-		{
-			private readonly MessageState message;
-			private byte[] tag;
-
-			internal Decryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag, int feedbackSize) : base(nonce, 64, 64, CipherMode.CBC, PaddingMode.None, feedbackSize)
-			{
-				IsInitialized = true;
-				IsKeySet = true;
-				DirectMode = true;
-				this.tag = tag;
-				message = new MessageState(key);
-				if (nonce != null && nonce.Length == NonceLength)
-				{
-					message.Start(nonce, associatedData);
-				}
-			}
-
-			/// <summary>
-			/// Starts the next message with its nonce, associated data and the tag that must match; the tag length
-			/// is always 128 bits.
-			/// </summary>
-			public override void FinishDecryption(byte[] nonce, byte[] associatedData, byte[] expectedTag, int tagLength)
-			{
-				tag = expectedTag;
-				message.Start(nonce, associatedData);
-			}
-
-			protected override void ProcessBlock()
-			{
-				// The data is processed in TransformEcb and TransformFinalBlock.
-			}
-
-			protected override void TransformEcb(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
-			{
-				message.Process(input, inputOffset, count, output, outputOffset, false);
-			}
-
-			/// <summary>
-			/// Decrypts the rest of the message and checks the tag; a wrong tag throws.
-			/// </summary>
-			public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
-			{
-				byte[] result = new byte[inputCount];
-				message.Process(inputBuffer, inputOffset, inputCount, result, 0, false);
-				byte[] computed = message.Finish();
-				bool complete = tag != null && tag.Length == TagLength;
-				int difference = complete ? 0 : 1;
-				if (complete)
-				{
-					for (int i = 0; i < TagLength; i++)
-					{
-						difference |= computed[i] ^ tag[i];
-					}
-				}
-				if (difference != 0)
-				{
-					Array.Clear(result, 0, result.Length);
-					throw new CryptographicException("Failed to decrypt: invalid cipher/tag.");
-				}
-				return result;
-			}
-
-			public byte[] GetDigest()
-			{
-				return tag;
-			}
-
-			public void SetKey(byte[] value)
-			{
-				tag = value;
 			}
 		}
 

@@ -16,12 +16,16 @@ namespace Asn1Codec
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new DesEncryptor(rgbKey, rgbIV, ModeValue, PaddingValue, FeedbackSizeValue);
+			uint[] schedule = new uint[32];
+			ExpandKey(rgbKey, 0, schedule);
+			return CreateBlockEncryptor(rgbIV, block => CryptBlock(block, schedule, true));
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new DesDecryptor(rgbKey, rgbIV, ModeValue, PaddingValue, FeedbackSizeValue);
+			uint[] schedule = new uint[32];
+			ExpandKey(rgbKey, 0, schedule);
+			return CreateBlockDecryptor(rgbIV, block => CryptBlock(block, schedule, true), block => CryptBlock(block, schedule, false));
 		}
 
 		/// <summary>
@@ -168,49 +172,6 @@ namespace Asn1Codec
 				block[j++] = (byte)(words[i] >> 8);
 				block[j++] = (byte)(words[i] >> 16);
 				block[j++] = (byte)(words[i] >> 24);
-			}
-		}
-
-		/// <summary>
-		/// DES encryption in the chosen mode.
-		/// </summary>
-		private sealed class DesEncryptor : CipherModeBase
-		{
-			private readonly uint[] schedule = new uint[32];
-
-			internal DesEncryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize)
-				: base(iv, 8, 8, mode, padding, feedbackSize)
-			{
-				ExpandKey(key, 0, schedule);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				CryptBlock(WorkBlock, schedule, true);
-			}
-		}
-
-		/// <summary>
-		/// DES decryption in the chosen mode; the stream modes run the cipher forwards.
-		/// </summary>
-		private sealed class DesDecryptor : DecryptModeBase
-		{
-			private readonly uint[] schedule = new uint[32];
-
-			internal DesDecryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize)
-				: base(iv, 8, 8, mode, padding, feedbackSize)
-			{
-				ExpandKey(key, 0, schedule);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				bool forward = ModeValue == CipherMode.CFB || ModeValue == CipherMode.OFB || ModeValue == CipherModeBase.CounterMode;
-				CryptBlock(WorkBlock, schedule, forward);
 			}
 		}
 

@@ -4,7 +4,7 @@ namespace Asn1Codec
 {
 	/// <summary>
 	/// Base of the DES family (single DES and Triple-DES): 64-bit blocks, CBC and no padding by default,
-	/// random key and IV generation, and the key checks of FIPS 46-3 (odd parity, weak and semi-weak keys).
+	/// and the key checks of FIPS 46-3 (odd parity, weak and semi-weak keys).
 	/// </summary>
 	internal abstract class DesKeyCheck : CipherBase
 	{
@@ -34,25 +34,8 @@ namespace Asn1Codec
 			new byte[] { 0xFE, 0xE0, 0xFE, 0xE0, 0xFE, 0xF1, 0xFE, 0xF1 }
 		};
 
-		protected DesKeyCheck()
+		protected DesKeyCheck() : base(new KeySizes(64, 64, 0), new KeySizes(64, 64, 0), 64, 64)
 		{
-			LegalKeySizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
-			LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
-			KeySizeValue = 64;
-			BlockSizeValue = 64;
-			FeedbackSizeValue = 64;
-			ModeValue = CipherMode.CBC;
-			PaddingValue = PaddingMode.None;
-		}
-
-		public override void GenerateKey()
-		{
-			SetKey(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
-		}
-
-		public override void GenerateIV()
-		{
-			SetIV(CryptoUtil.GenerateRandomBytes(BlockSizeValue / 8));
 		}
 
 		/// <summary>

@@ -294,7 +294,7 @@ namespace Asn1Codec
 				throw new CryptographicException("The ECDSA private key is missing.");
 			Domain domain = Domain.For(current.AlgorithmId);
 			BigNumber privateScalar = new BigNumber(1, current.SecretKey);
-			BigNumber digest = domain.Truncate(hash);
+			BigNumber digest = TruncateHash(hash, domain.N);
 			BigNumber r, s;
 			while (true)
 			{
@@ -308,14 +308,7 @@ namespace Asn1Codec
 				if (s.s() != 0)
 					break;
 			}
-			if (signatureFormat == 1)
-				return EncodeDer(r, s);
-			byte[] result = new byte[2 * domain.OrderBytes];
-			byte[] rBytes = CurveKeyPair.NormalizeLength(r.F(), domain.OrderBytes);
-			byte[] sBytes = CurveKeyPair.NormalizeLength(s.F(), domain.OrderBytes);
-			Array.Copy(rBytes, 0, result, 0, domain.OrderBytes);
-			Array.Copy(sBytes, 0, result, domain.OrderBytes, domain.OrderBytes);
-			return result;
+			return EncodeSignature(r, s, signatureFormat, domain.OrderBytes);
 		}
 
 		private static bool VerifyHash(CurveKeyPair current, byte[] hash, byte[] signature)
@@ -334,7 +327,7 @@ namespace Asn1Codec
 			if (r.s() <= 0 || s.s() <= 0 || r.eG(domain.N) >= 0 || s.eG(domain.N) >= 0)
 				return false;
 			BigNumber w = s.H(domain.N);
-			BigNumber u1 = domain.Truncate(hash).m(w).p(domain.N);
+			BigNumber u1 = TruncateHash(hash, domain.N).m(w).p(domain.N);
 			BigNumber u2 = r.m(w).p(domain.N);
 			BinaryPolynomial x1, y1, x2, y2;
 			domain.Multiply(domain.Gx, domain.Gy, u1, out x1, out y1);
@@ -344,6 +337,34 @@ namespace Asn1Codec
 			if (sumX.T == 0)
 				return false;
 			return new BigNumber(1, BinaryFieldOps.ToBytes(sumX)).p(domain.N).Equals(r);
+		}
+
+		/// <summary>
+		/// The leftmost bits of a hash, as many as the (sub)group order of DSA or ECDSA has.
+		/// </summary>
+		internal static BigNumber TruncateHash(byte[] hash, BigNumber order)
+		{
+			int bits = order.X();
+			if (hash.Length * 8 <= bits)
+				return new BigNumber(1, hash);
+			int count = (bits + 7) / 8;
+			BigNumber e = new BigNumber(1, Slice(hash, 0, count));
+			int extra = count * 8 - bits;
+			return extra == 0 ? e : e.Divide(BigNumber.d(1L << extra));
+		}
+
+		/// <summary>
+		/// A DSA or ECDSA signature (r, s): DER SEQUENCE { INTEGER r, INTEGER s } for format 1, else r || s, each of
+		/// <paramref name="length"/> bytes.
+		/// </summary>
+		internal static byte[] EncodeSignature(BigNumber r, BigNumber s, int format, int length)
+		{
+			if (format == 1)
+				return EncodeDer(r, s);
+			byte[] result = new byte[2 * length];
+			Array.Copy(CurveKeyPair.NormalizeLength(r.F(), length), 0, result, 0, length);
+			Array.Copy(CurveKeyPair.NormalizeLength(s.F(), length), 0, result, length, length);
+			return result;
 		}
 
 		private static byte[] EncodeDer(BigNumber r, BigNumber s)
@@ -387,7 +408,10 @@ namespace Asn1Codec
 			return result;
 		}
 
-		private static bool DecodeSignature(byte[] signature, out BigNumber r, out BigNumber s)
+		/// <summary>
+		/// Reads a DSA or ECDSA signature: DER SEQUENCE { INTEGER r, INTEGER s }, or else r || s split in two halves.
+		/// </summary>
+		internal static bool DecodeSignature(byte[] signature, out BigNumber r, out BigNumber s)
 		{
 			r = s = null;
 			if (signature == null || signature.Length < 2)
@@ -600,18 +624,6 @@ namespace Asn1Codec
 					if (candidate.s() > 0)
 						return candidate;
 				}
-			}
-
-			/// <summary>The leftmost bits of a hash, as many as the order has (ECDSA's e).</summary>
-			public BigNumber Truncate(byte[] hash)
-			{
-				int bits = N.X();
-				if (hash.Length * 8 <= bits)
-					return new BigNumber(1, hash);
-				int count = (bits + 7) / 8;
-				BigNumber e = new BigNumber(1, Slice(hash, 0, count));
-				int extra = count * 8 - bits;
-				return extra == 0 ? e : e.Divide(BigNumber.d(1L << extra));
 			}
 		}
 	}

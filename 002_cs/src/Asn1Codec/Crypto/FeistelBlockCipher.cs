@@ -24,34 +24,34 @@ namespace Asn1Codec
 			uint[] k = new uint[32];
 			for (int half = 0; half < 32; half += 16)
 			{
-				SetWord(z, 0, Word(x, 0) ^ S5[x[0xD]] ^ S6[x[0xF]] ^ S7[x[0xC]] ^ S8[x[0xE]] ^ S7[x[0x8]]);
-				SetWord(z, 4, Word(x, 8) ^ S5[z[0x0]] ^ S6[z[0x2]] ^ S7[z[0x1]] ^ S8[z[0x3]] ^ S8[x[0xA]]);
-				SetWord(z, 8, Word(x, 12) ^ S5[z[0x7]] ^ S6[z[0x6]] ^ S7[z[0x5]] ^ S8[z[0x4]] ^ S5[x[0x9]]);
-				SetWord(z, 12, Word(x, 4) ^ S5[z[0xA]] ^ S6[z[0x9]] ^ S7[z[0xB]] ^ S8[z[0x8]] ^ S6[x[0xB]]);
+				WriteBigEndian(ReadBigEndian(x, 0) ^ S5[x[0xD]] ^ S6[x[0xF]] ^ S7[x[0xC]] ^ S8[x[0xE]] ^ S7[x[0x8]], z, 0);
+				WriteBigEndian(ReadBigEndian(x, 8) ^ S5[z[0x0]] ^ S6[z[0x2]] ^ S7[z[0x1]] ^ S8[z[0x3]] ^ S8[x[0xA]], z, 4);
+				WriteBigEndian(ReadBigEndian(x, 12) ^ S5[z[0x7]] ^ S6[z[0x6]] ^ S7[z[0x5]] ^ S8[z[0x4]] ^ S5[x[0x9]], z, 8);
+				WriteBigEndian(ReadBigEndian(x, 4) ^ S5[z[0xA]] ^ S6[z[0x9]] ^ S7[z[0xB]] ^ S8[z[0x8]] ^ S6[x[0xB]], z, 12);
 				k[half] = S5[z[0x8]] ^ S6[z[0x9]] ^ S7[z[0x7]] ^ S8[z[0x6]] ^ S5[z[0x2]];
 				k[half + 1] = S5[z[0xA]] ^ S6[z[0xB]] ^ S7[z[0x5]] ^ S8[z[0x4]] ^ S6[z[0x6]];
 				k[half + 2] = S5[z[0xC]] ^ S6[z[0xD]] ^ S7[z[0x3]] ^ S8[z[0x2]] ^ S7[z[0x9]];
 				k[half + 3] = S5[z[0xE]] ^ S6[z[0xF]] ^ S7[z[0x1]] ^ S8[z[0x0]] ^ S8[z[0xC]];
-				SetWord(x, 0, Word(z, 8) ^ S5[z[0x5]] ^ S6[z[0x7]] ^ S7[z[0x4]] ^ S8[z[0x6]] ^ S7[z[0x0]]);
-				SetWord(x, 4, Word(z, 0) ^ S5[x[0x0]] ^ S6[x[0x2]] ^ S7[x[0x1]] ^ S8[x[0x3]] ^ S8[z[0x2]]);
-				SetWord(x, 8, Word(z, 4) ^ S5[x[0x7]] ^ S6[x[0x6]] ^ S7[x[0x5]] ^ S8[x[0x4]] ^ S5[z[0x1]]);
-				SetWord(x, 12, Word(z, 12) ^ S5[x[0xA]] ^ S6[x[0x9]] ^ S7[x[0xB]] ^ S8[x[0x8]] ^ S6[z[0x3]]);
+				WriteBigEndian(ReadBigEndian(z, 8) ^ S5[z[0x5]] ^ S6[z[0x7]] ^ S7[z[0x4]] ^ S8[z[0x6]] ^ S7[z[0x0]], x, 0);
+				WriteBigEndian(ReadBigEndian(z, 0) ^ S5[x[0x0]] ^ S6[x[0x2]] ^ S7[x[0x1]] ^ S8[x[0x3]] ^ S8[z[0x2]], x, 4);
+				WriteBigEndian(ReadBigEndian(z, 4) ^ S5[x[0x7]] ^ S6[x[0x6]] ^ S7[x[0x5]] ^ S8[x[0x4]] ^ S5[z[0x1]], x, 8);
+				WriteBigEndian(ReadBigEndian(z, 12) ^ S5[x[0xA]] ^ S6[x[0x9]] ^ S7[x[0xB]] ^ S8[x[0x8]] ^ S6[z[0x3]], x, 12);
 				k[half + 4] = S5[x[0x3]] ^ S6[x[0x2]] ^ S7[x[0xC]] ^ S8[x[0xD]] ^ S5[x[0x8]];
 				k[half + 5] = S5[x[0x1]] ^ S6[x[0x0]] ^ S7[x[0xE]] ^ S8[x[0xF]] ^ S6[x[0xD]];
 				k[half + 6] = S5[x[0x7]] ^ S6[x[0x6]] ^ S7[x[0x8]] ^ S8[x[0x9]] ^ S7[x[0x3]];
 				k[half + 7] = S5[x[0x5]] ^ S6[x[0x4]] ^ S7[x[0xA]] ^ S8[x[0xB]] ^ S8[x[0x7]];
-				SetWord(z, 0, Word(x, 0) ^ S5[x[0xD]] ^ S6[x[0xF]] ^ S7[x[0xC]] ^ S8[x[0xE]] ^ S7[x[0x8]]);
-				SetWord(z, 4, Word(x, 8) ^ S5[z[0x0]] ^ S6[z[0x2]] ^ S7[z[0x1]] ^ S8[z[0x3]] ^ S8[x[0xA]]);
-				SetWord(z, 8, Word(x, 12) ^ S5[z[0x7]] ^ S6[z[0x6]] ^ S7[z[0x5]] ^ S8[z[0x4]] ^ S5[x[0x9]]);
-				SetWord(z, 12, Word(x, 4) ^ S5[z[0xA]] ^ S6[z[0x9]] ^ S7[z[0xB]] ^ S8[z[0x8]] ^ S6[x[0xB]]);
+				WriteBigEndian(ReadBigEndian(x, 0) ^ S5[x[0xD]] ^ S6[x[0xF]] ^ S7[x[0xC]] ^ S8[x[0xE]] ^ S7[x[0x8]], z, 0);
+				WriteBigEndian(ReadBigEndian(x, 8) ^ S5[z[0x0]] ^ S6[z[0x2]] ^ S7[z[0x1]] ^ S8[z[0x3]] ^ S8[x[0xA]], z, 4);
+				WriteBigEndian(ReadBigEndian(x, 12) ^ S5[z[0x7]] ^ S6[z[0x6]] ^ S7[z[0x5]] ^ S8[z[0x4]] ^ S5[x[0x9]], z, 8);
+				WriteBigEndian(ReadBigEndian(x, 4) ^ S5[z[0xA]] ^ S6[z[0x9]] ^ S7[z[0xB]] ^ S8[z[0x8]] ^ S6[x[0xB]], z, 12);
 				k[half + 8] = S5[z[0x3]] ^ S6[z[0x2]] ^ S7[z[0xC]] ^ S8[z[0xD]] ^ S5[z[0x9]];
 				k[half + 9] = S5[z[0x1]] ^ S6[z[0x0]] ^ S7[z[0xE]] ^ S8[z[0xF]] ^ S6[z[0xC]];
 				k[half + 10] = S5[z[0x7]] ^ S6[z[0x6]] ^ S7[z[0x8]] ^ S8[z[0x9]] ^ S7[z[0x2]];
 				k[half + 11] = S5[z[0x5]] ^ S6[z[0x4]] ^ S7[z[0xA]] ^ S8[z[0xB]] ^ S8[z[0x6]];
-				SetWord(x, 0, Word(z, 8) ^ S5[z[0x5]] ^ S6[z[0x7]] ^ S7[z[0x4]] ^ S8[z[0x6]] ^ S7[z[0x0]]);
-				SetWord(x, 4, Word(z, 0) ^ S5[x[0x0]] ^ S6[x[0x2]] ^ S7[x[0x1]] ^ S8[x[0x3]] ^ S8[z[0x2]]);
-				SetWord(x, 8, Word(z, 4) ^ S5[x[0x7]] ^ S6[x[0x6]] ^ S7[x[0x5]] ^ S8[x[0x4]] ^ S5[z[0x1]]);
-				SetWord(x, 12, Word(z, 12) ^ S5[x[0xA]] ^ S6[x[0x9]] ^ S7[x[0xB]] ^ S8[x[0x8]] ^ S6[z[0x3]]);
+				WriteBigEndian(ReadBigEndian(z, 8) ^ S5[z[0x5]] ^ S6[z[0x7]] ^ S7[z[0x4]] ^ S8[z[0x6]] ^ S7[z[0x0]], x, 0);
+				WriteBigEndian(ReadBigEndian(z, 0) ^ S5[x[0x0]] ^ S6[x[0x2]] ^ S7[x[0x1]] ^ S8[x[0x3]] ^ S8[z[0x2]], x, 4);
+				WriteBigEndian(ReadBigEndian(z, 4) ^ S5[x[0x7]] ^ S6[x[0x6]] ^ S7[x[0x5]] ^ S8[x[0x4]] ^ S5[z[0x1]], x, 8);
+				WriteBigEndian(ReadBigEndian(z, 12) ^ S5[x[0xA]] ^ S6[x[0x9]] ^ S7[x[0xB]] ^ S8[x[0x8]] ^ S6[z[0x3]], x, 12);
 				k[half + 12] = S5[x[0x8]] ^ S6[x[0x9]] ^ S7[x[0x7]] ^ S8[x[0x6]] ^ S5[x[0x3]];
 				k[half + 13] = S5[x[0xA]] ^ S6[x[0xB]] ^ S7[x[0x5]] ^ S8[x[0x4]] ^ S6[x[0x7]];
 				k[half + 14] = S5[x[0xC]] ^ S6[x[0xD]] ^ S7[x[0x3]] ^ S8[x[0x2]] ^ S7[x[0x8]];
@@ -73,16 +73,16 @@ namespace Asn1Codec
 		/// </summary>
 		internal static void EncryptBlock(byte[] block, uint[] maskingKeys, byte[] rotationKeys, int rounds)
 		{
-			uint left = Word(block, 0);
-			uint right = Word(block, 4);
+			uint left = ReadBigEndian(block, 0);
+			uint right = ReadBigEndian(block, 4);
 			for (int i = 0; i < rounds; i++)
 			{
 				uint next = left ^ Round(i, right, maskingKeys[i], rotationKeys[i]);
 				left = right;
 				right = next;
 			}
-			SetWord(block, 0, right);
-			SetWord(block, 4, left);
+			WriteBigEndian(right, block, 0);
+			WriteBigEndian(left, block, 4);
 		}
 
 		/// <summary>
@@ -90,16 +90,16 @@ namespace Asn1Codec
 		/// </summary>
 		internal static void DecryptBlock(byte[] block, uint[] maskingKeys, byte[] rotationKeys, int rounds)
 		{
-			uint left = Word(block, 0);
-			uint right = Word(block, 4);
+			uint left = ReadBigEndian(block, 0);
+			uint right = ReadBigEndian(block, 4);
 			for (int i = rounds - 1; i >= 0; i--)
 			{
 				uint next = left ^ Round(i, right, maskingKeys[i], rotationKeys[i]);
 				left = right;
 				right = next;
 			}
-			SetWord(block, 0, right);
-			SetWord(block, 4, left);
+			WriteBigEndian(right, block, 0);
+			WriteBigEndian(left, block, 4);
 		}
 
 		/// <summary>
@@ -125,19 +125,6 @@ namespace Asn1Codec
 		private static uint Rotate(uint value, int bits)
 		{
 			return bits == 0 ? value : (value << bits) | (value >> (32 - bits));
-		}
-
-		private static uint Word(byte[] data, int offset)
-		{
-			return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-		}
-
-		private static void SetWord(byte[] data, int offset, uint value)
-		{
-			data[offset] = (byte)(value >> 24);
-			data[offset + 1] = (byte)(value >> 16);
-			data[offset + 2] = (byte)(value >> 8);
-			data[offset + 3] = (byte)value;
 		}
 
 		private static readonly uint[] S1 = new uint[]

@@ -29,17 +29,12 @@ namespace Asn1Codec
 
 		public override IDigestTransform CreateEncryptorInternal(byte[] key, byte[] iv, byte[] associatedData)
 		{
-			return new GcmEncryptor(key, iv, associatedData, GetTagLength(), FeedbackSizeValue);
+			return new AeadMessage.Encryptor(new GcmMessage(key), iv, associatedData, GetTagLength(), 16, FeedbackSizeValue);
 		}
 
 		public override IDigestTransform CreateDecryptorInternal(byte[] key, byte[] iv, byte[] associatedData, byte[] tag)
 		{
-			return new GcmDecryptor(key, iv, associatedData, tag, GetTagLength(), FeedbackSizeValue);
-		}
-
-		public override void GenerateKey()
-		{
-			SetKey(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
+			return new AeadMessage.Decryptor(new GcmMessage(key), iv, associatedData, tag, GetTagLength(), 16, FeedbackSizeValue);
 		}
 
 		public override void GenerateIV()
@@ -50,7 +45,7 @@ namespace Asn1Codec
 		/// <summary>
 		/// One message at a time: the AES key schedule and the GHASH state of the current message.
 		/// </summary>
-		private sealed class GcmMessage
+		private sealed class GcmMessage : AeadMessage
 		{
 			private readonly uint[] roundKeys = new uint[64];
 			private readonly int rounds;
@@ -66,7 +61,7 @@ namespace Asn1Codec
 				rounds = AesCore.ExpandKey(key, 0, key.Length, roundKeys, new uint[64]);
 			}
 
-			internal int TagBytes
+			internal override int TagBytes
 			{
 				get
 				{
@@ -78,7 +73,7 @@ namespace Asn1Codec
 			/// Starts a message: derives the hash key and the first counter block from the nonce and hashes the
 			/// associated data.
 			/// </summary>
-			internal void Start(byte[] nonce, byte[] associatedData, int tagBits)
+			internal override void Start(byte[] nonce, byte[] associatedData, int tagBits)
 			{
 				if (nonce == null || nonce.Length == 0)
 				{
@@ -96,10 +91,7 @@ namespace Asn1Codec
 				GcmEngine.AbsorbCiphertext(state, associatedData == null ? new byte[0] : associatedData);
 			}
 
-			/// <summary>
-			/// Encrypts or decrypts the next part of the message.
-			/// </summary>
-			internal void Process(byte[] input, int inputOffset, int count, byte[] output, int outputOffset, bool encrypt)
+			internal override void Process(byte[] input, int inputOffset, int count, byte[] output, int outputOffset, bool encrypt)
 			{
 				if (state == null)
 				{
@@ -119,10 +111,7 @@ namespace Asn1Codec
 				Array.Copy(result, 0, output, outputOffset, count);
 			}
 
-			/// <summary>
-			/// Ends the message and returns its tag; a new message needs <see cref="Start" /> again.
-			/// </summary>
-			internal byte[] Finish()
+			internal override byte[] Finish()
 			{
 				byte[] full = new byte[16];
 				GcmEngine.FinalizeTag(state, full);
@@ -132,23 +121,70 @@ namespace Asn1Codec
 				return tag;
 			}
 		}
+	}
+
+	/// <summary>
+	/// One message at a time of an authenticated cipher (<see cref="GcmBase" />, <see cref="ChaCha20Poly1305Algorithm" />):
+	/// started with a nonce and associated data, then the data, then the tag. <see cref="Encryptor" /> and
+	/// <see cref="Decryptor" /> are the transforms of those ciphers: the data goes through as it is given, the
+	/// encryptor hands out the tag through GetDigest and the decryptor checks it in TransformFinalBlock. For TLS
+	/// records both are restarted with each record's nonce and associated data
+	/// (<see cref="CipherModeBase.ProcessFinalBlock" />, <see cref="DecryptModeBase.FinishDecryption" />).
+	/// </summary>
+	internal abstract class AeadMessage
+	{
+		/// <summary>The length in bytes of the tags <see cref="Finish" /> returns.</summary>
+		internal abstract int TagBytes { get; }
+
+		/// <summary>
+		/// Whether a transform starts its first message with the nonce it is created with: by default any nonce that
+		/// is not empty.
+		/// </summary>
+		internal virtual bool CanStart(byte[] nonce)
+		{
+			return nonce != null && nonce.Length > 0;
+		}
+
+		/// <summary>
+		/// Whether an expected tag of this length can be checked: by default one at least <see cref="TagBytes" />
+		/// long, of which the first <see cref="TagBytes" /> are compared.
+		/// </summary>
+		internal virtual bool AcceptsTagLength(int length)
+		{
+			return length >= TagBytes;
+		}
+
+		/// <summary>
+		/// Starts a message with its nonce, associated data and tag length in bits (0 keeps the current length).
+		/// </summary>
+		internal abstract void Start(byte[] nonce, byte[] associatedData, int tagBits);
+
+		/// <summary>
+		/// Encrypts or decrypts the next part of the message.
+		/// </summary>
+		internal abstract void Process(byte[] input, int inputOffset, int count, byte[] output, int outputOffset, bool encrypt);
+
+		/// <summary>
+		/// Ends the message and returns its tag; a new message needs <see cref="Start" /> again.
+		/// </summary>
+		internal abstract byte[] Finish();
 
 		/// <summary>
 		/// Encrypting transform: the cipher text is returned as it is produced, the tag after the final block.
 		/// </summary>
-		private sealed class GcmEncryptor : CipherModeBase, IDigestTransform, ICryptoTransform, IDisposable
+		internal sealed class Encryptor : CipherModeBase, IDigestTransform, ICryptoTransform, IDisposable
 		{
-			private readonly GcmMessage message;
+			private readonly AeadMessage message;
 			private byte[] tag = new byte[0];
 
-			internal GcmEncryptor(byte[] key, byte[] nonce, byte[] associatedData, int tagBits, int feedbackSize)
-				: base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
+			internal Encryptor(AeadMessage message, byte[] nonce, byte[] associatedData, int tagBits, int blockSize, int feedbackSize)
+				: base(nonce, blockSize, blockSize, CipherMode.CBC, PaddingMode.None, feedbackSize)
 			{
 				IsInitialized = true;
 				IsKeySet = true;
 				DirectMode = true;
-				message = new GcmMessage(key);
-				if (nonce != null && nonce.Length > 0)
+				this.message = message;
+				if (message.CanStart(nonce))
 				{
 					message.Start(nonce, associatedData, tagBits);
 				}
@@ -196,20 +232,20 @@ namespace Asn1Codec
 		/// Decrypting transform: the plain text is returned as it is produced; the final block checks the tag and
 		/// throws if it does not match.
 		/// </summary>
-		private sealed class GcmDecryptor : DecryptModeBase, IDigestTransform, ICryptoTransform, IDisposable
+		internal sealed class Decryptor : DecryptModeBase, IDigestTransform, ICryptoTransform, IDisposable
 		{
-			private readonly GcmMessage message;
+			private readonly AeadMessage message;
 			private byte[] tag;
 
-			internal GcmDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag, int tagBits, int feedbackSize)
-				: base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
+			internal Decryptor(AeadMessage message, byte[] nonce, byte[] associatedData, byte[] tag, int tagBits, int blockSize, int feedbackSize)
+				: base(nonce, blockSize, blockSize, CipherMode.CBC, PaddingMode.None, feedbackSize)
 			{
 				IsInitialized = true;
 				IsKeySet = true;
 				DirectMode = true;
 				this.tag = tag;
-				message = new GcmMessage(key);
-				if (nonce != null && nonce.Length > 0)
+				this.message = message;
+				if (message.CanStart(nonce))
 				{
 					message.Start(nonce, associatedData, tagBits);
 				}
@@ -234,13 +270,16 @@ namespace Asn1Codec
 				message.Process(input, inputOffset, count, output, outputOffset, false);
 			}
 
+			/// <summary>
+			/// Decrypts the rest of the message and checks the tag; a wrong tag throws.
+			/// </summary>
 			public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
 			{
 				byte[] result = new byte[inputCount];
 				message.Process(inputBuffer, inputOffset, inputCount, result, 0, false);
 				byte[] computed = message.Finish();
 				int length = message.TagBytes;
-				bool complete = tag != null && tag.Length >= length;
+				bool complete = tag != null && message.AcceptsTagLength(tag.Length);
 				int difference = complete ? 0 : 1;
 				if (complete)
 				{

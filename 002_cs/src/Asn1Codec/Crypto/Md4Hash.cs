@@ -4,12 +4,15 @@ using System.Security.Cryptography;
 namespace Asn1Codec
 {
 	/// <summary>
-	/// The MD4 message digest (RFC 1320), a 128-bit hash.
+	/// The MD4 message digest (RFC 1320), a 128-bit hash. Its buffering, padding, length encoding and initial
+	/// state are also those of MD5 (<see cref="Md5Hash" />), which has its own compression function.
 	/// </summary>
-	internal sealed class Md4Hash : HashAlgorithm
+	internal class Md4Hash : HashAlgorithm
 	{
-		private readonly uint[] state = new uint[4];
-		private readonly uint[] words = new uint[16];
+		/// <summary>The four chaining words A, B, C, D.</summary>
+		protected readonly uint[] state = new uint[4];
+		/// <summary>The 64-byte block being compressed, as 16 little-endian words.</summary>
+		protected readonly uint[] words = new uint[16];
 		private readonly byte[] buffer = new byte[64];
 		private int bufferLength;
 		private long totalLength;
@@ -85,6 +88,14 @@ namespace Asn1Codec
 			{
 				words[i] = (uint)(buffer[i * 4] | (buffer[i * 4 + 1] << 8) | (buffer[i * 4 + 2] << 16) | (buffer[i * 4 + 3] << 24));
 			}
+			Compress();
+		}
+
+		/// <summary>
+		/// The compression function: adds the rounds over <see cref="words" /> to <see cref="state" />.
+		/// </summary>
+		protected virtual void Compress()
+		{
 			uint a = state[0];
 			uint b = state[1];
 			uint c = state[2];

@@ -1,13 +1,11 @@
-using System;
-using System.Security.Cryptography;
-
 namespace Asn1Codec
 {
 	/// <summary>
 	/// The MD5 message digest (RFC 1321), a 128-bit hash. It is written out here rather than taken from the platform
-	/// so that it stays available where the platform refuses MD5 (TLS 1.0/1.1 still needs it in FIPS mode).
+	/// so that it stays available where the platform refuses MD5 (TLS 1.0/1.1 still needs it in FIPS mode). Only the
+	/// compression function differs from <see cref="Md4Hash" />.
 	/// </summary>
-	internal sealed class Md5Hash : HashAlgorithm
+	internal sealed class Md5Hash : Md4Hash
 	{
 		private static readonly uint[] Sines = new uint[]
 		{
@@ -26,78 +24,8 @@ namespace Asn1Codec
 			7, 12, 17, 22, 5, 9, 14, 20, 4, 11, 16, 23, 6, 10, 15, 21
 		};
 
-		private readonly uint[] state = new uint[4];
-		private readonly uint[] words = new uint[16];
-		private readonly byte[] buffer = new byte[64];
-		private int bufferLength;
-		private long totalLength;
-
-		public Md5Hash()
+		protected override void Compress()
 		{
-			HashSizeValue = 128;
-			Initialize();
-		}
-
-		public override void Initialize()
-		{
-			state[0] = 0x67452301;
-			state[1] = 0xEFCDAB89;
-			state[2] = 0x98BADCFE;
-			state[3] = 0x10325476;
-			Array.Clear(buffer, 0, buffer.Length);
-			bufferLength = 0;
-			totalLength = 0;
-		}
-
-		protected override void HashCore(byte[] array, int ibStart, int cbSize)
-		{
-			totalLength += cbSize;
-			while (cbSize > 0)
-			{
-				int chunk = Math.Min(cbSize, 64 - bufferLength);
-				Buffer.BlockCopy(array, ibStart, buffer, bufferLength, chunk);
-				bufferLength += chunk;
-				ibStart += chunk;
-				cbSize -= chunk;
-				if (bufferLength == 64)
-				{
-					ProcessBlock();
-					bufferLength = 0;
-				}
-			}
-		}
-
-		protected override byte[] HashFinal()
-		{
-			long bitLength = totalLength * 8;
-			buffer[bufferLength++] = 0x80;
-			if (bufferLength > 56)
-			{
-				Array.Clear(buffer, bufferLength, 64 - bufferLength);
-				ProcessBlock();
-				bufferLength = 0;
-			}
-			Array.Clear(buffer, bufferLength, 56 - bufferLength);
-			for (int i = 0; i < 8; i++)
-			{
-				buffer[56 + i] = (byte)(bitLength >> (8 * i));
-			}
-			ProcessBlock();
-			byte[] result = new byte[16];
-			for (int i = 0; i < 16; i++)
-			{
-				result[i] = (byte)(state[i >> 2] >> (8 * (i & 3)));
-			}
-			Initialize();
-			return result;
-		}
-
-		private void ProcessBlock()
-		{
-			for (int i = 0; i < 16; i++)
-			{
-				words[i] = (uint)(buffer[i * 4] | (buffer[i * 4 + 1] << 8) | (buffer[i * 4 + 2] << 16) | (buffer[i * 4 + 3] << 24));
-			}
 			uint a = state[0];
 			uint b = state[1];
 			uint c = state[2];

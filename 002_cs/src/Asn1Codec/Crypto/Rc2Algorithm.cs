@@ -9,35 +9,20 @@ namespace Asn1Codec
 	/// </summary>
 	internal sealed class Rc2Algorithm : CipherBase
 	{
-		public Rc2Algorithm()
+		public Rc2Algorithm() : base(new KeySizes(40, 1024, 8), new KeySizes(64, 64, 0), 128, 64)
 		{
-			LegalKeySizesValue = new KeySizes[] { new KeySizes(40, 1024, 8) };
-			LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
-			BlockSizeValue = 64;
-			FeedbackSizeValue = 64;
-			KeySizeValue = 128;
-			ModeValue = CipherMode.CBC;
-			PaddingValue = PaddingMode.None;
-		}
-
-		public override void GenerateKey()
-		{
-			SetKey(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
-		}
-
-		public override void GenerateIV()
-		{
-			SetIV(CryptoUtil.GenerateRandomBytes(BlockSizeValue / 8));
 		}
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new Rc2Encryptor(rgbKey, KeySizeValue, rgbIV, ModeValue, PaddingValue, FeedbackSizeValue);
+			ushort[] subKeys = ExpandKey(rgbKey, KeySizeValue);
+			return CreateBlockEncryptor(rgbIV, block => EncryptBlock(block, subKeys));
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new Rc2Decryptor(rgbKey, KeySizeValue, rgbIV, ModeValue, PaddingValue, FeedbackSizeValue);
+			ushort[] subKeys = ExpandKey(rgbKey, KeySizeValue);
+			return CreateBlockDecryptor(rgbIV, block => EncryptBlock(block, subKeys), block => DecryptBlock(block, subKeys));
 		}
 
 		/// <summary>
@@ -135,55 +120,6 @@ namespace Asn1Codec
 			{
 				block[2 * i] = (byte)r[i];
 				block[2 * i + 1] = (byte)(r[i] >> 8);
-			}
-		}
-
-		/// <summary>
-		/// RC2 encryption in the chosen mode.
-		/// </summary>
-		private sealed class Rc2Encryptor : CipherModeBase
-		{
-			private readonly ushort[] subKeys;
-
-			internal Rc2Encryptor(byte[] key, int effectiveBits, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize)
-				: base(iv, 8, 8, mode, padding, feedbackSize)
-			{
-				subKeys = ExpandKey(key, effectiveBits);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				EncryptBlock(WorkBlock, subKeys);
-			}
-		}
-
-		/// <summary>
-		/// RC2 decryption in the chosen mode; the stream modes run the cipher forwards.
-		/// </summary>
-		private sealed class Rc2Decryptor : DecryptModeBase
-		{
-			private readonly ushort[] subKeys;
-
-			internal Rc2Decryptor(byte[] key, int effectiveBits, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize)
-				: base(iv, 8, 8, mode, padding, feedbackSize)
-			{
-				subKeys = ExpandKey(key, effectiveBits);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				if (ModeValue == CipherMode.CFB || ModeValue == CipherMode.OFB || ModeValue == CipherModeBase.CounterMode)
-				{
-					EncryptBlock(WorkBlock, subKeys);
-				}
-				else
-				{
-					DecryptBlock(WorkBlock, subKeys);
-				}
 			}
 		}
 

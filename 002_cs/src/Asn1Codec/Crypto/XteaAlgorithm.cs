@@ -12,38 +12,26 @@ namespace Asn1Codec
 		private const uint Delta = 0x9E3779B9;
 		private const int Cycles = 32;
 
-		public XteaAlgorithm()
+		public XteaAlgorithm() : base(new KeySizes(128, 128, 0), new KeySizes(64, 64, 0), 128, 64)
 		{
-			LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
-			LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
-			BlockSizeValue = 64;
-			FeedbackSizeValue = 64;
-			KeySizeValue = 128;
-			ModeValue = CipherMode.CBC;
-			PaddingValue = PaddingMode.None;
-		}
-
-		public override void GenerateKey()
-		{
-			SetKey(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
-		}
-
-		public override void GenerateIV()
-		{
-			SetIV(CryptoUtil.GenerateRandomBytes(BlockSizeValue / 8));
 		}
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new XteaEncryptTransform(rgbKey, rgbIV, ModeValue, PaddingValue, FeedbackSizeValue);
+			uint[] key = LoadKey(rgbKey);
+			return CreateBlockEncryptor(rgbIV, block => EncryptBlock(block, key));
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new XteaDecryptTransform(rgbKey, rgbIV, ModeValue, PaddingValue, FeedbackSizeValue);
+			uint[] key = LoadKey(rgbKey);
+			return CreateBlockDecryptor(rgbIV, block => EncryptBlock(block, key), block => DecryptBlock(block, key));
 		}
 
-		private static uint[] LoadKey(byte[] key)
+		/// <summary>
+		/// The 128-bit key as four big-endian words (the key of XXTEA too).
+		/// </summary>
+		internal static uint[] LoadKey(byte[] key)
 		{
 			if (key == null || key.Length != 16)
 			{
@@ -52,15 +40,15 @@ namespace Asn1Codec
 			uint[] words = new uint[4];
 			for (int i = 0; i < 4; i++)
 			{
-				words[i] = ReadWord(key, 4 * i);
+				words[i] = ReadBigEndian(key, 4 * i);
 			}
 			return words;
 		}
 
 		private static void EncryptBlock(byte[] block, uint[] key)
 		{
-			uint v0 = ReadWord(block, 0);
-			uint v1 = ReadWord(block, 4);
+			uint v0 = ReadBigEndian(block, 0);
+			uint v1 = ReadBigEndian(block, 4);
 			uint sum = 0;
 			for (int i = 0; i < Cycles; i++)
 			{
@@ -68,14 +56,14 @@ namespace Asn1Codec
 				sum += Delta;
 				v1 += (((v0 << 4) ^ (v0 >> 5)) + v0) ^ (sum + key[(sum >> 11) & 3]);
 			}
-			WriteWord(v0, block, 0);
-			WriteWord(v1, block, 4);
+			WriteBigEndian(v0, block, 0);
+			WriteBigEndian(v1, block, 4);
 		}
 
 		private static void DecryptBlock(byte[] block, uint[] key)
 		{
-			uint v0 = ReadWord(block, 0);
-			uint v1 = ReadWord(block, 4);
+			uint v0 = ReadBigEndian(block, 0);
+			uint v1 = ReadBigEndian(block, 4);
 			uint sum = unchecked((uint)(Delta * Cycles));
 			for (int i = 0; i < Cycles; i++)
 			{
@@ -83,70 +71,8 @@ namespace Asn1Codec
 				sum -= Delta;
 				v0 -= (((v1 << 4) ^ (v1 >> 5)) + v1) ^ (sum + key[sum & 3]);
 			}
-			WriteWord(v0, block, 0);
-			WriteWord(v1, block, 4);
-		}
-
-		private static uint ReadWord(byte[] data, int offset)
-		{
-			return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-		}
-
-		private static void WriteWord(uint value, byte[] data, int offset)
-		{
-			data[offset] = (byte)(value >> 24);
-			data[offset + 1] = (byte)(value >> 16);
-			data[offset + 2] = (byte)(value >> 8);
-			data[offset + 3] = (byte)value;
-		}
-
-		/// <summary>
-		/// XTEA encryption in the chosen mode.
-		/// </summary>
-		private sealed class XteaEncryptTransform : CipherModeBase
-		{
-			private readonly uint[] key;
-
-			internal XteaEncryptTransform(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize)
-				: base(iv, 8, 8, mode, padding, feedbackSize)
-			{
-				this.key = LoadKey(key);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				EncryptBlock(WorkBlock, key);
-			}
-		}
-
-		/// <summary>
-		/// XTEA decryption in the chosen mode; the stream modes run the cipher forwards.
-		/// </summary>
-		private sealed class XteaDecryptTransform : DecryptModeBase
-		{
-			private readonly uint[] key;
-
-			internal XteaDecryptTransform(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize)
-				: base(iv, 8, 8, mode, padding, feedbackSize)
-			{
-				this.key = LoadKey(key);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				if (ModeValue == CipherMode.CFB || ModeValue == CipherMode.OFB || ModeValue == CipherModeBase.CounterMode)
-				{
-					EncryptBlock(WorkBlock, key);
-				}
-				else
-				{
-					DecryptBlock(WorkBlock, key);
-				}
-			}
+			WriteBigEndian(v0, block, 0);
+			WriteBigEndian(v1, block, 4);
 		}
 	}
 }

@@ -12,49 +12,20 @@ namespace Asn1Codec
 	{
 		private const uint Delta = 0x9E3779B9;
 
-		public XxteaAlgorithm()
+		public XxteaAlgorithm() : base(new KeySizes(128, 128, 0), new KeySizes(64, 1024, 32), 128, 64)
 		{
-			LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
-			LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 1024, 32) };
-			BlockSizeValue = 64;
-			FeedbackSizeValue = 64;
-			KeySizeValue = 128;
-			ModeValue = CipherMode.CBC;
-			PaddingValue = PaddingMode.None;
-		}
-
-		public override void GenerateKey()
-		{
-			SetKey(CryptoUtil.GenerateRandomBytes(KeySizeValue / 8));
-		}
-
-		public override void GenerateIV()
-		{
-			SetIV(CryptoUtil.GenerateRandomBytes(BlockSizeValue / 8));
 		}
 
 		public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new XxteaEncryptTransform(rgbKey, rgbIV, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
+			uint[] key = XteaAlgorithm.LoadKey(rgbKey);
+			return CreateBlockEncryptor(rgbIV, block => EncryptBlock(block, key));
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV)
 		{
-			return new XxteaDecryptTransform(rgbKey, rgbIV, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
-		}
-
-		private static uint[] LoadKey(byte[] key)
-		{
-			if (key == null || key.Length != 16)
-			{
-				throw new CryptographicException("Specified key is not a valid size for this algorithm.");
-			}
-			uint[] words = new uint[4];
-			for (int i = 0; i < 4; i++)
-			{
-				words[i] = ReadWord(key, 4 * i);
-			}
-			return words;
+			uint[] key = XteaAlgorithm.LoadKey(rgbKey);
+			return CreateBlockDecryptor(rgbIV, block => EncryptBlock(block, key), block => DecryptBlock(block, key));
 		}
 
 		private static uint Mix(uint sum, uint y, uint z, int p, uint e, uint[] key)
@@ -68,7 +39,7 @@ namespace Asn1Codec
 			uint[] v = new uint[n];
 			for (int i = 0; i < n; i++)
 			{
-				v[i] = ReadWord(block, 4 * i);
+				v[i] = ReadBigEndian(block, 4 * i);
 			}
 			int cycles = 6 + 52 / n;
 			uint sum = 0;
@@ -89,7 +60,7 @@ namespace Asn1Codec
 			}
 			for (int i = 0; i < n; i++)
 			{
-				WriteWord(v[i], block, 4 * i);
+				WriteBigEndian(v[i], block, 4 * i);
 			}
 		}
 
@@ -99,7 +70,7 @@ namespace Asn1Codec
 			uint[] v = new uint[n];
 			for (int i = 0; i < n; i++)
 			{
-				v[i] = ReadWord(block, 4 * i);
+				v[i] = ReadBigEndian(block, 4 * i);
 			}
 			int cycles = 6 + 52 / n;
 			uint sum = unchecked((uint)cycles * Delta);
@@ -120,69 +91,7 @@ namespace Asn1Codec
 			}
 			for (int i = 0; i < n; i++)
 			{
-				WriteWord(v[i], block, 4 * i);
-			}
-		}
-
-		private static uint ReadWord(byte[] data, int offset)
-		{
-			return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-		}
-
-		private static void WriteWord(uint value, byte[] data, int offset)
-		{
-			data[offset] = (byte)(value >> 24);
-			data[offset + 1] = (byte)(value >> 16);
-			data[offset + 2] = (byte)(value >> 8);
-			data[offset + 3] = (byte)value;
-		}
-
-		/// <summary>
-		/// XXTEA encryption in the chosen mode.
-		/// </summary>
-		private sealed class XxteaEncryptTransform : CipherModeBase
-		{
-			private readonly uint[] key;
-
-			internal XxteaEncryptTransform(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int blockSize, int feedbackSize)
-				: base(iv, blockSize, blockSize, mode, padding, feedbackSize)
-			{
-				this.key = LoadKey(key);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				EncryptBlock(WorkBlock, key);
-			}
-		}
-
-		/// <summary>
-		/// XXTEA decryption in the chosen mode; the stream modes run the cipher forwards.
-		/// </summary>
-		private sealed class XxteaDecryptTransform : DecryptModeBase
-		{
-			private readonly uint[] key;
-
-			internal XxteaDecryptTransform(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int blockSize, int feedbackSize)
-				: base(iv, blockSize, blockSize, mode, padding, feedbackSize)
-			{
-				this.key = LoadKey(key);
-				canReuseTransform = true;
-				canTransformMultipleBlocks = true;
-			}
-
-			protected override void ProcessBlock()
-			{
-				if (ModeValue == CipherMode.CFB || ModeValue == CipherMode.OFB || ModeValue == CipherModeBase.CounterMode)
-				{
-					EncryptBlock(WorkBlock, key);
-				}
-				else
-				{
-					DecryptBlock(WorkBlock, key);
-				}
+				WriteBigEndian(v[i], block, 4 * i);
 			}
 		}
 	}
