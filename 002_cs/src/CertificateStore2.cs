@@ -687,7 +687,7 @@ if(found==null&&(entrySubject.ToLower(System.Globalization.CultureInfo.Invariant
 ){
 found=entry;
 }
-if(TextUtil.O(encoded, GetEncodedCertificate(entry.Certificate))){
+if(TextUtil.O(AsnKeyEncoder.TryUnwrapBase64(encoded), GetEncodedCertificate(entry.Certificate))){
 found=entry;
 }
 }

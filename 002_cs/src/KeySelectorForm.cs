@@ -1689,7 +1689,7 @@ namespace Asn1Codec
 		{
 			PpkPasswordText.ResetText();
 			PpkKeyText.ResetText();
-			KeyFileTab.Tag = null;
+			PpkTab.Tag = null;
 			UpdateButtons();
 		}
 
@@ -1697,7 +1697,7 @@ namespace Asn1Codec
 		{
 			PemPasswordText.ResetText();
 			PemKeyText.ResetText();
-			KeyFileTab.Tag = null;
+			PemTab.Tag = null;
 			UpdateButtons();
 		}
 
@@ -1705,7 +1705,7 @@ namespace Asn1Codec
 		{
 			PfxPasswordText.ResetText();
 			PfxCertList.Items.Clear();
-			KeyFileTab.Tag = null;
+			PfxTab.Tag = null;
 			UpdateButtons();
 		}
 

@@ -57,6 +57,20 @@ namespace CloudMail.Tests
             Assert.ThrowsAny<Exception>(() => TextUtil.FromPem(Encoding.ASCII.GetBytes(pem), "PRIVATE KEY"));
         }
 
+        [Theory]
+        [InlineData("digitalSignature", "Digital Signatures", 128)]
+        [InlineData("keyAgreement,decipherOnly", "Key Agreement", 8)]
+        public void KeyUsageReadsTheFirstByteOfNamedBits(string usage, string text, int flags)
+        {
+            using (var ssl = new Openssl())
+            {
+                ssl.SelfSigned("usage", "/CN=usage.example.com", extensions: "-addext keyUsage=" + usage);
+                var certificate = new Certificate(ssl["usage.pem"]);
+                Assert.Equal(text, certificate.Usage);
+                Assert.Equal(flags, certificate.UsageFlags);
+            }
+        }
+
         [Fact]
         public void Pkcs12KeyDerivationAndLegacyStoresFollowRfc7292()
         {

@@ -62,8 +62,10 @@ namespace CloudMail.Tests
         {
             using (var ssl = new Openssl())
             {
-                ssl.SelfSigned("picked", "/O=Example Org/CN=Picker Test");
-                ssl.Run("pkcs12 -export -in picked.pem -inkey picked.key -passout pass:secret -out picked.pfx");
+                ssl.SelfSigned("ca", "/CN=Picker CA");
+                ssl.Run("req -new -newkey rsa:2048 -nodes -keyout picked.key -out picked.csr -subj \"/O=Example Org/CN=Picker Test\"");
+                ssl.Run("x509 -req -in picked.csr -CA ca.pem -CAkey ca.key -CAcreateserial -days 20 -out picked.pem");
+                ssl.Run("pkcs12 -export -in picked.pem -inkey picked.key -certfile ca.pem -passout pass:secret -out picked.pfx");
                 var prompts = new List<string>();
                 var rows = new List<string[]>();
                 var chosen = (Certificate)Edit(null, picker =>
@@ -72,20 +74,35 @@ namespace CloudMail.Tests
                     Field<Button>(picker, "PfxBrowseBtn").PerformClick();
                     var list = Field<ListView>(picker, "PfxCertList");
                     rows.AddRange(list.Items.Cast<ListViewItem>().Select(item => item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
-                    list.Items[0].Selected = true;
+                    list.Items[1].Selected = true;
                     typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] { EventArgs.Empty });
                     Field<Button>(picker, "OkBtn").PerformClick();
                 }, ssl["picked.pfx"], new Queue<string>(new[] { "wrong", "secret" }), prompts);
 
                 Assert.Equal(2, prompts.Count);
                 Assert.Contains("password", prompts[1]);
-                var thumbprint = ssl.Run("x509 -in picked.pem -noout -fingerprint -sha1").Split('=')[1].Trim().Replace(":", "").ToLowerInvariant();
-                var row = Assert.Single(rows);
-                Assert.Equal(new[] { "O=Example Org, CN=Picker Test", "O=Example Org, CN=Picker Test", DateTime.ParseExact(chosen.ExpirationDate, "dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture).ToShortDateString(), thumbprint },
-                    new[] { row[0], row[1], row[2].Split(' ')[0], row[3] });
-                Assert.Equal("O=Example Org, CN=Picker Test", chosen.Subject);
+                Func<string, string> thumbprint = pem => ssl.Run("x509 -in " + pem + " -noout -fingerprint -sha1").Split('=')[1].Trim().Replace(":", "").ToLowerInvariant();
+                Assert.Equal(2, rows.Count);
+                var leaf = rows.Single(row => row[3] == thumbprint("picked.pem"));
+                var ca = rows.Single(row => row[3] == thumbprint("ca.pem"));
+                Assert.Equal(new[] { "O=Example Org, CN=Picker Test", "CN=Picker CA" }, new[] { leaf[0], leaf[1] });
+                Assert.Equal(new[] { "CN=Picker CA", "CN=Picker CA" }, new[] { ca[0], ca[1] });
+                Assert.Equal(rows[1][0], chosen.Subject);
+                Assert.Equal(rows[1][3], chosen.ThumbprintSHA1);
+                Assert.Equal(rows[1][3], new Certificate(chosen.EncodedB).ThumbprintSHA1);
+                Assert.Equal(ssl.Run("x509 -in " + (rows[1] == leaf ? "picked.pem" : "ca.pem") + " -noout -pubkey").Replace("\n", ""), chosen.PublicKey.Replace("\r\n", ""));
+                Assert.Equal(DateTime.ParseExact(chosen.ExpirationDate, "dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture).ToShortDateString(), rows[1][2].Split(' ')[0]);
                 Assert.Equal(CertStoreTypes.cstPFXFile, chosen.StoreType);
-                Assert.True(chosen.PrivateKeyAvailable);
+                Assert.Equal(rows[1] == leaf, chosen.PrivateKeyAvailable);
+
+                string reselected = null;
+                var again = (Certificate)Edit(chosen, picker =>
+                {
+                    reselected = Field<ListView>(picker, "PfxCertList").SelectedItems.Cast<ListViewItem>().Single().SubItems[3].Text;
+                    Field<Button>(picker, "OkBtn").PerformClick();
+                }, null, new Queue<string>(), prompts);
+                Assert.Equal(rows[1][3], reselected);
+                Assert.Equal(rows[1][3], again.ThumbprintSHA1);
 
                 var fromPem = (Certificate)Edit(chosen, picker =>
                 {
@@ -93,8 +110,15 @@ namespace CloudMail.Tests
                     Field<TextBox>(picker, "PemPathText").Text = ssl["picked.pem"];
                     Field<Button>(picker, "OkBtn").PerformClick();
                 }, null, new Queue<string>(), prompts);
-                Assert.Equal(chosen.ThumbprintSHA1, fromPem.ThumbprintSHA1);
+                Assert.Equal(leaf[3], fromPem.ThumbprintSHA1);
                 Assert.False(fromPem.PrivateKeyAvailable);
+
+                var changed = (Certificate)Edit(fromPem, picker =>
+                {
+                    Field<TextBox>(picker, "PemPathText").Text = ssl["ca.pem"];
+                    Field<Button>(picker, "OkBtn").PerformClick();
+                }, null, new Queue<string>(), prompts);
+                Assert.Equal(ca[3], changed.ThumbprintSHA1);
             }
         }
 

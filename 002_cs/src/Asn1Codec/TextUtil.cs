@@ -668,10 +668,10 @@ namespace Asn1Codec
 			return value;
 		}
 
-		/// <summary>Reads a big-endian int from count bytes of buffer at offset.</summary>
+		/// <summary>Reads a big-endian int from the first two (at most) of count bytes of buffer at offset: a BIT STRING's pad byte and its first byte of named bits.</summary>
 		public static int x(byte[] buffer, int offset, int count)
 		{
-			return (int)M(buffer, offset, count);
+			return (int)M(buffer, offset, Math.Min(count, 2));
 		}
 
 		/// <summary>Reads a big-endian int from count bytes of buffer at offset.</summary>
