@@ -44,8 +44,10 @@ namespace CloudMail.Tests
         private static Task<(int Status, string Location, string Body)[]> Browse(Oauth oauth, string firstPath = null)
         {
             var done = new TaskCompletionSource<(int, string, string)[]>();
-            oauth.LaunchBrowser += (s, e) =>
+            EventHandler<OauthLaunchBrowserEventArgs> launch = null;
+            launch = (s, e) =>
             {
+                oauth.LaunchBrowser -= launch;
                 e.Command = "";
                 var url = e.URL;
                 Task.Run(() =>
@@ -59,6 +61,7 @@ namespace CloudMail.Tests
                     catch (Exception x) { done.SetException(x); }
                 });
             };
+            oauth.LaunchBrowser += launch;
             return done.Task;
         }
 
@@ -102,6 +105,16 @@ namespace CloudMail.Tests
                     var refreshed = oauth.GetAuthorization();
                     Assert.NotEqual(header, refreshed);
                     Assert.Equal("Bearer " + oauth.AccessToken, refreshed);
+
+                    // a second browser run on the same component, through the redirect server it kept
+                    var port = oauth.WebServerPort;
+                    Assert.NotEqual(0, port);
+                    oauth.AccessToken = oauth.RefreshToken = oauth.AuthorizationCode = "";
+                    browser = Browse(oauth);
+                    var second = oauth.GetAuthorization();
+                    Assert.Equal(200, (await browser)[2].Status);
+                    Assert.NotEqual(refreshed, second);
+                    Assert.Equal(port, oauth.WebServerPort);
                 }
 
                 using (var oauth = Client(server))

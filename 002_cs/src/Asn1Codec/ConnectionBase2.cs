@@ -61,12 +61,12 @@ namespace Asn1Codec
 			return listener != null;
 		}
 
-		/// <summary>Stops listening; the connections already accepted stay open.</summary>
+		/// <summary>Wakes whoever waits on the server; it keeps listening (Start(false) stops it).</summary>
 		public void k()
 		{
 			lock (SyncRoot)
 			{
-				CloseListener();
+				NetworkHelper.PulseMonitor(SyncRoot);
 			}
 		}
 
