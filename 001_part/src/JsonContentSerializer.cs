@@ -19,7 +19,7 @@ namespace Rest
 
         public JsonContentSerializer()
         {
-            Encoding = Encoding.UTF8;
+            Encoding = new UTF8Encoding(false);
             ContentType = JsonContentType;
             Accept = JsonContentType;
             jsonSerializerSettings.Converters.Add(new TimeSpanConverter());

@@ -48,7 +48,8 @@ namespace CloudMail.Tests
                 try { context = listener.GetContext(); } catch { return; }
                 var request = new Request { Method = context.Request.HttpMethod, Path = context.Request.Url.AbsolutePath, Query = context.Request.Url.Query.TrimStart('?') };
                 foreach (string key in context.Request.Headers) request.Headers[key] = context.Request.Headers[key];
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) request.Body = reader.ReadToEnd();
+                // the raw bytes, decoded without dropping a byte order mark
+                using (var raw = new MemoryStream()) { context.Request.InputStream.CopyTo(raw); request.Body = Encoding.UTF8.GetString(raw.ToArray()); }
                 lock (Requests) Requests.Add(request);
                 string body;
                 try { body = handler(request, context.Response); }

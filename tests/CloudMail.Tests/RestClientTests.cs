@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Rest;
@@ -53,7 +54,7 @@ namespace CloudMail.Tests
             {
                 var client = new RestClient(For(server));
                 var found = await client.FindAsync<List<Person>>("people", new { FirstName = "Ann", PageSize = 2 }, CancellationToken.None);
-                var id = await client.SaveAsync("people", new Person { FirstName = "Bob" }, CancellationToken.None);
+                var id = await client.SaveAsync("people", new Person { FirstName = "Bób" }, CancellationToken.None);
                 await client.UpdateAsync("people", id, new Person { Id = id, FirstName = "Rob" }, CancellationToken.None);
                 await client.DeleteAsync("people", id, CancellationToken.None);
                 await Assert.ThrowsAsync<NotFoundException>(() => client.DeleteAsync("people", 404, CancellationToken.None));
@@ -63,7 +64,8 @@ namespace CloudMail.Tests
                 var r = server.Requests;
                 Assert.Equal("/api/people", r[0].Path);
                 Assert.Equal("first_name=Ann&page_size=2", r[0].Query);
-                Assert.Equal("{\"id\":0,\"firstName\":\"Bob\"}", r[1].Body);
+                Assert.Equal("{\"id\":0,\"firstName\":\"Bób\"}", r[1].Body);
+                Assert.Equal(Encoding.UTF8.GetByteCount(r[1].Body).ToString(), r[1].Headers["Content-Length"]);
                 Assert.Equal("PUT /api/people/42 {\"id\":42,\"firstName\":\"Rob\"}", $"{r[2].Method} {r[2].Path} {r[2].Body}");
                 Assert.Equal("DELETE /api/people/42", $"{r[3].Method} {r[3].Path}");
                 Assert.All(r, x => Assert.Equal("Basic YW5uOnNlY3JldA==", x.Headers["Authorization"]));
