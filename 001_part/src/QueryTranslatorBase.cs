@@ -149,7 +149,7 @@ namespace Rest
             string encodedValue;
             if (value is DateTime)
             {
-                encodedValue = ((DateTime) value).ToString("yyyy-MM-ddTHH:mm:ss");
+                encodedValue = ((DateTime) value).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
             }
             else if (value is TimeSpan)
             {
