@@ -63,6 +63,7 @@ namespace Rest
             HttpWebResponse response = null;
             CancellationTokenSource timeoutCancellation = null;
             Stopwatch watch = null;
+            CancellationTokenRegistration cancellationRegistration = default(CancellationTokenRegistration);
             try
             {
                 var uriBuilder = new UriBuilder(string.IsNullOrEmpty(path) ? Configuration.Uri : $"{Configuration.Uri.TrimEnd('/')}/{path.TrimStart('/')}");
@@ -71,7 +72,7 @@ namespace Rest
                     uriBuilder.Query = query;
                 }
                 var request = (HttpWebRequest)WebRequest.Create(uriBuilder.Uri);
-                cancellationToken.Register(request.Abort);
+                cancellationRegistration = cancellationToken.Register(request.Abort);
                 request.ProtocolVersion = HttpVersion.Version11;
                 request.KeepAlive = true;
                 request.Host = uriBuilder.Uri.Host;
@@ -289,6 +290,7 @@ namespace Rest
             finally
             {
                 response?.Dispose();
+                cancellationRegistration.Dispose();
             }
             return result;
         }
