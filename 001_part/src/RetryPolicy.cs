@@ -30,6 +30,7 @@ namespace Rest
         public async Task ExecuteAsync(Func<Task> func, Func<IRetryPolicy, bool> condition, CancellationToken cancellationToken)
         {
             RetryInterval = Configuration.RetryInterval;
+            Retries = 0;
             var context = await TryExecuteAsync(func, cancellationToken).ConfigureAwait(false);
 
             if (!context.Succeed && ShouldRetry(condition))
