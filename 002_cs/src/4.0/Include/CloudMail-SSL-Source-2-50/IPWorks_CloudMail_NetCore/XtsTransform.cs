@@ -8,6 +8,7 @@ namespace Asn1Codec {
 	/// </summary>
 	internal sealed class XtsTransform : ICryptoTransform, IDisposable {
 		private long sectorNumber = 0;
+		private int blockInSector = 0;
 		private bool encrypting;
 
 		private uint[] cryptKeys = new uint[64];
@@ -60,6 +61,9 @@ namespace Asn1Codec {
 		public byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount) {
 			byte[] output = new byte[inputCount];
 			Transform(inputBuffer, inputOffset, inputCount, output, 0, true);
+			tweak = null;
+			sectorNumber = 0;
+			blockInSector = 0;
 			return output;
 		}
 
@@ -110,9 +114,10 @@ namespace Asn1Codec {
 			while ( (blockIndex < total) && ( remaining > 0 ) ) {
 				System.Array.Copy(input, inputOffset, WorkBlock, 0, 16);
 				inputOffset += 16;
-				if( ((blockIndex % (SectorSize / 16) == 0) && (blockIndex > 0)) ) {
+				if( blockInSector == (SectorSize / 16) ) {
 					sectorNumber++;
 					ComputeTweak();
+					blockInSector = 0;
 				}
 				
 				for (int k = 0; k < 16; k++) WorkBlock[k] ^= tweak[k];
@@ -123,10 +128,12 @@ namespace Asn1Codec {
 				outputOffset += 16;
 				remaining -= 16;
 				blockIndex++;
+				blockInSector++;
 			}
-			if( ((blockIndex % (SectorSize / 16) == 0) && (blockIndex > 0)) ) {
+			if( blockInSector == (SectorSize / 16) ) {
 				sectorNumber++;
 				ComputeTweak();
+				blockInSector = 0;
 			}
 			// If we had a partial portion, do it separately, and copy the result
 			// back to the end
