@@ -559,7 +559,7 @@ namespace Asn1Codec
         }
         candidate++;
       }
-      if (index == excluded.Length)
+      if (candidate == excluded.Length)
       {
         start = start.Add(step.Multiply(BigNumber.ValueOf(excluded.Length)));
         if (start.CompareTo(end) > 0)
@@ -602,7 +602,7 @@ namespace Asn1Codec
       if (stepMod > 0)
       {
         BigNumber rm = A.Remainder(BigNumber.ValueOf(q));
-        int first = (q - rm.ToInt32()) * stepMod % q;
+        int first = (q - rm.ToInt32()) * modInverse(stepMod, q) % q;
 
         if ((A.BitLength() + 31) / 32 <= 1 && (A.Add(B.Multiply(BigNumber.ValueOf(first))).ToInt32() == q))
         {
@@ -614,6 +614,24 @@ namespace Asn1Codec
           flags[first] = true;
         }
       }
+    }
+
+    private static int modInverse(int a, int m)
+    {
+      int t = 0, newT = 1, r = m, newR = a;
+      while (newR != 0)
+      {
+        int qt = r / newR;
+        int tmp = t - qt * newT;
+        t = newT;
+        newT = tmp;
+        tmp = r - qt * newR;
+        r = newR;
+        newR = tmp;
+      }
+      if (t < 0)
+        t += m;
+      return t;
     }
   }
 }
