@@ -120,6 +120,7 @@ namespace Asn1Codec
 				Indefinite = (lengthByte == 0);
 				if(Indefinite) {
 					LengthKnown = true;
+					this.HeaderLength = headerLength;
 					return offset;
 				}
 				if(lengthByte > 4) {
@@ -459,6 +460,7 @@ namespace Asn1Codec
 			if(Indefinite) {
 				if(data.Length > offset + 1 && ReadUnsignedByte(data, offset) == 0 && ReadUnsignedByte(data, offset + 1) == 0) {
 					Complete = true;
+					Length = consumedLength + 2;
 					offset += 2;
 				}
 			}
