@@ -179,8 +179,8 @@ namespace Asn1Codec {
                     DSAParameters dsaParameters = (DSAParameters)ExtractDsaKey(issuer);
                     byte[] dsaSignatureBytes = CryptoUtil.SignData((object)dsaParameters, certificate.CertificateInfo.GetEncoded(), "SHA1");
                     RsaPublicKey dsaSignature = new RsaPublicKey();
-                    dsaSignature.Modulus.Contents = TextUtil.Y(dsaSignatureBytes, 0, 20);
-                    dsaSignature.PublicExponent.Contents = TextUtil.Y(dsaSignatureBytes, 20, 20);
+                    dsaSignature.Modulus.Contents = PrependZeroIfNegative(TextUtil.Y(dsaSignatureBytes, 0, 20));
+                    dsaSignature.PublicExponent.Contents = PrependZeroIfNegative(TextUtil.Y(dsaSignatureBytes, 20, 20));
                     signature = dsaSignature.GetEncoded();
                 } else if (issuer.GetKeyAlgorithm() == 3) {
                     throw new ErrorCodeException("ECDSA issuing certificates are not supported.");
@@ -194,8 +194,8 @@ namespace Asn1Codec {
                 certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
                 byte[] dsaSignatureBytes = CryptoUtil.SignData((object)key.ExportDsaPrivateParameters(), certificate.CertificateInfo.GetEncoded(), "SHA1");
                 RsaPublicKey dsaSignature = new RsaPublicKey();
-                dsaSignature.Modulus.Contents = TextUtil.Y(dsaSignatureBytes, 0, dsaSignatureBytes.Length / 2);
-                dsaSignature.PublicExponent.Contents = TextUtil.Y(dsaSignatureBytes, dsaSignatureBytes.Length / 2, dsaSignatureBytes.Length / 2);
+                dsaSignature.Modulus.Contents = PrependZeroIfNegative(TextUtil.Y(dsaSignatureBytes, 0, dsaSignatureBytes.Length / 2));
+                dsaSignature.PublicExponent.Contents = PrependZeroIfNegative(TextUtil.Y(dsaSignatureBytes, dsaSignatureBytes.Length / 2, dsaSignatureBytes.Length / 2));
                 signature = dsaSignature.GetEncoded();
             } else if (key.IsEc()) {
                 certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
@@ -207,6 +207,7 @@ namespace Asn1Codec {
             } else if (key.IsEdDsa()) {
                 certificate.SignatureAlgorithm.Algorithm.ObjectId = signatureOid;
                 certificate.SignatureAlgorithm.Parameters.SetEnabled(false);
+                certificate.CertificateInfo.SignatureAlgorithm.Parameters.SetEnabled(false);
                 signature = CryptoUtil.SignData((object)key.ExportEdPrivateParameters(), certificate.CertificateInfo.GetEncoded(), null);
             }
             byte[] signatureBits = new byte[signature.Length + 1];
@@ -239,9 +240,9 @@ namespace Asn1Codec {
                 dsaParameters = (DSAParameters)ExtractDsaKey(certificate);
                 dsaSignature = new RsaPublicKey();
                 dsaSignature.Decode(signature, 1);
-                dsaSignatureBytes = new byte[dsaSignature.Modulus.Contents.Length + dsaSignature.PublicExponent.Contents.Length];
-                ArrayCopier.Y(dsaSignature.Modulus.Contents, 0, dsaSignatureBytes, 0, dsaSignature.Modulus.Contents.Length);
-                ArrayCopier.Y(dsaSignature.PublicExponent.Contents, 0, dsaSignatureBytes, dsaSignature.Modulus.Contents.Length, dsaSignature.PublicExponent.Contents.Length);
+                dsaSignatureBytes = new byte[dsaParameters.Q.Length * 2];
+                ArrayCopier.Y(ToFixedLength(dsaSignature.Modulus.Contents, dsaParameters.Q.Length), 0, dsaSignatureBytes, 0, dsaParameters.Q.Length);
+                ArrayCopier.Y(ToFixedLength(dsaSignature.PublicExponent.Contents, dsaParameters.Q.Length), 0, dsaSignatureBytes, dsaParameters.Q.Length, dsaParameters.Q.Length);
                 return CryptoUtil.VerifyData((object)dsaParameters, dsaSignatureBytes, data, "SHA1");
             } else if (certificate.GetKeyAlgorithm() == 3) {
                 curveKey = (CurveKeyPair)ExtractEcdsaKey(certificate);
@@ -397,6 +398,19 @@ namespace Asn1Codec {
             } catch (System.Exception) {
                 throw new ErrorCodeException(271, "Cannot open certificate store: The specified password is not correct.");
             }
+        }
+
+        private static byte[] ToFixedLength(byte[] value, int length) {
+            int start = 0;
+            while (start < value.Length && value[start] == 0) start++;
+            int count = value.Length - start;
+            if (count > length) {
+                start = value.Length - length;
+                count = length;
+            }
+            byte[] result = new byte[length];
+            ArrayCopier.Y(value, start, result, length - count, count);
+            return result;
         }
 
         private static byte[] PrependZeroIfNegative(byte[] value) {
