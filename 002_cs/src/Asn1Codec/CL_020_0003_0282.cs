@@ -51,13 +51,13 @@ internal sealed partial class AsnKeyEncoder {
 		differs = !oid.Equals("1.2.840.113549.1.12");
 		if (!differs)
 			return "PKCS_12";
-		differs = !oid.Equals("1.2.840.113549.1.1.2");
+		differs = !oid.Equals("1.2.840.113549.2.2");
 		if (!differs)
 			return "RSA_MD2";
-		differs = !oid.Equals("1.2.840.113549.1.1.3");
+		differs = !oid.Equals("1.2.840.113549.2.4");
 		if (!differs)
 			return "RSA_MD4";
-		differs = !oid.Equals("1.2.840.113549.1.1.4");
+		differs = !oid.Equals("1.2.840.113549.2.5");
 		if (!differs)
 			return "RSA_MD5";
 		differs = !oid.Equals("1.2.840.113549.1.1.1");
