@@ -53,10 +53,12 @@ namespace Asn1Codec
 		{
 			if (!hasKey)
 			{
-				using (DSACryptoServiceProvider generator = new DSACryptoServiceProvider(KeySizeValue))
+				using (DSA generator = KeySizeValue > 1024 ? (DSA)new DSACng(KeySizeValue) : new DSACryptoServiceProvider(KeySizeValue))
 				{
 					parameters = generator.ExportParameters(true);
-					generator.PersistKeyInCsp = false;
+					DSACryptoServiceProvider csp = generator as DSACryptoServiceProvider;
+					if (csp != null)
+						csp.PersistKeyInCsp = false;
 				}
 				hasKey = true;
 			}
