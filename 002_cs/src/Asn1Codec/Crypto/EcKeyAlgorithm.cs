@@ -180,8 +180,12 @@ namespace Asn1Codec
 				return shared;
 			}
 			Domain domain = Domain.For(peer.AlgorithmId);
+			BigNumber peerX = new BigNumber(1, peer.SignatureR);
+			BigNumber peerY = new BigNumber(1, peer.SignatureS);
+			if (!IsOnCurve(domain, peerX, peerY))
+				throw new CryptographicException("Invalid EC public key: the point is not on the curve.");
 			BinaryPolynomial x, y;
-			domain.Multiply(domain.Words(new BigNumber(1, peer.SignatureR)), domain.Words(new BigNumber(1, peer.SignatureS)), new BigNumber(1, privateKey), out x, out y);
+			domain.Multiply(domain.Words(peerX), domain.Words(peerY), new BigNumber(1, privateKey), out x, out y);
 			if (x.T == 0)
 				throw new CryptographicException("Invalid EC public key: the shared point is at infinity.");
 			byte[] xBytes = BinaryFieldOps.ToBytesPadded(x, domain.FieldBytes);
@@ -193,6 +197,20 @@ namespace Asn1Codec
 			Array.Copy(xBytes, 0, point, 1, xBytes.Length);
 			Array.Copy(yBytes, 0, point, 1 + xBytes.Length, yBytes.Length);
 			return point;
+		}
+
+		private static bool IsOnCurve(Domain domain, BigNumber x, BigNumber y)
+		{
+			BigNumber p = new BigNumber(1, BinaryFieldOps.ToBytes(domain.P));
+			BigNumber a = new BigNumber(1, BinaryFieldOps.ToBytes(domain.A));
+			BigNumber gx = new BigNumber(1, BinaryFieldOps.ToBytes(domain.Gx));
+			BigNumber gy = new BigNumber(1, BinaryFieldOps.ToBytes(domain.Gy));
+			if (x.eG(p) >= 0 || y.eG(p) >= 0)
+				return false;
+			BigNumber b = gy.m(gy).G(gx.m(gx).m(gx)).G(a.m(gx)).p(p);
+			BigNumber left = y.m(y).p(p);
+			BigNumber right = x.m(x).m(x).t(a.m(x)).t(b).p(p);
+			return left.Equals(right);
 		}
 
 		private CurveKeyPair RequireKey()
