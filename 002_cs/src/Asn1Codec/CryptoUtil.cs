@@ -202,7 +202,7 @@ namespace Asn1Codec {
         public static void FillBufferWithRandom(RandomNumberGenerator generator, byte[] buffer, int offset, int count) {
             count = Math.Min(count, buffer.Length - offset);
             byte[] data = new byte[count];
-            generator.GetNonZeroBytes(data);
+            generator.GetBytes(data);
             Array.Copy(data, 0, buffer, offset, count);
         }
 
@@ -350,7 +350,7 @@ namespace Asn1Codec {
                 }
 
                 if (key is CurveKeyPair) {
-                    AsymmetricAlgorithm asymmetricAlgorithm2 = CryptoUtil.CreateAsymmetricAlgorithm("ECDSA");
+                    AsymmetricAlgorithm asymmetricAlgorithm2 = CryptoUtil.CreateAsymmetricAlgorithm(((CurveKeyPair) key).IsEdwardsCurve() ? "EdDSA" : "ECDSA");
                     EcKeyAlgorithm ecAlgorithm = (EcKeyAlgorithm) asymmetricAlgorithm2;
                     ecAlgorithm.N((CurveKeyPair) key);
                     return ecAlgorithm.P(hash, signature);
@@ -560,7 +560,7 @@ namespace Asn1Codec {
         public static bool IsValidKeySize(KeySizes[] legalSizes, int keySize) {
             for (int index = 0; index < legalSizes.Length; index++) {
                 KeySizes keySizes = legalSizes[index];
-                if (keySize >= CryptoUtil.GetMinKeySize(keySizes) && keySize <= CryptoUtil.GetMaxKeySize(keySizes) && ((keySize - CryptoUtil.GetMinKeySize(keySizes)) % CryptoUtil.GetSkipKeySize(keySizes)) == 0) {
+                if (keySize >= CryptoUtil.GetMinKeySize(keySizes) && keySize <= CryptoUtil.GetMaxKeySize(keySizes) && (CryptoUtil.GetSkipKeySize(keySizes) == 0 ? keySize == CryptoUtil.GetMinKeySize(keySizes) : ((keySize - CryptoUtil.GetMinKeySize(keySizes)) % CryptoUtil.GetSkipKeySize(keySizes)) == 0)) {
                     return true;
                 }
             }
@@ -694,6 +694,21 @@ namespace Asn1Codec {
             }
 
             fieldLength = data[position++] & 255;
+            if ((fieldLength & 128) > 0) {
+                int lengthBytes = fieldLength & 127;
+                if (lengthBytes > 4) {
+                    return false;
+                }
+
+                fieldLength = 0;
+                for (int index = 0; index < lengthBytes; index++) {
+                    if (position >= length) {
+                        return false;
+                    }
+
+                    fieldLength = (fieldLength << 8) | (data[position++] & 255);
+                }
+            }
             if (position + fieldLength > length) {
                 return false;
             }
