@@ -387,7 +387,7 @@ namespace Asn1Codec
 					table.EvictTo(stream.V().GetHeaderTableSize());
 				}
 				// Literal Header Field Never Indexed
-				else if ((n&0x10)==0x10) 
+				else if ((n&0xF0)==0x10) 
 				{
 					if (n!=0x10)
 					{
