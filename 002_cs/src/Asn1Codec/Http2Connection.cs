@@ -236,7 +236,7 @@ namespace Asn1Codec {
 		/// </summary>
 		public void ReceiveData(byte[] buffer, int index, int count, bool endStream)
 		{
-			if (stream.V() != null)
+			if (stream != null && stream.V() != null)
 			{
 				stream.C(buffer, index, count, endStream);
 			}
@@ -250,14 +250,14 @@ namespace Asn1Codec {
 			if (timeout <= 0)
 				return;
 
-			if (ArrayCopier.c() > deadline)
+			if (stream != null && ArrayCopier.c() > deadline)
 				stream.b();
 		}
 
 		public void FlushStream()
 		{
 			// Check the stream is not yet closed
-			if (stream.V() != null)
+			if (stream != null && stream.V() != null)
 				stream.p();
 		}
 
