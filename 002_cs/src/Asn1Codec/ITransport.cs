@@ -89,6 +89,7 @@ namespace Asn1Codec
 		private bool h2Done = false;
 		private ErrorCodeException h2Error = null;
 		private bool h2GoAway = false;
+		private bool redirectedAway = false;
 
 		public ITransport(object owner, object context) : base(owner, context)
 		{
@@ -765,6 +766,7 @@ namespace Asn1Codec
 		{
 			ResetState();
 			customMethod = "";
+			redirectedAway = false;
 			if (!TextUtil.ky(target))
 			{
 				KJ(target);
@@ -800,7 +802,13 @@ namespace Asn1Codec
 						{
 							throw new ErrorCodeException(151, "HTTP protocol error. Too many redirects.");
 						}
+						string previousHost = urlHost;
+						bool wasHttps = urlScheme == "https";
 						SetUrl(next);
+						if (!string.Equals(previousHost, urlHost, StringComparison.OrdinalIgnoreCase) || (wasHttps && urlScheme != "https"))
+						{
+							redirectedAway = true;
+						}
 						if (statusCode == 303 || ((statusCode == 301 || statusCode == 302) && method == "POST"))
 						{
 							if (method != "HEAD")
@@ -878,6 +886,10 @@ namespace Asn1Codec
 
 		private string BuildAuthorization(string method, byte[] bodyBytes)
 		{
+			if (redirectedAway)
+			{
+				return "";
+			}
 			if (authorization.Length > 0)
 			{
 				return authorization;
@@ -1871,6 +1883,12 @@ namespace Asn1Codec
 				path = slash <= 0 ? "/" : urlPath.Substring(0, slash);
 			}
 			string domain = parsed.GetDomain().Length > 0 ? parsed.GetDomain() : urlHost;
+			string cookieDomain = domain.ToLower(CultureInfo.InvariantCulture).TrimStart('.');
+			string requestHost = urlHost.ToLower(CultureInfo.InvariantCulture);
+			if (requestHost != cookieDomain && !requestHost.EndsWith("." + cookieDomain, StringComparison.Ordinal))
+			{
+				return;
+			}
 			bool secure = parsed.IsSecure() || header.ToLower(CultureInfo.InvariantCulture).Replace(" ", "").IndexOf(";secure", StringComparison.Ordinal) >= 0;
 			bool expired = false;
 			string maxAge = HeaderParameter.FindValue(parameters, "max-age");
