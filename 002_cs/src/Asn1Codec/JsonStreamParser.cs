@@ -1469,7 +1469,7 @@ namespace Asn1Codec
 
         private void SetValueType(int kind, int type)
         {
-            if (!buildDom && kind == 0)
+            if (!buildDom && kind == 0 && pathStack != null)
             {
                 pathStack.SetMode(type);
                 if (trackLocation)
