@@ -67,7 +67,7 @@ namespace Asn1Codec
 			promisedStreamId = buf.ReadInt32();
 			headerBlock = buf.ReadBytes(payloadLen - 4);
 			
-			headers = HeadersFrame.DecodeHeaders(headerBlock, 0, headerBlock.Length - padLength, stream);
+			headers = HeadersFrame.DecodeHeaders(headerBlock, 0, headerBlock.Length, stream);
 		}
 
 		public ObjectList GetHeaders()
