@@ -438,10 +438,21 @@ namespace Asn1Codec
 			return result.ToArray();
 		}
 
-		/// <summary>A fresh value for names that must not repeat (the current time in ticks).</summary>
+		private static long lastUniqueTicks;
+
+		/// <summary>A fresh value for names that must not repeat (the current time in ticks, raised past the last value given).</summary>
 		public static string M()
 		{
-			return DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
+			long now = DateTime.UtcNow.Ticks;
+			long last;
+			long next;
+			do
+			{
+				last = System.Threading.Interlocked.Read(ref lastUniqueTicks);
+				next = now > last ? now : last + 1;
+			}
+			while (System.Threading.Interlocked.CompareExchange(ref lastUniqueTicks, next, last) != last);
+			return next.ToString(CultureInfo.InvariantCulture);
 		}
 
 		// ---------------------------------------------------------------------------------------------
