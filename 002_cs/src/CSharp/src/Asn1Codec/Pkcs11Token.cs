@@ -88,6 +88,7 @@ namespace Asn1Codec
         private byte[] dataBuffer = SecurityProviderBase.EmptyBytes;
         private byte[] resultBuffer = SecurityProviderBase.EmptyBytes;
         private int selectedIndex = -1;
+        private int indexBase = 0;
         private Thread monitorThread = null;
         private bool stopMonitor = false;
         private ObjectList objects = new ObjectList();
@@ -315,7 +316,7 @@ namespace Asn1Codec
                 secretTemplate[0] = attr1;
                 secretTemplate[1] = attr2;
                 ulong[] objIds = this.FindObjects(secretTemplate);
-                int[] attrTypes = new int[] { CKA_CLASS, CKA_KEY_TYPE, CKA_ID, CKA_LABEL, CKA_VALUE };
+                int[] attrTypes = new int[] { CKA_CLASS, CKA_KEY_TYPE, CKA_ID, CKA_LABEL };
                 for (int i = 0; i < objIds.Length; i++)
                 {
                     Attribute[] rsArray = null;
@@ -327,8 +328,7 @@ namespace Asn1Codec
                         Marshal.Copy(rsArray[2].valuePointer, id, 0, rsArray[2].valueLength);
                         byte[] label = new byte[rsArray[3].valueLength];
                         Marshal.Copy(rsArray[3].valuePointer, label, 0, rsArray[3].valueLength);
-                        byte[] value = new byte[rsArray[4].valueLength];
-                        Marshal.Copy(rsArray[4].valuePointer, value, 0, value.Length);
+                        byte[] value = this.ReadSecretValue(objIds[i]);
                         this.NotifyKeyObject(id, TextUtil.GetString(label), value, "SecretKey", keyType, -1);
                     }
                     finally
@@ -374,7 +374,7 @@ namespace Asn1Codec
                         NetworkHelper.SetDictionaryValue(details, "PKCS11_PUBLIC_KEY_HANDLE", objIds[i]);
                         CertificateRecord record = new CertificateRecord(22, this.BuildTokenDetails(details), this.pin, "*");
                         this.objects.Add(record);
-                        this.NotifyKeyObject(id, name, TextUtil.GetBytes(pem), "PublicKey", keyType, this.objects.Count - 1);
+                        this.NotifyKeyObject(id, name, TextUtil.GetBytes(pem), "PublicKey", keyType, this.indexBase + this.objects.Count - 1);
                     }
                     finally
                     {
@@ -402,6 +402,7 @@ namespace Asn1Codec
                     {
                         this.SetSlot((int)this.slotIds.GetItem(i));
                         this.Login(pin);
+                        this.indexBase = all.Count;
                         this.WaitShort();
                         all.AddRange(this.objects);
                     }
@@ -423,6 +424,7 @@ namespace Asn1Codec
                     }
                 }
             }
+            this.indexBase = 0;
             this.objects = all;
         }
 
@@ -522,6 +524,26 @@ namespace Asn1Codec
             return info;
         }
 
+        private byte[] ReadSecretValue(ulong objId)
+        {
+            Attribute[] rs = null;
+            try
+            {
+                rs = this.GetAttributes(objId, new int[] { CKA_VALUE });
+                byte[] value = new byte[rs[0].valueLength];
+                Marshal.Copy(rs[0].valuePointer, value, 0, value.Length);
+                return value;
+            }
+            catch (Exception)
+            {
+                return SecurityProviderBase.EmptyBytes;
+            }
+            finally
+            {
+                if (rs != null) this.FreeAttributes(rs);
+            }
+        }
+
         private void MonitorSlots()
         {
             uint slot = 0;
@@ -549,6 +571,10 @@ namespace Asn1Codec
                         }
                     }
                     this.NotifySlotState((int)slot, found ? 0 : 1);
+                }
+                else
+                {
+                    Thread.Sleep(200);
                 }
             }
         }
@@ -659,6 +685,7 @@ namespace Asn1Codec
             catch (Exception ex)
             {
                 this.dllPath = "";
+                this.cFinalize = null;
                 if (this.libraryHandle != IntPtr.Zero)
                 {
                     FreeLibrary(this.libraryHandle);
