@@ -305,7 +305,7 @@ namespace Asn1Codec
 			}
 			if (match != null)
 			{
-				return ((ICspAsymmetricAlgorithm)match.PublicKey.Key).CspKeyContainerInfo.KeyContainerName;
+				return ((ICspAsymmetricAlgorithm)(match.HasPrivateKey ? match.PrivateKey : match.PublicKey.Key)).CspKeyContainerInfo.KeyContainerName;
 			}
 			return "";
 		}
@@ -696,7 +696,7 @@ namespace Asn1Codec
 			ExtendedRsaProvider rsa = new ExtendedRsaProvider();
 			rsa.ImportParameters(rsaParameters);
 			byte[] signature = rsa.R(signedCertificate.CertificateInfo.GetEncoded(), CryptoProvider.GetDefaultProvider().CreateHashAlgorithm(signatureAlgorithm));
-			if (signature != null && signature.Length > 0 && signature[0] != 0)
+			if (signature != null && signature.Length > 0)
 			{
 				byte[] paddedSignature = new byte[(signature.Length + 1)];
 				ArrayCopier.Y(signature, 0, paddedSignature, 1, signature.Length);
