@@ -453,7 +453,7 @@ namespace Asn1Codec {
 		}
 
 		internal void WriteObjectIdentifierWithTag(string oid, int tag) {
-			this.WriteOidComponents(BerStream.ParseObjectIdentifier(oid), 6);
+			this.WriteOidComponents(BerStream.ParseObjectIdentifier(oid), tag);
 		}
 
 		internal void WriteObjectIdentifier(string oid) {
@@ -506,7 +506,7 @@ namespace Asn1Codec {
 			if (data == null) {
 				throw new ErrorCodeException(445, "Error encoding.");
 			}
-			bool padded = data.Length > 1 && (data[0] & 255) >= 128;
+			bool padded = data.Length > 0 && (data[0] & 255) >= 128;
 			try {
 				WriteHeader(output, tag, data.Length + (padded ? 1 : 0));
 				if (padded) output.rr(0);
