@@ -44,6 +44,7 @@ namespace Asn1Codec
 				_loc4_.Reset();
 				_loc4_.SetStoreName(TextUtil.kH("Root"));
 				_loc4_.SetStoreType(0);
+				_loc4_.ListCertificates();
 			}
 			ObjectList _loc2_ = new ObjectList();
 			IEnumerator _loc3_ = NetworkHelper.GetDictionaryEnumerator(nameCache);
