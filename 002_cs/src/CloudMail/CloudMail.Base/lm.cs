@@ -123,7 +123,7 @@ namespace Asn1Codec
                 }
             }
 
-            cert1 = (CertificateEntry)delivery.e(0);
+            cert1 = (CertificateEntry)delivery.e(delivery.Y() - 1);
             while (true)
             {
                 CertificateEntry cert2 = FindLinkedCertificate(cert1, list, false);
@@ -136,6 +136,11 @@ namespace Asn1Codec
                 {
                     break;
                 }
+            }
+
+            for (int count = 0; count < list.Y(); count++)
+            {
+                delivery.Add(list.e(count));
             }
 
             list.Clear();
@@ -629,7 +634,13 @@ namespace Asn1Codec
             }
             try
             {
-                byte[] pki = BuildPrivateKeyInfo(key.PrivateKeyInfo);       // asn1 encoded private key info 
+                byte[] pki;       // asn1 encoded private key info 
+                if (key.PrivateKeyInfo == null && key.CertificateBag != null)
+                {
+                    keyAlgorithmOid = key.CertificateBag.ContentType.Algorithm.ObjectId;
+                    pki = TextUtil.J(key.CertificateBag.GetEncoded());
+                }
+                else pki = BuildPrivateKeyInfo(key.PrivateKeyInfo);
                 if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") ||
                     keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
                 {
@@ -743,12 +754,16 @@ namespace Asn1Codec
                 KeyEntry key = (KeyEntry)keys.e(0);
                 DataParams asOpt = key.PrivateKeyInfo;
                 byte[] privateKeyInfo = null;
-                String oid = asOpt.SignatureAlgorithm.Algorithm.ObjectId;
-                Asn1Object param = asOpt.SignatureAlgorithm.Parameters;
-                privateKeyInfo = DecryptWithPasswordFallback(asOpt.Digest.Contents, oid, param);
+                EncryptedContentInfo2 asInput = key.CertificateBag;
+                if (asOpt != null)
+                {
+                    String oid = asOpt.SignatureAlgorithm.Algorithm.ObjectId;
+                    Asn1Object param = asOpt.SignatureAlgorithm.Parameters;
+                    privateKeyInfo = DecryptWithPasswordFallback(asOpt.Digest.Contents, oid, param);
 
-                EncryptedContentInfo2 asInput = new EncryptedContentInfo2();
-                asInput.DecodeFully(privateKeyInfo);
+                    asInput = new EncryptedContentInfo2();
+                    asInput.DecodeFully(privateKeyInfo);
+                }
                 keyAlgorithmOid = asInput.ContentType.Algorithm.ObjectId;
 
                 if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1")) // RSA 
