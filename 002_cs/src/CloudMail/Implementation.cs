@@ -422,7 +422,7 @@ namespace Asn1Codec
 
 						if (mode == 2)
 						{
-							byte[] copy = new byte[count];
+							byte[] copy = new byte[chunk];
 							Array.Copy(data, offset, copy, 0, chunk);
 							stream.WriteBuffer(copy);
 						}
@@ -634,7 +634,7 @@ namespace Asn1Codec
 								}
 							}
 
-							if (result != 0 && !TextUtil.ky(trustedCaCertificates))
+							if ((result == -2146762487 || result == -2146762486) && !TextUtil.ky(trustedCaCertificates))
 							{
 								string[] certificates = AsnKeyEncoder.SplitPemCertificates(chain);
 								CertificateRecord leaf = new CertificateRecord(7, certificates[0], "", "*");
