@@ -583,9 +583,14 @@ cipher = CryptoUtil.CreateSymmetricAlgorithm(cipherName);
 } catch (Exception ex) {
 throw new ErrorCodeException(271, ErrorCodeException.GetFullMessage(ex));
 }
-CryptoUtil.SetCipherMode(cipher, (CipherMode)((algorithm.EndsWith("CFB", System.StringComparison.Ordinal)) ? (CipherMode.CFB) : (CipherMode.CBC)));
-CryptoUtil.SetPaddingMode(cipher, PaddingMode.PKCS7);
+CryptoUtil.SetCipherMode(cipher, (CipherMode)((algorithm != null && algorithm.EndsWith("CFB", System.StringComparison.Ordinal)) ? (CipherMode.CFB) : (CipherMode.CBC)));
+CryptoUtil.SetPaddingMode(cipher, (algorithm != null && algorithm.EndsWith("CFB", System.StringComparison.Ordinal)) ? PaddingMode.None : PaddingMode.PKCS7);
 try {
+if (!(TextUtil.ky(kdf) || !(kdf.Contains("hmac")))) {
+byte[] keySalt = salt;
+if (!((salt == null) || ((salt.Length) <= (8)))) keySalt = TextUtil.Y(salt, 0, 8);
+key = CryptoUtil.DeriveKey(iterations, kdf, TextUtil.kP(password), keySalt, key.Length);
+} else {
 hv deriver = new hv();
 if (!(object.ReferenceEquals(kdf, null))) deriver.X(kdf);
 deriver.J(password);
@@ -595,6 +600,7 @@ deriver.s(TextUtil.Y(salt, 0, 8));
 deriver.s(salt);
 }
 deriver.C(iterations, key, (byte[])null, zeroIv);
+}
 byte[] ivBytes = ((zeroIv) ? (zeroIvBytes) : (salt));
 if (!((iv == null) || ((iv.Length) <= (0)))) ivBytes = iv;
 ICryptoTransform encryptor = cipher.CreateEncryptor(key, ivBytes);
