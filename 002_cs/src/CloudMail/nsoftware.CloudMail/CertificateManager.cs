@@ -376,8 +376,10 @@ return AsnKeyEncoder.FormatPurposeFlags(AsnKeyEncoder.GetFirstByte((currentCert 
  }
  else
  {
- this.SetCustomExtension("2.5.29.15",(m_Packet.Y() != 0)?new Asn1BitString()
-{ Contents =TextUtil.F(m_Packet.Y(), 2)}.GetEncoded():null); 
+ CertificateRecord usageCert = new CertificateRecord();
+ usageCert.SetIsNew(true);
+ usageCert.SetKeyUsageText(m_Packet.N());
+ this.SetCustomExtension("2.5.29.15", usageCert.GetExtension("2.5.29.15")); 
  }
  }
  else if (m_Packet.Y("SubjectAltNames") || m_Packet.Y("CertSubjectAltNames"))
