@@ -115,7 +115,14 @@ internal abstract class BufferedSocketChannel : SecurityProviderBase, IByteStrea
 		lock(SyncRoot) {
 			bool grow = size >= receiveBuffer.Length;
 			if (grow) {
-				receiveBuffer = new byte[size + 1];
+				int pending = WrapIndex(writeEnd, -readStart);
+				int cursor = WrapIndex(readCursor, -readStart);
+				byte[] grown = new byte[size + 1];
+				CopyFromBuffer(grown, pending);
+				receiveBuffer = grown;
+				readStart = 0;
+				readCursor = cursor;
+				writeEnd = pending;
 			}
 			maxChunkSize = size;
 			grow = autoProcess;
