@@ -916,6 +916,8 @@ namespace Asn1Codec
                     info = ParseAttributeName(attributeName);
                 }
                 catch (ErrorCodeException) {
+                    if (!GetIgnoreBadAttributePrefixes())
+                        throw;
                     info = new ElementInfo(attributeName);
                 }
 
@@ -1900,6 +1902,12 @@ namespace Asn1Codec
                         bool isClose = ch == '>';
                         if (ch == '&')
                         {
+                            if (!valueHasEntities)
+                            {
+                                valueHasEntities = true;
+                                valueBuffer.Truncate(0);
+                            }
+                            valueEnd = position - 1;
                             state = StateUnquotedEntity;
                             entityStart = position;
                             break;
