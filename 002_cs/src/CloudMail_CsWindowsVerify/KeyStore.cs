@@ -84,7 +84,8 @@ namespace Asn1Codec {
           int index = AsnKeyEncoder.FindMatchingEntry(bcfks.certificates, subject);
           if (index >= 0) {
             bcfks.PrimaryCertificate = new CertificateWrapper((CertificateChoice)bcfks.certificates.GetAt(index));
-            AsnKeyEncoder.ImportKeyText(bcfks.PrimaryKey, (string)bcfks.privateKeys.GetAt(index));
+            if (!TextUtil.IsEmpty((string)bcfks.certificateKeys.GetAt(index)))
+              AsnKeyEncoder.ImportKeyText(bcfks.PrimaryKey, (string)bcfks.certificateKeys.GetAt(index));
           }
         }
       }
@@ -102,9 +103,9 @@ namespace Asn1Codec {
           if (entry.Key != null)
             structures.Add(null);
           if (entry.SecretKey != null)
-            structures.Add(entry.SecretKey.Certificate);
+            structures.Add(entry.SecretKey.Certificate == null ? null : entry.SecretKey.Certificate.CertificateStructure);
           if (entry.BcfksBag != null)
-            structures.Add(entry.BcfksBag.PrimaryCertificate);
+            structures.Add(entry.BcfksBag.PrimaryCertificate.CertificateStructure);
         }
         selectedIndex = AsnKeyEncoder.FindMatchingEntry(structures, subject);
         if (selectedIndex < 0)
@@ -525,6 +526,7 @@ namespace Asn1Codec {
   }
   class BcfksKeyStore {
     public ObjectList certificates = new ObjectList();
+    public ObjectList certificateKeys = new ObjectList();
     public ObjectList privateKeys = new ObjectList();
     public byte[] rawStoreData = SecurityProviderBase.EmptyBytes;
     public CertificateWrapper PrimaryCertificate = null;
@@ -606,6 +608,7 @@ namespace Asn1Codec {
           CertificateChoice certificate = new CertificateChoice();
           certificate.DecodeFully(keyData.GetChild(1).GetChild(i).GetBuffer());
           certificates.Add(certificate);
+          certificateKeys.Add(i == 0 ? (string)privateKeys.GetAt(privateKeys.GetCount() - 1) : "");
         }
       }
       else if (type == 2 || type == 4) {
