@@ -920,7 +920,7 @@ namespace Asn1Codec {
                         if ("Ed25519".Equals(ac)) b.EdParameters.AlgorithmId = 3;
                         else if ("Ed448".Equals(ac)) b.EdParameters.AlgorithmId = 4;
                         else if ("X25519".Equals(ac)) b.EdParameters.AlgorithmId = 5;
-                        else if ("X448".Equals(ac)) b.EdParameters.AlgorithmId = 5;
+                        else if ("X448".Equals(ac)) b.EdParameters.AlgorithmId = 6;
                         else {
                         throw new ErrorCodeException(271, "Unsupported 'crv' value.");
                         }
