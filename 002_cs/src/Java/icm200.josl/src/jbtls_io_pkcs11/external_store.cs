@@ -775,8 +775,11 @@ namespace Asn1Codec
 			info.KeyParameters = new CurveKeyPair();
 			info.KeyParameters.SetAlgorithmOid(algorithmOid);
 			info.KeyParameters.SecretKey = CurveKeyPair.NormalizeLength(PrivateScalar.F(), info.KeyParameters.GetKeyByteLength());
-			info.KeyParameters.SignatureR = CurveKeyPair.NormalizeLength(PointX.F(), info.KeyParameters.GetKeyByteLength());
-			info.KeyParameters.SignatureS = CurveKeyPair.NormalizeLength(PointY.F(), info.KeyParameters.GetKeyByteLength());
+			if (PointX != null && PointY != null)
+			{
+				info.KeyParameters.SignatureR = CurveKeyPair.NormalizeLength(PointX.F(), info.KeyParameters.GetKeyByteLength());
+				info.KeyParameters.SignatureS = CurveKeyPair.NormalizeLength(PointY.F(), info.KeyParameters.GetKeyByteLength());
+			}
 			byte[] encoded = info.GetEncoded();
 			return encoded;
 		}
