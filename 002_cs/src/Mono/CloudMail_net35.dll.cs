@@ -585,6 +585,12 @@ namespace Asn1Codec {
 				case System.Security.Cryptography.PaddingMode.ANSIX923:
 				case System.Security.Cryptography.PaddingMode.ISO10126:
 					padLength = plain[plain.Length - 1];
+					if (padLength == 0 || padLength > BlockSizeBytes) throw new System.Security.Cryptography.CryptographicException("Invalid padding. This may be an indication that the key is incorrect.");
+					if (PaddingValue == System.Security.Cryptography.PaddingMode.PKCS7) {
+						for (int i = plain.Length - padLength; i < plain.Length; i++) {
+							if (plain[i] != padLength) throw new System.Security.Cryptography.CryptographicException("Invalid padding. This may be an indication that the key is incorrect.");
+						}
+					}
 					break;
 				case System.Security.Cryptography.PaddingMode.Zeros:
 					while (plain.Length > padLength && plain[plain.Length - (1 + padLength)] == 0) {

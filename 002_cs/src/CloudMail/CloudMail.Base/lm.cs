@@ -467,8 +467,18 @@ namespace Asn1Codec
             // If password is empty, we may have generated an incorrect key.  Try
             // again with a single zero-valued byte, as per PKCS#12 v1.0 & v1.1
             // spec & implementation notes.
-            byte[] resulting_data = this.DecryptBag(content, oid, param);
-            if ((this.passphrase.Equals("") || this.passphrase.Equals("\0")) && (!BerStream.IsValidEncoding(resulting_data)))
+            byte[] resulting_data = null;
+            Exception firstError = null;
+            try
+            {
+                resulting_data = this.DecryptBag(content, oid, param);
+            }
+            catch (Exception e)
+            {
+                if (!(this.passphrase.Equals("") || this.passphrase.Equals("\0"))) throw;
+                firstError = e;
+            }
+            if ((this.passphrase.Equals("") || this.passphrase.Equals("\0")) && (firstError != null || !BerStream.IsValidEncoding(resulting_data)))
             {
                 String origPW = this.passphrase;
                 try
@@ -487,6 +497,7 @@ namespace Asn1Codec
                 }
             }
 
+            if (firstError != null && resulting_data == null) throw firstError;
             return resulting_data;
         }
 
