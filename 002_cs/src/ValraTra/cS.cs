@@ -21,6 +21,11 @@ namespace Asn1Codec
 
         private void OpenNextFile(string path)
         {
+            if (InnerStream != null && path.IndexOf("?", StringComparison.Ordinal) <= 0)
+            {
+                bytesWritten = 0;
+                return;
+            }
             try
             {
                 if (InnerStream != null)
@@ -208,7 +213,7 @@ namespace Asn1Codec
                 fileIndex++;
             }
             bool flag = new FileHandle(path).h();
-            if (fileIndex == 0 && !flag)
+            if (fileIndex == (numbered ? 1 : 0) && !flag)
             {
                 throw new ErrorCodeException(4, "File \"" + path + "\" does not exist.");
             }
@@ -218,7 +223,7 @@ namespace Asn1Codec
             }
             catch (System.IO.IOException)
             {
-                if (fileIndex > 0)
+                if (fileIndex > (numbered ? 1 : 0))
                 {
                     innerStream = null;
                     numbered = false;
