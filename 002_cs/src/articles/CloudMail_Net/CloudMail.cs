@@ -207,7 +207,7 @@ public sealed class OLAttachmentList : System.ICloneable, System.Collections.Gen
 		{
 		    Asn1Codec.ObjectList newList = new Asn1Codec.ObjectList();
 		    for(int i = 0; i < Count; i++) {
-		        newList.Add(this[i].Clone());
+		        newList.Add(UnwrapHelper(this[i].Clone()));
 		    }
 		    return new OLAttachmentList(newList, readOnly);
 		}
@@ -553,7 +553,7 @@ public sealed class OLCategoryList : System.ICloneable, System.Collections.Gener
 		{
 		    Asn1Codec.ObjectList newList = new Asn1Codec.ObjectList();
 		    for(int i = 0; i < Count; i++) {
-		        newList.Add(this[i].Clone());
+		        newList.Add(UnwrapHelper(this[i].Clone()));
 		    }
 		    return new OLCategoryList(newList, readOnly);
 		}
@@ -986,7 +986,7 @@ public sealed class OLFolderList : System.ICloneable, System.Collections.Generic
 		{
 		    Asn1Codec.ObjectList newList = new Asn1Codec.ObjectList();
 		    for(int i = 0; i < Count; i++) {
-		        newList.Add(this[i].Clone());
+		        newList.Add(UnwrapHelper(this[i].Clone()));
 		    }
 		    return new OLFolderList(newList, readOnly);
 		}
