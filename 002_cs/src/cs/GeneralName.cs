@@ -84,6 +84,9 @@ namespace Asn1Codec
 				case 7: // iPAddress
 					element = new Asn1OctetString();
 					break;
+				default: // other choices are kept as raw contents
+					element = new Asn1OctetString();
+					break;
 			}
 			Tag = ChoiceTag | (byte)128;
 			element.SetTag(ReadUnsignedByte(a, c));
