@@ -62,7 +62,7 @@ namespace Asn1Codec
 			this.Coefficient.Encode(sv);
             if(OtherPrimeInfos.IsEnabled())
             {
-				OtherPrimeInfos.SetTag(160);
+				OtherPrimeInfos.SetTag(SEQUENCE | CONSTRUCTED);
 				OtherPrimeInfos.Encode(sv);
             }
 				
