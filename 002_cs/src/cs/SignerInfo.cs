@@ -113,6 +113,8 @@ namespace Asn1Codec
 			if(SignedAttributes.IsEnabled())
             {
 				b = SignedAttributes.Decode(a, b);
+				if (!SignedAttributes.Complete)
+					return b;
             }
 
 			b = DigestEncryptionAlgorithm.Decode(a, b);
