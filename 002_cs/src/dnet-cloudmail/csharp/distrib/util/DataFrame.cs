@@ -3,7 +3,7 @@ internal sealed class DataFrame
  {
  public int Kind = 0;public byte[] Payload = EnvironmentInfo.EmptyBytes;
  internal DataFrame(PacketBuffer reader)
- {Kind = reader.ReadInt16();int length = reader.ReadInt16();
+ {Kind = reader.ReadInt16();int length = reader.ReadInt16() & 0xFFFF;
 Payload = reader.ReadBytes(length);
  }
  public DataFrame() {Kind = 0;}
