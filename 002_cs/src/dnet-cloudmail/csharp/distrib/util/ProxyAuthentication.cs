@@ -186,7 +186,7 @@ public static bool MatchesBypassList(string bypassList, string host, int port, s
  }
 private void UpdateAuthorizationHeader()
  {if(userName.Length == 0 || password.Length == 0)
- {AuthorizationHeader = "";}switch(scheme)
+ {AuthorizationHeader = "";return;}switch(scheme)
  {case SchemeBasic:AuthorizationHeader = "Basic " + TextUtil.t(0x1, userName + ":" + password);
  break;case SchemeDigest:
  break;case SchemeNtlm:
