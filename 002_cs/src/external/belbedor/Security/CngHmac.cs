@@ -36,6 +36,16 @@ namespace Asn1Codec
             }
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (hmacAlg != IntPtr.Zero)
+            {
+                BCryptNative.DestroyHash(hmacAlg);
+                hmacAlg = IntPtr.Zero;
+            }
+            base.Dispose(disposing);
+        }
+
         private void CreateHash(string hashAlgorithm, byte[] key)
 		{
 			if (hmacAlg != IntPtr.Zero)
