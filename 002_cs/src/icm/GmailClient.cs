@@ -109,8 +109,8 @@ namespace Asn1Codec
 		{
 			selectedIndex = newValue;
 			// clear out the current data
-			headers.Clear();
-			parts.Clear();
+			headers = new ObjectList();
+			parts = new ObjectList();
 
 			ItemDetails messageInfo = (ItemDetails)(messageList.e(selectedIndex));
 			if (messageInfo.GetChoices() != null && messageInfo.GetChoices().Y() > 0)
@@ -713,7 +713,7 @@ namespace Asn1Codec
 					if (messageId != null && ((string)messageId).StartsWith("r", System.StringComparison.Ordinal)) returnMsg.SetIdentifier((string)messageId);
 					if (responseType < 2)
 					{
-						parts.Clear();
+						parts = new ObjectList();
 						// non-delivered messages
 						PathNode jsonParts = msgResponse.GetSerializerState().FindChild("payload").FindChild("parts");
 	                
@@ -796,7 +796,7 @@ namespace Asn1Codec
 					string jsonString3 = (string)messageId;
 					KQ(TextUtil.kN(buildMessageIds(jsonString3)));
 					KV(2);
-					removeMessage((string)messageId);
+					foreach (string deletedId in TextUtil.v(jsonString3, ";", true)) removeMessage(deletedId);
 					break;
 				case 12:
 					KV(2);
@@ -1009,7 +1009,7 @@ namespace Asn1Codec
 				else if (label.Equals("payload") && (responseType < 3))
 				{
 					// requires format!=raw. Unescape and set results to headers.
-					headers.Clear();
+					headers = new ObjectList();
 
 					for (int j = 0; j < (child.FindChild("headers").ChildCount()); j++)
 					{
