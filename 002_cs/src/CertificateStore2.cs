@@ -554,10 +554,10 @@ int stride;
 int blockCount;
 int totalLength;
 if(TextUtil.W(kdfName, "bcrypt")){
-output=new byte[48];
+output=new byte[keyOut.Length+ivOut.Length];
 block=new byte[32];
 temp=new byte[32];
-remaining=48;
+remaining=output.Length;
 stride=(remaining+32-1)/32;
 blockCount=(remaining+stride-1)/stride;
 totalLength=remaining;
@@ -611,7 +611,7 @@ output[index]=block[round];
 remaining-=taken;
 }
 System.Array.Copy(output, 0, keyOut, 0, keyOut.Length);
-System.Array.Copy(output, 32, ivOut
+System.Array.Copy(output, keyOut.Length, ivOut
 , 0, ivOut.Length);
 }
 }

@@ -371,6 +371,7 @@ namespace Asn1Codec
 					throw new ErrorCodeException("Error decoding MAGIC.");
 				}
 				string cipherName = reader.ReadString().ToLower(CultureInfo.InvariantCulture);
+				cipherKey = new byte[cipherName.StartsWith("aes128", StringComparison.Ordinal) ? 16 : 32];
 				string kdfName = reader.ReadString();
 				flag = !TextUtil.W(kdfName, "none");
 				if (!flag)
