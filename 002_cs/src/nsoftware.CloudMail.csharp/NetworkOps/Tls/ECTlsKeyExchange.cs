@@ -75,7 +75,7 @@ namespace Asn1Codec {
 
             peerKey.CopyFrom(key, false);
 
-            this.KeySizeBits = peerKey.GetKeyByteLength();
+            this.KeySizeBits = peerKey.GetKeyByteLength() * 8;
         }
 
         public void SetCurveId(int algorithmId)
