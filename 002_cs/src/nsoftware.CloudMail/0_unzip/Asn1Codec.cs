@@ -208,6 +208,7 @@ namespace Asn1Codec {
 						encoded.SetContent(EnvironmentInfo.SpaceByte);
 					}
 					catch (System.Exception) {
+						break;
 					}
 				}
 			}
@@ -217,6 +218,7 @@ namespace Asn1Codec {
 			column += data.Length;
 			if (column > maxLength) {
 				int breakPos = System.Math.Max(buffer.LastIndexOf(EnvironmentInfo.SpaceByte), buffer.LastIndexOf(EnvironmentInfo.TabByte));
+				if (breakPos < 0) return column;
 				for (int i = breakPos - 1; i > 0; i--) {
 					byte b = buffer.ByteAt(i);
 					if (b == 10 || b == 13) return column;
