@@ -310,7 +310,7 @@ namespace Asn1Codec {
                                                             if (!(c)) {
                                                                 return new BlockCipherCore();
                                                             } else {
-                                                                c = !(b.Equals("aes-gcm"));
+                                                                c = !(b.Equals("aes-gcm") || b.Equals("aesgcm"));
                                                                 if (!(c)) {
                                                                     return new GcmEngine();
                                                                 } else {
@@ -771,7 +771,7 @@ namespace Asn1Codec {
         }
         public override HashAlgorithm CreateHmacAlgorithm(string a) {
             try {
-                return (HashAlgorithm)InvokeFactory(this.provider, "getHashAlgorithm", a, "tls hash algorithm");
+                return (HashAlgorithm)InvokeFactory(this.provider, "getTLSHashAlgorithm", a, "tls hash algorithm");
             } catch (CryptographicException ) {
                 return CreateHashAlgorithm(a);
             }
