@@ -448,7 +448,7 @@ namespace Asn1Codec {
 
 				return accept[0];
 			} else {
-				return true;
+				return status == TlsUtilities.InitialSequence;
 			}
 		}
 
@@ -485,7 +485,7 @@ namespace Asn1Codec {
 
 				return accept[0];
 			} else {
-				return true;
+				return status == TlsUtilities.InitialSequence;
 			}
 		}
 
@@ -1468,7 +1468,12 @@ namespace Asn1Codec {
 
 		private void FlushPendingAppData() {
 			if (stream != null && pendingAppData != null) {
-				DeliverBytes(pendingAppData, 0, pendingAppData.Length);
+				int delivered = DeliverBytes(pendingAppData, 0, pendingAppData.Length);
+				if (delivered < pendingAppData.Length) {
+					pendingAppData = TextUtil.Y(pendingAppData, delivered, pendingAppData.Length - delivered);
+				} else {
+					pendingAppData = null;
+				}
 			}
 		}
 
@@ -2800,6 +2805,18 @@ namespace Asn1Codec {
 				byte compressionMethod = message.ReadByte();
 				length -= 3;
 
+				bool suiteOffered = false;
+				for (int n = 0; n < offeredCipherSuites.Length; n++) {
+					if (suite == offeredCipherSuites[n]) {
+						suiteOffered = true;
+						break;
+					}
+				}
+
+				if (!suiteOffered) {
+					this.ThrowAlert(0x2F, "Cipher suite invalid.");
+				}
+
 				pendingContext.ServerRandom = sessionId;
 				pendingContext.ClientState.CreateTransform(suite);
 				pendingContext.ClientState.SetEpoch(compressionMethod);
@@ -2944,10 +2961,6 @@ namespace Asn1Codec {
 								ThrowAlert(0x32, "Invalid contentLen");
 							}
 						}
-					}
-
-					if (!IsRenegotiating()) {
-						break;
 					}
 				}
 			}
@@ -3590,6 +3603,7 @@ namespace Asn1Codec {
 			FireStatus(FormatEnabledVersions());
 
 			int[] suites = CipherSuite.FilterSuiteIds(expectedHostName, (int) pendingContext.Sequence, allowWeakDh, enabledProtocols, SecurityProviderBase.UseFipsCompliantApi);
+			offeredCipherSuites = suites;
 			byte[] sessionId = pendingContext.ServerRandom;
 			if (sessionId == null) {
 				sessionId = SecurityProviderBase.EmptyBytes;
@@ -4628,7 +4642,7 @@ namespace Asn1Codec {
 
 			random.WriteUInt32(ArrayCopier.c() / 1000);
 
-			random.WriteZeros(28);
+			random.WriteBytes(CryptoUtil.GenerateRandomBytes(28));
 
 			if (isClient) {
 				context.Secret = random.ToArray();
