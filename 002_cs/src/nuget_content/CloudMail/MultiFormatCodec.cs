@@ -356,6 +356,7 @@ if (text.IndexOf("\r\n", System.StringComparison.Ordinal) + 1 == pos) {
 pos--;
 }
 text = nameBuffer.ToText() + TextUtil.l(text, 0, pos);
+text = text.Substring(text.LastIndexOfAny(new char[] { '/', '\\', ':' }) + 1);
 if (fileName.EndsWith(SecurityProviderBase.BackslashString, System.StringComparison.Ordinal)) {
 fileName = fileName + text;
 } else {
@@ -417,6 +418,7 @@ lastError = ex;
 }
 inputStream = null;
 outputStream = null;
+if (lastError != null) throw new ErrorCodeException(lastError);
   }
 
   public void Run(int operation)
@@ -627,9 +629,12 @@ encodedData = ((ByteCollector)outputStream).t();
 } catch (System.IO.IOException ex) {
 throw new ErrorCodeException(ex);
 } finally {
+try {
 CloseStreams();
+} finally {
 busyOperation = 0;
 writingToFile = false;
+}
 }
   }
 
@@ -1467,7 +1472,8 @@ if (inEntity) {
 if (c == ';') {
 string name = entity.ToText();
 if (name.StartsWith("#", System.StringComparison.Ordinal)) {
-int code = int.Parse(TextUtil.X(name, 1));
+string digits = TextUtil.X(name, 1);
+int code = digits.StartsWith("x", System.StringComparison.OrdinalIgnoreCase) ? int.Parse(digits.Substring(1), System.Globalization.NumberStyles.HexNumber) : int.Parse(digits);
 result.AppendText(FromCodePoint(code));
 }
 else {
@@ -1810,11 +1816,18 @@ toStream = false;
 source = new ByteArraySource(TextUtil.kP(text));
 }
 int c;
+int held = -1;
 while (true) {
 if (toStream) UpdateProgress();
-c = source.B();
+c = held >= 0 ? held : source.B();
+held = -1;
+if (c < 0 && inBase64) c = shift[1];
 if (c < 0) return result.ToText();
 byte b = (byte) (c & 127);
+if (inBase64 && b != shift[1] && !(useModifiedUtf7 && b == ',') && (Base64DecodeTable[b] < 0 || b == '=')) {
+held = c;
+b = shift[1];
+}
 if (!inBase64 && b == shift[0]) {
 inBase64 = true;
 pending.s();
@@ -2206,7 +2219,7 @@ catch (System.IO.IOException ex) {
 throw new ErrorCodeException(ex);
 }
 if (c == -1) {
-trailer = TextUtil.p(line, 0, length);
+if (length > 0 || trailer == null) trailer = TextUtil.p(line, 0, length);
 break;
 }
 if (c == '\r' || c == '\n') {
