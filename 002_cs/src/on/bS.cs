@@ -53,7 +53,7 @@ internal sealed class TaggedAlgorithmIdentifier : Asn1ObjectIdentifier {
 			c.SetContextTag(161);
 			b.WriteRawEncoding(c.BuildEncoding());
 		}
-		{
+		if (!string.IsNullOrEmpty(this.MaskGenAlgorithm.Algorithm.ObjectId)) {
 			BerStream c = new BerStream();
 			this.MaskGenAlgorithm.Encode(c);
 			c.SetContextTag(162);
