@@ -104,7 +104,7 @@ internal sealed class StreamingOctetString : Asn1OctetString {
 				b += Length;
 			}
 			else {
-				if (base.LengthKnown && Sink != null) {
+				if (base.LengthKnown && Sink != null && (ReadTag & 32) != 32) {
 					i = System.Math.Min(Length - ChunkOffset, a.Length - b);
 					Sink.ReceiveData(a, b, i);
 					b += i;
