@@ -55,7 +55,7 @@ namespace Asn1Codec
 		public override int Next()
 		{
 			this.NextBytes(buffer);
-			return BitConverter.ToInt32(buffer, 0);
+			return (int) (BitConverter.ToUInt32(buffer, 0) % (uint) int.MaxValue);
 		}
 
 		public override int Next(int maxValue)
