@@ -725,6 +725,16 @@ namespace nsoftware.Sys.Internal.Public
                             bytes[14] = (byte)((ipaddr.IP6Word8 >> 8) & 0xff);
                             bytes[15] = (byte)(ipaddr.IP6Word8 & 0xff);
 
+                            if (BitConverter.IsLittleEndian)
+                            {
+                                for (int i = 0; i < 16; i += 2)
+                                {
+                                    byte t = bytes[i];
+                                    bytes[i] = bytes[i + 1];
+                                    bytes[i + 1] = t;
+                                }
+                            }
+
                             fieldList.Add(new IPAddress(bytes).ToString());
                         }
                         break;
