@@ -250,6 +250,19 @@ namespace nsoftware.Sys.Internal.Public
 				info.SubjectPublicKeyInfo.Algorithm.Parameters.pbData = Move(info.SubjectPublicKeyInfo.Algorithm.Parameters.pbData, start, end, delta);
 				info.SubjectPublicKeyInfo.PublicKey.pbData = Move(info.SubjectPublicKeyInfo.PublicKey.pbData, start, end, delta);
 				info.rgAttribute = Move(info.rgAttribute, start, end, delta);
+				for (int i = 0; i < (int)info.cAttribute; i++)
+				{
+					IntPtr attribute = new IntPtr(info.rgAttribute.ToInt64() + i * 3L * IntPtr.Size);
+					Marshal.WriteIntPtr(attribute, Move(Marshal.ReadIntPtr(attribute), start, end, delta));
+					IntPtr values = Move(Marshal.ReadIntPtr(attribute, 2 * IntPtr.Size), start, end, delta);
+					Marshal.WriteIntPtr(attribute, 2 * IntPtr.Size, values);
+					int count = Marshal.ReadInt32(attribute, IntPtr.Size);
+					for (int j = 0; j < count; j++)
+					{
+						IntPtr value = new IntPtr(values.ToInt64() + j * 2L * IntPtr.Size + IntPtr.Size);
+						Marshal.WriteIntPtr(value, Move(Marshal.ReadIntPtr(value), start, end, delta));
+					}
+				}
 				return info;
 			}
 		}
