@@ -250,6 +250,13 @@ internal sealed class CertificateSubjectBlob
 {
   private CRYPT_BLOB blob;
   private byte[] buffer = new byte[0];
+  private GCHandle handle;
+
+  ~CertificateSubjectBlob()
+  {
+    if (handle.IsAllocated)
+      handle.Free();
+  }
 
   internal CertificateSubjectBlob()
   {
@@ -261,6 +268,9 @@ internal sealed class CertificateSubjectBlob
   internal unsafe void AllocateBuffer(int size)
   {
     buffer = new byte[size];
+    if (handle.IsAllocated)
+      handle.Free();
+    handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
     fixed ( byte *chs = buffer)
     {
       blob.pbData = (IntPtr) chs;
@@ -284,6 +294,9 @@ internal sealed class CertificateSubjectBlob
       throw new NSSystemException("Can't encode certificate subject.");
     }
     buffer = new byte[blob.cbData];
+    if (handle.IsAllocated)
+      handle.Free();
+    handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
     fixed(byte *chs = buffer)
     {
       blob.pbData = (IntPtr) chs;
@@ -374,6 +387,7 @@ internal sealed class ServiceLookup
         return ent;
       else
         ent = (servent)Marshal.PtrToStructure(pn, typeof(servent));
+      ent.port = System.Net.IPAddress.NetworkToHostOrder(ent.port);
     }
     finally
     {
