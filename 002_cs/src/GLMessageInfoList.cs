@@ -173,7 +173,7 @@ namespace nsoftware.CloudMail
 		public object Clone() {
 			IList newColl = new Asn1Codec.ObjectList();
 			for( int i = 0; i < Count; i++ ) {
-				newColl.Add(this[i].Clone());
+				newColl.Add(UnwrapHelper(this[i].Clone()));
 			}
 			return new GLMessageInfoList(newColl, readOnly);
 		}

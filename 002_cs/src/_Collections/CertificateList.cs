@@ -172,7 +172,7 @@ namespace nsoftware.CloudMail
 		public object Clone() {
 			IList newColl = new Asn1Codec.ObjectList();
 			for( int i = 0; i < Count; i++ ) {
-				newColl.Add(this[i].Clone());
+				newColl.Add(UnwrapHelper(this[i].Clone()));
 			}
 			return new CertificateList(newColl, readOnly);
 		}

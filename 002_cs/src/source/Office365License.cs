@@ -308,7 +308,7 @@ using Asn1Codec;
         public object Clone() {
         ObjectList clone = new ObjectList();
           for (int i = 0; i < this.Count; i++) {
-            clone.Add(this[i].Clone());
+            clone.Add(UnwrapHelper(this[i].Clone()));
           }
           return new FileAttachmentList(clone, this.readOnly);
         }
@@ -646,7 +646,7 @@ using Asn1Codec;
         public object Clone() {
         ObjectList clone = new ObjectList();
           for (int i = 0; i < this.Count; i++) {
-            clone.Add(this[i].Clone());
+            clone.Add(UnwrapHelper(this[i].Clone()));
           }
           return new FirewallList(clone, this.readOnly);
         }
@@ -964,7 +964,7 @@ using Asn1Codec;
         public object Clone() {
         ObjectList clone = new ObjectList();
           for (int i = 0; i < this.Count; i++) {
-            clone.Add(this[i].Clone());
+            clone.Add(UnwrapHelper(this[i].Clone()));
           }
           return new AmazonSESIdentityList(clone, this.readOnly);
         }

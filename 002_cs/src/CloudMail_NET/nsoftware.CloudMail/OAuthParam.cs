@@ -240,7 +240,7 @@ namespace nsoftware.CloudMail {
 		public object Clone() {
 			IList list = new Asn1Codec.ObjectList();
 			for (int i=0; i<this.Count; i++) {
-				list.Add(((ICloneable)this[i]).Clone());
+				list.Add(UnwrapHelper(((ICloneable)this[i]).Clone()));
 			}
 			return new OAuthParamList(list, this.readOnly);
 		}

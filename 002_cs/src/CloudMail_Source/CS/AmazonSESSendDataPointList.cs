@@ -128,7 +128,7 @@ namespace nsoftware.CloudMail {
 		public object Clone() {
 			Asn1Codec.ObjectList newList = new Asn1Codec.ObjectList();
 			for (int i = 0; i < Count; i++) {
-				newList.Add(this[i].Clone());
+				newList.Add(UnwrapHelper(this[i].Clone()));
 			}
 			return new AmazonSESSendDataPointList(newList, readOnly);
 		}
