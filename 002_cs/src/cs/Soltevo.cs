@@ -1305,6 +1305,11 @@ namespace Asn1Codec
             }
          }
 
+         for (int index = 0; index < chain.Y(); index++)
+         {
+            ordered.Add(chain.e(index));
+         }
+
          chain.Clear();
 
          for (int index = 0; index < ordered.Y(); index++)
