@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Asn1Codec;
@@ -91,6 +92,35 @@ namespace CloudMail.Tests
                 Assert.True(certificate.PrivateKeyAvailable);
                 Assert.Equal(256, certificate.PublicKeyLength);
                 Assert.Throws<CloudMailException>(() => new Certificate(CertStoreTypes.cstPFXFile, ssl["legacy.pfx"], "Secret", "*").Subject);
+            }
+        }
+
+        [Fact]
+        public void StoresWithPlainKeyBagsEmptyPasswordsLooseBundlesAndOpenSshAes128KeysAreRead()
+        {
+            using (var ssl = new Openssl())
+            {
+                ssl.SelfSigned("first", "/CN=first.example.com").SelfSigned("second", "/CN=second.example.com", extensions: "-addext subjectAltName=DNS:second.example.com,RID:1.2.3.4");
+                ssl.Run("crl2pkcs7 -nocrl -certfile first.pem -certfile second.pem -out bundle.p7b");
+                Assert.Equal("CN=second.example.com", new Certificate(CertStoreTypes.cstP7BFile, ssl["bundle.p7b"], "", "CN=second.example.com").Subject);
+                Assert.StartsWith("second.example.com", new Certificate(ssl["second.pem"]).SubjectAltNames);
+
+                ssl.Run("pkcs12 -export -in second.pem -inkey second.key -keypbe NONE -certpbe NONE -passout pass:secret -out plain.pfx");
+                Assert.StartsWith("-----BEGIN PRIVATE KEY-----", new Certificate(CertStoreTypes.cstPFXFile, ssl["plain.pfx"], "secret", "*").PrivateKey);
+                ssl.Run("pkcs12 -export -in first.pem -inkey first.key -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -out empty.pfx");
+                Assert.True(new Certificate(CertStoreTypes.cstPFXFile, ssl["empty.pfx"], "", "*").PrivateKeyAvailable);
+
+                // ssh-keygen -t ed25519 -N secret -Z aes128-ctr
+                File.WriteAllText(ssl["aes128.key"], "-----BEGIN OPENSSH PRIVATE KEY-----\n" +
+                    "b3BlbnNzaC1rZXktdjEAAAAACmFlczEyOC1jdHIAAAAGYmNyeXB0AAAAGAAAABAoOcQJNi\n" +
+                    "dgz6RONbEyEto5AAAAEAAAAAEAAAAzAAAAC3NzaC1lZDI1NTE5AAAAICJZzyfz97JPpRf1\n" +
+                    "9FAwEPVTrve6IY5FnE63U63e36/cAAAAkNHMoZV4E8toO69FIfpZxAZKCKjzkP75NVRRs4\n" +
+                    "TocO80MbeJ5nGCdNnfhM7f14RedvRNkHIHDFqpF3xBS6C8xW1FfmPPQF+jWwEMM+m2l2lC\n" +
+                    "SWNCke0fQOFSswTqqiRhGDSLEXtIDiOu6B0FWf0E1lbDBPKtZuEvweZpNKYHGnVmaRqcxx\n" +
+                    "O58bXoBzTpBSgsLQ==\n-----END OPENSSH PRIVATE KEY-----\n");
+                var sshKey = new Certificate(CertStoreTypes.cstPEMKeyFile, ssl["aes128.key"], "secret", "*");
+                Assert.True(sshKey.PrivateKeyAvailable);
+                Assert.Equal("EdDSA", sshKey.PublicKeyAlgorithm);
             }
         }
     }

@@ -63,6 +63,14 @@ namespace CloudMail.Tests
                 Assert.Equal(new[] { "figures.csv", "text/csv" }, new[] { attachment.Filename, attachment.ContentType });
                 gmail.FetchAttachment(id, attachment.AttachmentId);
                 Assert.Equal("region,total\nnorth,120\nsouth,95\n", gmail.AttachmentData);
+
+                gmail.FetchMessage(Id(gmail, "Project plan"));
+                var figures = gmail.Messages.Select(m => m.Id).ToList().IndexOf(id);
+                gmail.SelectedMessage = figures;
+                gmail.SelectedMessage = 0;
+                gmail.SelectedMessage = figures;
+                Assert.Contains(gmail.MessageHeaders, h => h.Field == "Message-ID" && h.Value == "<figures-2@example.com>");
+                Assert.Equal(new[] { "0", "0.0", "0.1", "1" }, gmail.MessageParts.Select(p => p.Id));
             }
         }
 
@@ -145,6 +153,7 @@ namespace CloudMail.Tests
                 Assert.Contains(report, gmail.Messages.Select(m => m.Id));
 
                 gmail.BatchDeleteMessages(report + ";" + figures);
+                Assert.DoesNotContain(gmail.Messages, m => m.Id == report || m.Id == figures);
                 gmail.GetProfile();
                 Assert.Equal(4, gmail.MessageCount);
                 gmail.ListMessages();
