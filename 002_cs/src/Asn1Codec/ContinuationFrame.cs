@@ -41,7 +41,7 @@ namespace Asn1Codec
 			headers = HeadersFrame.DecodeHeaders(this.headerBlock, 0, this.GetLength(), stream);
 		}
 
-		public new ObjectList GetFlags()
+		public ObjectList GetHeaders()
 		{
 			return headers;
 		}

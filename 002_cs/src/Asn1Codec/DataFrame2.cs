@@ -44,7 +44,7 @@ namespace Asn1Codec
 		/// <summary>
 		/// Set the END_STREAM flag
 		/// </summary>
-		public new void GetFlags()
+		public void SetEndStream()
 		{	
 			base.SetFlags(base.GetFlags() | 1);
 		}

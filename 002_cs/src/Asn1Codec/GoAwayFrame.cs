@@ -24,7 +24,7 @@ namespace Asn1Codec
 		/// <summary>
 		/// Error code
 		/// </summary>
-		public new int GetLength()
+		public int GetErrorCode()
 		{
 			return this.errorCode;
 		}

@@ -20,7 +20,7 @@ namespace Asn1Codec
 		}
 
 		private ObjectList headers = new ObjectList();
-		public new ObjectList GetPayload() 
+		public ObjectList GetHeaders() 
 		{	
 			return headers;
 		}
@@ -37,7 +37,7 @@ namespace Asn1Codec
 		/// <summary>
 		/// True if the PRIORITY flag is set
 		/// </summary>
-		public new bool GetStreamId()
+		public bool HasPriority()
 		{	
 			return (GetFlags() & 32) == 32;
 		}
@@ -102,7 +102,7 @@ namespace Asn1Codec
 			}
 			// Stream dependency
 			// Weight
-			if (this.GetStreamId()) 
+			if (this.HasPriority()) 
 			{
 				buf.WriteInt32(this.streamDependency);
 				buf.WriteByteInt(this.weight);
@@ -147,7 +147,7 @@ namespace Asn1Codec
 
 			// Stream dependency
 			// Weight
-			if (this.GetStreamId()) 
+			if (this.HasPriority()) 
 			{
 				this.streamDependency = buf.ReadInt32();
 				this.weight = buf.ReadByte()&0xff;

@@ -203,7 +203,7 @@ namespace Asn1Codec {
 
 			SettingsFrame settingsF = new SettingsFrame();
 			settingsF.SetMaxConcurrentStreams(maxConcurrentStreams);
-			settingsF.SetFlags(connectionWindow);
+			settingsF.SetInitialWindowSize(connectionWindow);
 			SendFrame(settingsF.Serialize());
 			Log("Send HTTP/2 Frame type is SettingsFrame(" + settingsF.GetFrameType() + ").", "HTTP2");
 

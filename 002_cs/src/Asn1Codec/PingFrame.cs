@@ -18,7 +18,7 @@ namespace Asn1Codec
 		{
 			this.opaqueData = buffer;
 		}
-		public new byte[] GetFlags()
+		public byte[] GetOpaqueData()
 		{
 			return opaqueData;
 		}

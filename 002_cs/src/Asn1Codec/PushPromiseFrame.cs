@@ -78,7 +78,7 @@ namespace Asn1Codec
 		/// <summary>
 		/// END_HEADERS flag that indicates that this frame contains an entire header block and is not followed by any CONTINUATION frames. 
 		/// </summary>
-		public new bool GetStreamId()
+		public bool IsEndHeaders()
 		{	
 			return (this.GetFlags() & 4) == 4;
 		}

@@ -12,7 +12,7 @@ namespace Asn1Codec
 		/// <summary>
 		/// Set the error code
 		/// </summary>
-		public new void SetFlags(int value)
+		public void SetErrorCode(int value)
 		{
 			this.errorCode = value;
 		}

@@ -57,7 +57,7 @@ namespace Asn1Codec
 		/// <summary>
 		/// Set the initial window size
 		/// </summary>
-		public new void SetFlags(int value)
+		public void SetInitialWindowSize(int value)
 		{
 			initialWindowSize = value;
 		}

@@ -62,7 +62,7 @@ namespace Asn1Codec
 			{
 				frame.SetEndStream();
 			}
-			((Http2Frame)frame).SetStreamId(streamId);
+			frame.SetStreamId(streamId);
 			byte[] bytes = frame.Serialize();
 			int max = connection.GetMaxFrameSize();
 			int length = bytes.Length - 9;
@@ -240,7 +240,7 @@ namespace Asn1Codec
 					if (!ping.IsAck())
 					{
 						PingFrame answer = new PingFrame();
-						answer.SetOpaqueData(ping.GetFlags());
+						answer.SetOpaqueData(ping.GetOpaqueData());
 						answer.SetAck();
 						connection.SendFrame(answer.Serialize());
 					}
@@ -249,10 +249,10 @@ namespace Asn1Codec
 					GoAwayFrame goAway = new GoAwayFrame();
 					goAway.Deserialize(frame);
 					connection.WriteEvent(5, null);
-					connection.WriteHeader("HTTP/2 GOAWAY received, last stream " + goAway.GetLastStreamId() + ", error code " + goAway.GetLength() + ".", "Info");
+					connection.WriteHeader("HTTP/2 GOAWAY received, last stream " + goAway.GetLastStreamId() + ", error code " + goAway.GetErrorCode() + ".", "Info");
 					if (streamId > goAway.GetLastStreamId() && !finished)
 					{
-						Fail(new ErrorCodeException(1120, "The server closed the HTTP/2 connection (GOAWAY, error code " + goAway.GetLength() + ")."));
+						Fail(new ErrorCodeException(1120, "The server closed the HTTP/2 connection (GOAWAY, error code " + goAway.GetErrorCode() + ")."));
 					}
 					break;
 				case 8:
@@ -328,7 +328,7 @@ namespace Asn1Codec
 			{
 				return;
 			}
-			connection.WriteEvent(1, headers.GetPayload());
+			connection.WriteEvent(1, headers.GetHeaders());
 			if (headers.IsEndStream())
 			{
 				EndOfStream();
@@ -401,10 +401,10 @@ namespace Asn1Codec
 		{
 			DataFrame2 frame = new DataFrame2();
 			frame.SetData(data, 0, data.Length);
-			((Http2Frame)frame).SetStreamId(streamId);
+			frame.SetStreamId(streamId);
 			if (endStream)
 			{
-				frame.GetFlags();
+				frame.SetEndStream();
 			}
 			connection.SendFrame(frame.Serialize());
 		}
@@ -424,8 +424,8 @@ namespace Asn1Codec
 		private void SendReset(int id, int errorCode)
 		{
 			RstStreamFrame frame = new RstStreamFrame();
-			frame.SetFlags(errorCode);
-			((Http2Frame)frame).SetStreamId(id);
+			frame.SetErrorCode(errorCode);
+			frame.SetStreamId(id);
 			connection.SendFrame(frame.Serialize());
 		}
 
