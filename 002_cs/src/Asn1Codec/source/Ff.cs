@@ -44,7 +44,7 @@ namespace Asn1Codec
             return primeExponentP;
         }
         
-        public BigNumber Modulus()
+        public BigNumber PrimeExponentQ()
         {
             return this.primeExponentQ;
         }

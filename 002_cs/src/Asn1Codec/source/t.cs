@@ -165,13 +165,13 @@ namespace Asn1Codec
             
             internal RsaPrivateCrtKey(RsaPrivateCrtKeySpec spec)
             {
-                modulus = ((RsaPrivateKeySpec) spec).Modulus();
+                modulus = spec.Modulus();
                 privateExponent = spec.PrivateExponent();
                 publicExponent = spec.PublicExponent();
                 this.primeP = spec.PrimeP();
                 primeQ = spec.PrimeQ();
                 primeExponentP = spec.PrimeExponentP();
-                this.primeExponentQ = spec.Modulus();
+                this.primeExponentQ = spec.PrimeExponentQ();
                 crtCoefficient = spec.CrtCoefficient();
             }
             
