@@ -302,7 +302,7 @@ namespace Asn1Codec
 			if (remoteClosed && bufferLength == 0)
 			{
 				Shutdown();
-				stream.GetLength(true);
+				stream.StopFiltering(true);
 			}
 			return count;
 		}
@@ -387,7 +387,7 @@ namespace Asn1Codec
 
 			if (remoteClosed && bufferLength == 0)
 			{
-				stream.GetLength(true);
+				stream.StopFiltering(true);
 			}
 		}
 

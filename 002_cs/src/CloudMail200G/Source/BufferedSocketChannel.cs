@@ -694,7 +694,7 @@ internal abstract class BufferedSocketChannel : SecurityProviderBase, IByteStrea
 	}
 	public void Flush() {
 	}
-	public void GetLength(bool closing) {
+	public void StopFiltering(bool closing) {
 		bool flag;
 		lock(SyncRoot) {
 			isFlushing = true;
@@ -709,7 +709,7 @@ internal abstract class BufferedSocketChannel : SecurityProviderBase, IByteStrea
 		flag = closing && isPersistent;
 		if (flag) connectionState = 2;
 	}
-	public void Close() {
+	public void WaitForEvents() {
 		handler.W();
 	}
 	public IRequestHandle GetOwner() {

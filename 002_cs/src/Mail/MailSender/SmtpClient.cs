@@ -765,7 +765,7 @@ namespace Asn1Codec
                     hostName = NetworkHelper.GetHostName();
                 }
                 OnReply(2, "Connecting to mail server.");
-                this.CloseSession();
+                this.EnsureConnected();
                 greeted = false;
                 try
                 {

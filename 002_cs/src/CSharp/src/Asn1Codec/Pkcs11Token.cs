@@ -115,7 +115,7 @@ namespace Asn1Codec
             this.slotId = slot < 0 ? InvalidSlotId : new IntPtr(slot);
         }
 
-        public bool GetWaitCount()
+        public bool IsLoggedIn()
         {
             return this.loggedIn;
         }
@@ -412,7 +412,7 @@ namespace Asn1Codec
                 }
                 finally
                 {
-                    if (this.GetWaitCount())
+                    if (this.IsLoggedIn())
                     {
                         try
                         {

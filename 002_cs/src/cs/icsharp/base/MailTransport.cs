@@ -172,7 +172,7 @@ namespace Asn1Codec
 				v(data, offset, count, mode);
 		}
 
-		internal virtual void CloseSession()
+		internal virtual void EnsureConnected()
 		{
 			lock (SyncRoot) {
 				if (yE())

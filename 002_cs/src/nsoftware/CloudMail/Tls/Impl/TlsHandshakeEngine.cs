@@ -343,7 +343,7 @@ namespace Asn1Codec {
 					throw new ErrorCodeException(failure);
 				}
 			} else if (state == 20 && stream != null) {
-				stream.GetLength(true);
+				stream.StopFiltering(true);
 			}
 		}
 
@@ -492,7 +492,7 @@ namespace Asn1Codec {
 
 		private void WaitForHandshake() {
 			if (sslEvents != null) {
-				stream.Close();
+				stream.WaitForEvents();
 			}
 		}
 
