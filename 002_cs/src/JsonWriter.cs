@@ -56,11 +56,11 @@ namespace Asn1Codec {
         }
 
         public bool IsWindowsPlatform() {
-            return this.parser.WaitShort();
+            return this.parser.GetBuildDom();
         }
 
         public void SetBuildDom(bool x) {
-            this.parser.SetStreaming(x);
+            this.parser.SetBuildDom(x);
         }
 
         public void SetInputText(string x) {
@@ -84,7 +84,7 @@ namespace Asn1Codec {
         }
 
         public int GetInterval() {
-            return this.parser.WaitRemaining();
+            return this.parser.GetParseFlags();
         }
 
         public void SetInterval(int x) {
@@ -139,7 +139,7 @@ namespace Asn1Codec {
             }
             else
                 this.parser.FeedText(this.inputText);
-            if (this.errorPath.Length > 0 && this.parser.GetLength(this.errorPath)) {
+            if (this.errorPath.Length > 0 && this.parser.HasPath(this.errorPath)) {
                 this.parser.RequirePath(this.errorPath);
                 throw new ErrorCodeException(0, this.parser.GetCurrentValue());
             }
@@ -200,7 +200,7 @@ namespace Asn1Codec {
         }
 
         public bool IsNameValid(string x) {
-            return this.parser.GetLength(x);
+            return this.parser.HasPath(x);
         }
 
         public bool IsValidString(string x) {
@@ -215,17 +215,17 @@ namespace Asn1Codec {
             }
             else if (fn.Y("ReturnRawString")) {
                 if (fn.a())
-                    return "" + (!this.parser.IsBlocking()).ToString();
+                    return "" + (!this.parser.GetBothFlags()).ToString();
                 this.parser.SetBothFlags(!fn.M());
             }
             else if (fn.Y("IgnoreExtraChars")) {
                 if (fn.a())
-                    return "" + this.parser.IsMonoNonWindows().ToString();
+                    return "" + this.parser.GetIgnoreExtraChars().ToString();
                 this.parser.SetIgnoreExtraChars(fn.M());
             }
             else if (fn.Y("FireEventsOnBrackets")) {
                 if (fn.a())
-                    return "" + this.parser.GetWaitCount().ToString();
+                    return "" + this.parser.GetEmitEvents().ToString();
                 this.parser.SetEmitEvents(fn.M());
             }
             else if (fn.Y("XPathZeroBased")) {
@@ -235,12 +235,12 @@ namespace Asn1Codec {
             }
             else if (fn.Y("TrackNameStackIndexes")) {
                 if (fn.a())
-                    return "" + this.parser.IsRunningOnMono().ToString();
+                    return "" + this.parser.GetNormalizeValues().ToString();
                 this.parser.SetNormalizeValues(fn.M());
             }
             else if (fn.Y("FireEndElementBeforeStackUpdate")) {
                 if (fn.a())
-                    return "" + this.parser.UpdateLastTick().ToString();
+                    return "" + this.parser.GetSendOutput().ToString();
                 this.parser.SetSendOutput(fn.M());
             }
             else if (fn.Y("StringProcessingOptions")) {
@@ -275,12 +275,12 @@ namespace Asn1Codec {
             }
             else if (fn.Y("RecordStartDelimiter")) {
                 if (fn.a())
-                    return this.parser.GetStateMessage().ToString();
+                    return this.parser.GetRecordStart().ToString();
                 this.parser.SetRecordStart(fn.G());
             }
             else if (fn.Y("RecordEndDelimiter")) {
                 if (fn.a())
-                    return this.parser.GetLastError().ToString();
+                    return this.parser.GetRecordEnd().ToString();
                 this.parser.SetRecordEnd(fn.G());
             }
             else if (fn.Y("InputFormat")) {

@@ -11,7 +11,7 @@ namespace CloudMail.Tests
         public void JsonIsParsedIntoPathsAndWrittenBack()
         {
             var parser = new JsonStreamParser(null, new object());
-            parser.SetStreaming(true);
+            parser.SetBuildDom(true);
             parser.SetBothFlags(true);
             parser.FeedText("{\"a\": {\"b\": [1, \"two\", {\"c\": true}]}, \"s\": \"x\\\"y\\u00e9\"}");
             Assert.True(parser.TrySelectPath("/json/a/b/[2]"));

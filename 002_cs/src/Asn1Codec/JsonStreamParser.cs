@@ -121,7 +121,7 @@ namespace Asn1Codec
             inputFormat = value;
         }
 
-        public string GetStateMessage()
+        public string GetRecordStart()
         {
             return recordStart;
         }
@@ -131,7 +131,7 @@ namespace Asn1Codec
             recordStart = value;
         }
 
-        public string GetLastError()
+        public string GetRecordEnd()
         {
             return recordEnd;
         }
@@ -141,12 +141,12 @@ namespace Asn1Codec
             recordEnd = value;
         }
 
-        public bool WaitShort()
+        public bool GetBuildDom()
         {
             return buildDom;
         }
 
-        public void SetStreaming(bool value)
+        public void SetBuildDom(bool value)
         {
             buildDom = value;
         }
@@ -156,7 +156,7 @@ namespace Asn1Codec
             cacheContent = value;
         }
 
-        public bool IsBlocking()
+        public bool GetBothFlags()
         {
             return parseFlags == 3;
         }
@@ -166,7 +166,7 @@ namespace Asn1Codec
             SetParseFlags(value ? 3 : 0);
         }
 
-        public int WaitRemaining()
+        public int GetParseFlags()
         {
             return parseFlags;
         }
@@ -188,7 +188,7 @@ namespace Asn1Codec
             parseMode = value;
         }
 
-        public bool IsMonoNonWindows()
+        public bool GetIgnoreExtraChars()
         {
             return ignoreExtraChars;
         }
@@ -198,7 +198,7 @@ namespace Asn1Codec
             ignoreExtraChars = value;
         }
 
-        public bool GetWaitCount()
+        public bool GetEmitEvents()
         {
             return emitEvents;
         }
@@ -208,7 +208,7 @@ namespace Asn1Codec
             emitEvents = value;
         }
 
-        public bool IsRunningOnMono()
+        public bool GetNormalizeValues()
         {
             return normalizeValues;
         }
@@ -228,7 +228,7 @@ namespace Asn1Codec
             searchDescendants = value;
         }
 
-        public bool UpdateLastTick()
+        public bool GetSendOutput()
         {
             return sendOutput;
         }
@@ -298,7 +298,7 @@ namespace Asn1Codec
             return currentNode.ChildCount();
         }
 
-        public bool GetLength(string path)
+        public bool HasPath(string path)
         {
             bool jsonPath = IsJsonPath(path);
             if (path == null || path.Equals("") || path.Equals(jsonPath ? "@" : "."))

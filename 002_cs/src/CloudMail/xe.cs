@@ -265,7 +265,7 @@ namespace Asn1Codec
 					pKey = TextUtil.kU(bytes);
 				}
 				JsonStreamParser json = new JsonStreamParser(null, new object());
-				json.SetStreaming(true);
+				json.SetBuildDom(true);
 				json.SetBothFlags(true);
 				json.FeedText(pKey);
 				String privateKey = ReadJsonValue(json, "/json/private_key");
@@ -677,12 +677,12 @@ namespace Asn1Codec
 			resp = resp.Trim();
 			if (resp.StartsWith("{", StringComparison.Ordinal)) {
 				jsonParser.HasPendingState();
-				jsonParser.SetStreaming(true);
+				jsonParser.SetBuildDom(true);
 				jsonParser.SetBothFlags(true);
 				jsonParser.FeedText(resp);
 				
 				String jsonRoot = "/json/value";
-				if (jsonParser.GetLength(jsonRoot)) {
+				if (jsonParser.HasPath(jsonRoot)) {
 					jsonParser.RequirePath(jsonRoot);
 					int count = jsonParser.GetMatchedCount();
 					for (int i = 1; i <= count; i++) {
@@ -714,7 +714,7 @@ namespace Asn1Codec
 
 		String ReadChildValue(String key) {
 			String val = "";
-			if (jsonParser.GetLength(key)) {
+			if (jsonParser.HasPath(key)) {
 				jsonParser.RequirePath(key);
 				val = jsonParser.GetCurrentValue();
 				jsonParser.RequirePath("..");
@@ -743,7 +743,7 @@ namespace Asn1Codec
 			if (resp.StartsWith("{", StringComparison.Ordinal)) { // JSON response
 
 					jsonParser.HasPendingState();
-					jsonParser.SetStreaming(true);
+					jsonParser.SetBuildDom(true);
 					jsonParser.SetBothFlags(true);
 					
 					jsonParser.FeedText(resp);
@@ -1134,7 +1134,7 @@ namespace Asn1Codec
 
 		static String ReadJsonValue(JsonStreamParser xml, String path) {
 			try {
-				if (xml.GetLength(path)) {
+				if (xml.HasPath(path)) {
 					xml.RequirePath(path);
 					return xml.GetCurrentValue();
 				}
@@ -1365,7 +1365,7 @@ namespace Asn1Codec
 			resp = resp.Trim();
 			if (resp.StartsWith("{", StringComparison.Ordinal)) { // JSON response
 				jsonParser.HasPendingState();
-				jsonParser.SetStreaming(true);
+				jsonParser.SetBuildDom(true);
 				jsonParser.SetBothFlags(true);
 				jsonParser.FeedText(resp);
 				jsonParser.RequirePath("/");

@@ -248,7 +248,7 @@ namespace Asn1Codec
 			jsonReader.CloseInput();
 			jsonReader.SetBuildDom(true);
 			xmlReader.IsPollingEnabled();
-			xmlReader.SetStreaming(true);
+			xmlReader.SetBuildDom(true);
 			return 0;
 		}
 	
@@ -292,7 +292,7 @@ namespace Asn1Codec
 	
 			bool check = !jsonResponse;
 			if (!check) {
-				check = !xmlReader.GetLength(path);
+				check = !xmlReader.HasPath(path);
 				if (!check) {
 					xmlReader.RequirePath(path);
 					output.W(xmlReader.GetCurrentValue());
@@ -352,7 +352,7 @@ namespace Asn1Codec
 			}
 	
 			xmlReader.IsPollingEnabled();
-			xmlReader.SetStreaming(true);
+			xmlReader.SetBuildDom(true);
 			jsonReader.CloseInput();
 			jsonReader.SetBuildDom(true);
 	

@@ -856,7 +856,7 @@ namespace Asn1Codec {
             JsonStreamParser i = new JsonStreamParser(null, new Object());
             i.SetParseFlags(0x1);
             i.SetIgnoreEmptyText(true);
-            i.SetStreaming(true);
+            i.SetBuildDom(true);
             i.FeedText(d);
 
             if (i.TrySelectPath("/json/kty")) {
