@@ -517,7 +517,7 @@ cipher = CryptoUtil.CreateSymmetricAlgorithm(cipherName);
 } catch (Exception ex) {
 throw new ErrorCodeException(271, ErrorCodeException.GetFullMessage(ex));
 }
-CryptoUtil.SetCipherMode(cipher, (CipherMode)((algorithm.EndsWith("CFB", System.StringComparison.Ordinal)) ? (CipherMode.CFB) : (CipherMode.CBC)));
+CryptoUtil.SetCipherMode(cipher, algorithm.EndsWith("CFB", System.StringComparison.Ordinal) ? CipherMode.CFB : CipherMode.CBC);
 CryptoUtil.SetPaddingMode(cipher, padding);
 try {
 byte[] keySalt = salt;
@@ -583,7 +583,7 @@ cipher = CryptoUtil.CreateSymmetricAlgorithm(cipherName);
 } catch (Exception ex) {
 throw new ErrorCodeException(271, ErrorCodeException.GetFullMessage(ex));
 }
-CryptoUtil.SetCipherMode(cipher, (CipherMode)((algorithm != null && algorithm.EndsWith("CFB", System.StringComparison.Ordinal)) ? (CipherMode.CFB) : (CipherMode.CBC)));
+CryptoUtil.SetCipherMode(cipher, algorithm != null && algorithm.EndsWith("CFB", System.StringComparison.Ordinal) ? CipherMode.CFB : CipherMode.CBC);
 CryptoUtil.SetPaddingMode(cipher, (algorithm != null && algorithm.EndsWith("CFB", System.StringComparison.Ordinal)) ? PaddingMode.None : PaddingMode.PKCS7);
 try {
 if (!(TextUtil.ky(kdf) || !(kdf.Contains("hmac")))) {

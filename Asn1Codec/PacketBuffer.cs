@@ -348,13 +348,6 @@ namespace Asn1Codec
 			length += count;
 		}
 
-		public void WriteZeros(int count)
-		{
-			Ensure(count);
-			Array.Clear(data, length, count);
-			length += count;
-		}
-
 		/// <summary>
 		/// Writes a byte string prefixed with its 32-bit length.
 		/// </summary>
