@@ -389,6 +389,10 @@ namespace Asn1Codec
             }
 
             certificateBytes = TextUtil.J(value);
+            if (provider == null)
+            {
+                InitStore();
+            }
             certificate = provider.FindBySubjectAndCertificate(subject, value);
             loaded = true;
         }
@@ -401,6 +405,10 @@ namespace Asn1Codec
             }
 
             certificateBytes = TextUtil.Y(value, offset, length);
+            if (provider == null)
+            {
+                InitStore();
+            }
             certificate = provider.FindBySubjectAndCertificate(subject, certificateBytes);
             loaded = true;
         }

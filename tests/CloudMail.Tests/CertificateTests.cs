@@ -51,6 +51,11 @@ namespace CloudMail.Tests
                     Assert.Equal(2048, certificate.PublicKeyLength);
                     Assert.Equal("rsa.example.com, www.example.com", certificate.SubjectAltNames);
                 }
+                var chosen = new Certificate { StoreType = CertStoreTypes.cstPublicKeyFile, Store = ssl["rsa.pem"], EncodedB = der };
+                Assert.Equal(certificates[0].Subject, chosen.Subject);
+                chosen = new Certificate { StoreType = CertStoreTypes.cstPublicKeyFile, Store = ssl["rsa.pem"] };
+                chosen.SetEncoded(der, 0, der.Length);
+                Assert.Equal(certificates[0].Subject, chosen.Subject);
                 Assert.True(certificates[2].PrivateKeyAvailable);
                 Assert.False(certificates[0].PrivateKeyAvailable);
 
