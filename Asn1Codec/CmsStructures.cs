@@ -48,7 +48,7 @@ namespace Asn1Codec
 			{
 				offset = contentData.DecodeWith(data, offset, new DataParams());
 
-				if (!this.contentTypeOid.Complete)
+				if (!contentData.Complete)
 				{
 					return offset;
 				}
@@ -57,7 +57,7 @@ namespace Asn1Codec
 			{
 				offset = contentData.DecodeWith(data, offset, new EnvelopedDataInfo());
 
-				if (!this.contentTypeOid.Complete)
+				if (!contentData.Complete)
 				{
 					return offset;
 				}
@@ -66,7 +66,7 @@ namespace Asn1Codec
 			{
 				offset = contentData.DecodeWith(data, offset, new EncryptedDataParams());
 
-				if (!this.contentTypeOid.Complete)
+				if (!contentData.Complete)
 				{
 					return offset;
 				}
@@ -74,6 +74,7 @@ namespace Asn1Codec
 			else
 			{
 				error = new ErrorCodeException(224, "Unrecognized Content-Type object identifier " + this.contentTypeOid.ObjectId);
+				throw error;
 			}
 			
 			if (offset < data.Length)
@@ -256,6 +257,7 @@ namespace Asn1Codec
 			else
 			{
 				error = new ErrorCodeException(224, "Unrecognized Content-Type object identifier " + contentOid.ObjectId);
+				throw error;
 			}
 
 			offset = this.DecodeEndOfContents(data, offset);

@@ -35,6 +35,14 @@ namespace CloudMail.Tests
         }
 
         [Fact]
+        public void ContentOfAnUnknownTypeIsRefused()
+        {
+            var unknown = Bytes("300B06022A03A0050403010203");
+            Assert.ThrowsAny<Exception>(() => new EncryptedContentInfo().DecodeFully(unknown));
+            Assert.ThrowsAny<Exception>(() => new EnvelopedDataInfo().DecodeFully(unknown));
+        }
+
+        [Fact]
         public void DistinguishedNamesKeepOrderQuotingAndAttributeNames()
         {
             const string name = "C=US, S=North Carolina, O=\"Test Org, Inc.\", CN=host.example.com, E=admin@example.com";
