@@ -40,6 +40,7 @@ internal sealed class CertificateChoice : Asn1Placeholder {
 			}
 			if (this.ReadUnsignedByte(a, b) == 160) {
 				this.EnvelopedChoice = new OriginatorInfoStructure();
+				this.EnvelopedChoice.SetTag(160);
 				this.choiceSelected = true;
 			}
 			else {
