@@ -459,7 +459,7 @@ namespace Asn1Codec
                 }
             }
 
-            return CertificateStore2.GetSerialNumber(cert.Certificate);
+            return cert == null ? "" : CertificateStore2.GetSerialNumber(cert.Certificate);
         }
 
         private byte[] DecryptWithPasswordFallback(byte[] content, string oid, Asn1Object param)
