@@ -124,7 +124,7 @@ namespace Asn1Codec
 					bool found = false;
 					for (P = 0; P < Pairs.Length; P += 2)
 					{
-						if (s.ToUpper().EndsWith(Pairs[P], StringComparison.Ordinal))
+						if (s.ToUpper().EndsWith(Pairs[P], StringComparison.Ordinal) && (s.Length == Pairs[P].Length || !char.IsLetter(s[s.Length - Pairs[P].Length - 1])))
 						{
 							found = true;
 							break;

@@ -280,7 +280,7 @@ namespace Asn1Codec
 						// "P[@lang='fr-ca']/font" -- P's are tags whose lang attribute is fr-ca. We look for font tags in them. The matched P is the one that contains the lang attribute.
 						// "P[@lang='fr ca']/font" -- the single quote can also be double quote. The matching P is the one that contains the lang attribute.
 						string attrName;
-						string targetAttrValue = "";
+						string targetAttrValue = null;
 
 						if ((pos = index.IndexOf("=", 1, System.StringComparison.Ordinal)) > 1)
 						{
@@ -482,7 +482,7 @@ namespace Asn1Codec
 				{
 					continue;
 				}
-				if (attr.GetName().Equals(attrName) && attr.GetRawValue().Equals(targetAttrValue))
+				if (attr.GetName().Equals(attrName) && (targetAttrValue == null || attr.GetRawValue().Equals(targetAttrValue)))
 				{
 					return true;
 				}

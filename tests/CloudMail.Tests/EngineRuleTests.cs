@@ -44,6 +44,7 @@ namespace CloudMail.Tests
             tokenizer.ValidateXPath("/r/p:item");
             Assert.Equal("a & b", tokenizer.GetCurrentNodeContent());
             Assert.True(tokenizer.ContainsPath("/r/item"));
+            Assert.True(tokenizer.ContainsPath("/r/item[@id]"));
             Assert.False(tokenizer.ContainsPath("/r/other"));
 
             var broken = new XmlTokenizer(null, new object());
@@ -54,6 +55,7 @@ namespace CloudMail.Tests
         [Theory]
         [InlineData("Tue, 10 Dec 2024 17:44:26 +0000", "2024-12-10T17:44:26Z")]
         [InlineData("Tue, 10 Dec 2024 12:44:26 EST", "2024-12-10T17:44:26Z")]
+        [InlineData("Tue, 10 Dec 2024 12:44:26 CAST", "2024-12-10T03:14:26Z")]
         [InlineData("20241210174426Z", "2024-12-10T17:44:26Z")]
         public void DatesAreParsedWithTheirZones(string text, string utc)
         {
