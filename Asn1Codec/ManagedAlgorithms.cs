@@ -763,9 +763,9 @@ namespace Asn1Codec
 
       for (int i = 0; i < rounds; i++)
       {
+        y += (((z << 4) ^ (z >> 5)) + z) ^ (sum + key[sum & 3]);
         sum += delta;
-        y += ((z << 4) + key[0]) ^ (z + sum) ^ ((z >> 5) + key[1]);
-        z += ((y << 4) + key[2]) ^ (y + sum) ^ ((y >> 5) + key[3]);
+        z += (((y << 4) ^ (y >> 5)) + y) ^ (sum + key[(sum >> 11) & 3]);
       }
 
       XteaCore.ToBytes(y, block, 0);
@@ -789,9 +789,9 @@ namespace Asn1Codec
 
       for (int i = 0; i < rounds; i++)
       {
-        z -= (((y << 4) + key[2]) ^ (y + sum) ^ ((y >> 5) + key[3]));
-        y -= (((z << 4) + key[0]) ^ (z + sum) ^ ((z >> 5) + key[1]));
+        z -= (((y << 4) ^ (y >> 5)) + y) ^ (sum + key[(sum >> 11) & 3]);
         sum -= delta;
+        y -= (((z << 4) ^ (z >> 5)) + z) ^ (sum + key[sum & 3]);
       }
 
       XteaCore.ToBytes(y, block, 0);

@@ -77,6 +77,14 @@ namespace CloudMail.Tests
         }
 
         [Fact]
+        public void XteaMatchesItsPublishedVector()
+        {
+            var key = H("000102030405060708090a0b0c0d0e0f");
+            Assert.Equal(H("497df3d072612cb5"), Run(new XteaEncryptor(key, new byte[8], CipherMode.ECB, PaddingMode.None, 32, 64), A("ABCDEFGH")));
+            Assert.Equal(A("ABCDEFGH"), Run(new XteaDecryptor(key, new byte[8], CipherMode.ECB, PaddingMode.None, 32, 64), H("497df3d072612cb5")));
+        }
+
+        [Fact]
         public void RsaSignaturesMatchThePlatformAndVerify()
         {
             using (var platform = new RSACryptoServiceProvider(2048))
