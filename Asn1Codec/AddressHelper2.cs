@@ -16,7 +16,7 @@ namespace Asn1Codec
 
 		public static string NormalizeAddress(string email, string r)
 		{
-			if (r.IndexOf("<", StringComparison.Ordinal) > 0)
+			if (r.IndexOf("<", StringComparison.Ordinal) >= 0)
 			{
 				int i;
 				i = r.IndexOf("<", StringComparison.Ordinal) + 1;

@@ -311,7 +311,7 @@ namespace Asn1Codec
                             if (imgData != null && imgData.Length > 0)
                             {
                                 mainpart.l(i, ((NativeImage)images.F(x)).d());
-                                mainpart.s(i, "image/bmp");
+                                mainpart.s(i, this.GetImage(x).U().Length > 0 ? this.GetImage(x).U() : "image/bmp");
                             }
                             else
                             {
@@ -1014,7 +1014,7 @@ namespace Asn1Codec
                         {
                             plainText.AppendChar(' ');
                             wsAdded = true;
-                            htmlText.AppendText("");
+                            htmlText.AppendText("&nbsp;");
                             break;
                         }
 
@@ -1184,7 +1184,7 @@ namespace Asn1Codec
 
                                 case (char)4:
                                     {
-                                        htmlText.AppendText("");
+                                        htmlText.AppendText("&nbsp;");
                                         break;
                                     }
 

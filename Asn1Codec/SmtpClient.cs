@@ -733,6 +733,7 @@ namespace Asn1Codec
             dispositionNotificationTo = "";
             InputPath = "";
             bodyText = "";
+            bodyBytes = SecurityProviderBase.EmptyBytes;
             otherHeaders = "";
             subject = "";
             replyTo = "";
@@ -791,7 +792,7 @@ namespace Asn1Codec
                         SendCommand(null);
                         greeted = true;
                         this.SendHello(hostName);
-                        SendCommand("");
+                        SendCommand("STARTTLS");
                         CF();
                     }
                     if (!greeted)

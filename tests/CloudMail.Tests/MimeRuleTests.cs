@@ -79,6 +79,22 @@ namespace CloudMail.Tests
             Assert.Equal(data, gmail.EncodePayload(encoded + "=="));
         }
 
+        [Fact]
+        public void ANewMessageKeepsNoOldBodyAndItsPartsKeepSpacesAndTheSenderDomain()
+        {
+            var smtp = new SmtpClient(null, new object());
+            smtp.SetBodyText("old body");
+            Assert.Equal(Encoding.ASCII.GetBytes("old body"), smtp.GetBodyBytes());
+            smtp.ClearFields();
+            Assert.Empty(smtp.GetBodyBytes());
+
+            Assert.Equal("id@example.com", AddressHelper2.NormalizeAddress("id", "<ann@example.com>"));
+
+            var composer = new MhtmlComposer(null, new object());
+            composer.AddPath("a\u0004b");
+            Assert.Equal("a&nbsp;b", composer.GetHtmlBody());
+        }
+
         static byte[] Decode(int mode, string text)
         {
             var codec = new MultiFormatCodec(null, new object());
