@@ -266,6 +266,8 @@ namespace Asn1Codec {
         if (Active)
           CloseSocket();
         udpSocket = (Socket)s;
+        if (Active)
+          OpenSocket();
       }
     }
 
@@ -920,6 +922,8 @@ namespace Asn1Codec {
         catch (System.Exception e) {
           ErrorCodeException f = new ErrorCodeException(e);
           FireError(f.GetErrorCode(),f.GetDescription());
+          if (!(e is SocketException) || ((SocketException)e).SocketErrorCode != SocketError.ConnectionReset)
+            break;//only a reset left by an earlier send is passed over
         }
       }
     }
