@@ -130,7 +130,7 @@ namespace Asn1Codec
 			}
 			if (IsSystemSspiAvailable() && (TextUtil.W("Negotiate", type) || TextUtil.W("Kerberos", type) || (user.Length == 0 && password.Length == 0) || useSspi))
 			{
-				if (token.Length == 0)
+				if (token == null || token.Length == 0)
 				{
 					NtlmHelper.FreeHandles(ref credentialsHandle, ref contextHandle);
 				}
