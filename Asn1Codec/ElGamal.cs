@@ -191,7 +191,7 @@ namespace Asn1Codec
             do 
             {
                 generator = new BigNumber(KeySizeValue / 2, random); 
-                squareCheck = generator.j(new BigNumber(2, random), prime);
+                squareCheck = generator.j(BigNumber.d(2), prime);
                 orderCheck = generator.j(subgroupPrime, prime);
 
             } while ((squareCheck.I() == 1) || (orderCheck.I() == 1));
